@@ -1,0 +1,13 @@
+using System;
+
+namespace Core
+{
+    [Serializable]
+    class LoginExpiredException : Exception
+    {
+        public LoginExpiredException(string message)
+            : base(message)
+        {
+        }
+    }
+}

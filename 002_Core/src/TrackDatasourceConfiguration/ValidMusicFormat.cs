@@ -1,0 +1,20 @@
+namespace Core.TrackDatasourceConfiguration
+{
+    /// <summary>
+    /// Audio formats accepted from track data sources.
+    /// </summary>
+    public enum ValidMusicFormat
+    {
+        MpThree256,
+
+        MpThree128,
+
+        MpThree512,
+
+        Wav,
+
+        Aiff,
+
+        Stem
+    }
+}

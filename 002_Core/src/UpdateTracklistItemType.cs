@@ -1,0 +1,11 @@
+namespace Core
+{
+    /// <summary>
+    /// Whether a tracklist item is highlighted or unhighlighted.
+    /// </summary>
+    public enum UpdateTracklistItemType
+    {
+        Highlight,
+        Unhighlight
+    }
+}
