@@ -1,4 +1,4 @@
-namespace Core.TrackDatasourceConfiguration
+namespace APICommon.Common
 {
     /// <summary>
     /// Audio formats accepted from track data sources.
@@ -15,6 +15,14 @@ namespace Core.TrackDatasourceConfiguration
 
         Aiff,
 
-        Stem
+        Stem,
+
+        Lossy,
+
+        Lossless,
+
+        LossyStem,
+
+        LosslessStem
     }
 }
