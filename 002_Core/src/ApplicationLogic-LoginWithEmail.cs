@@ -1,19 +1,13 @@
 using System.Diagnostics;
 using APICommon;
 using APICommon.Common;
-using APICommon.Login;
 using Core;
 using log4net;
 using System.Timers;
-using APICommon.Model;
 using Core.Notifications;
-using Core.DataSources;
-using Core.Authentication;
 using Core.WebDialog;
 using Core.ThirdPartyAPI;
 using Core.AutoSync;
-using Core.Jobs;
-using Plugin.GoogleAnalytics.Abstractions;
 
 namespace Core
 {

@@ -1,21 +1,14 @@
 using System;
 using APICommon;
 using APICommon.Common;
-using APICommon.Login;
 using Core;
 using log4net;
 using System.Timers;
-using APICommon.Model;
 using Core.Notifications;
-using Core.DataSources;
-using Core.Authentication;
 using Core.WebDialog;
 using Core.ThirdPartyAPI;
 using Core.AutoSync;
-using Core.Jobs;
-using Plugin.GoogleAnalytics.Abstractions;
 using Core.InAppMessaging;
-using Core.Triggers;
 
 namespace Core
 {

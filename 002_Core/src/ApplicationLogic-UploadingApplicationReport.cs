@@ -2,21 +2,15 @@ using System;
 using System.Diagnostics;
 using APICommon;
 using APICommon.Common;
-using APICommon.Login;
 using Core;
 using log4net;
 using System.Timers;
-using APICommon.Model;
 using Core.Notifications;
 using System.IO;
-using Core.DataSources;
-using Core.Authentication;
 using Core.WebDialog;
 using Core.ThirdPartyAPI;
 using Core.AutoSync;
 using System.Net;
-using Core.Jobs;
-using Plugin.GoogleAnalytics.Abstractions;
 
 namespace Core
 {

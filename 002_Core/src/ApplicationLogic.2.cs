@@ -3,18 +3,11 @@ using System.Diagnostics;
 using System.Timers;
 using APICommon;
 using APICommon.Common;
-using APICommon.Login;
-using APICommon.Model;
-using Core.Authentication;
-using Core.DataSources;
 using Core.InAppMessaging;
-using Core.Jobs;
 using Core.Notifications;
 using Core.ThirdPartyAPI;
-using Core.Triggers;
 using Core.WebDialog;
 using log4net;
-using Plugin.GoogleAnalytics.Abstractions;
 
 namespace Core
 {

@@ -4,14 +4,9 @@ using System.Linq;
 using log4net;
 using APICommon;
 using APICommon.Common;
-using APICommon.TrackComparison;
 using Core;
 using Core.MediaPlayer;
-using Core.Widgets;
-using Core.Services.WebServiceConfig;
-using Core.Os;
 using Core.Notifications;
-using Core.Notifications.Prompts;
 
 namespace Core
 {

@@ -11,11 +11,7 @@ using Core.MediaPlayer;
 using System.IO;
 using Core.WebDialog;
 using APICommon.Common;
-using APICommon.Login;
-using Core.CompactPlayer;
-using Core.CompactPlayer.StateManagement;
 using Core.Notifications;
-using Core.StateManagement;
 using System.Linq;
 using Core.ThirdPartyAPI;
 

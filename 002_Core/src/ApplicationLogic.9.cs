@@ -7,11 +7,8 @@ using System.Net;
 using APICommon;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
-using APICommon.Login;
-using APICommon.Devices;
 
 using Core.Analytics;
-using Core.EnvironmentFileServices;
 using Core.MediaPlayer;
 using Core.Notifications;
 

@@ -1,9 +1,5 @@
 using HtmlAgilityPack;
-using APICommon.Authentication;
 using APICommon.Common;
-using APICommon.PreviewPlayback;
-using APICommon.Receipts;
-using APICommon.TrackComparison;
 using APICommon.TrackDatasourceConfig;
 using log4net.Repository.Hierarchy;
 using Newtonsoft.Json;

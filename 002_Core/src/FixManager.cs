@@ -2,14 +2,12 @@ using System;
 using System.IO;
 using APICommon;
 using APICommon.Common;
-using APICommon.TrackComparison;
 using log4net;
 using Core.Analytics;
 using HtmlAgilityPack;
 using System.Security.Principal;
 using System.Security.Permissions;
 using System.Security;
-using Core.EnvironmentFileServices;
 using Environment = System.Environment;
 using Core.MediaPlayer;
 

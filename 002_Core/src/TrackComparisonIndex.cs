@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using APICommon.Common;
-using APICommon.TrackComparison;
 
 namespace Core
 {

@@ -9,10 +9,8 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Web;
 using APICommon.Common;
-using APICommon.TrackComparison;
 using APICommon.TrackDatasourceConfig;
 using log4net;
-using Core.Authentication;
 using System.Json;
 
 namespace Core

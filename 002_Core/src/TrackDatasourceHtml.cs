@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
-using APICommon.TrackComparison;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
 using System.Collections.Specialized;

@@ -5,11 +5,9 @@ using System.Collections.Generic;
 using APICommon.Common;
 using System.Json;
 using APICommon;
-using APICommon.TrackElementExtractor;
 using APICommon.TrackDatasourceConfig;
 using Core;
 using HtmlAgilityPack;
-using APICommon.TrackComparison;
 
 namespace Core
 {

@@ -1,5 +1,4 @@
 using APICommon.Common;
-using APICommon.TrackComparison;
 using APICommon.TrackDatasourceConfig;
 using HtmlAgilityPack;
 using System;

@@ -4,9 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Trackhunter.Core;
-using Trackhunter.APICommon.Entities;
-using Trackhunter.APICommon.Common;
 
 namespace Sollavan
 {

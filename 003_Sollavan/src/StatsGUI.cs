@@ -1,13 +1,9 @@
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using APICommon.Entities;
-using APICommon.IntegrationLayer;
 using Core;
 using Core.Analytics;
-using TrackhunterAPIDataAccess;
 using System.Collections.Generic;
-using APICommon.BusinessLogic;
 using APICommon;
 using System.Globalization;
 using Core.Notifications;

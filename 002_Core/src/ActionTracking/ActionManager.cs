@@ -8,7 +8,6 @@ namespace Core.ActionTracking
 {
     using APICommon.ActionTracking;
     using APICommon.Common;
-    using APICommon.InAppMessaging;
     using log4net;
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using LibSndFileNET;
 using Microsoft.Win32;
 
 namespace Sollavan.Properties
