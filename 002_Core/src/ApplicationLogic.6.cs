@@ -977,7 +977,7 @@ namespace Core
                         if (tracks.Count > 0)
                         {
                             //add to playlist
-                            if (_spotifyManager.AddTracksToSpotifyPlaylist(newPlaylistId, tracks, overrideDefaultBatchingBehaviour: true))
+                            if (_spotifyManager.AddTracksToSpotifyPlaylist(newPlaylistId, tracks, replace: true))
                             {
                                 RaiseShowNotificationMessageEvent(NotificationMessageType.General, string.Format("{0} tracks added to Spotify",
                                     tracks.Count));

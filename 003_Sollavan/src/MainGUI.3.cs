@@ -516,7 +516,7 @@ namespace Sollavan
                 {
                     _synchGUI = new SyncGUI();
                 }
-                _synchGUI.SetDirection(SyncDirection.PUSH);
+                _synchGUI.SetDirection(SyncDirection.Send);
                 _synchGUI.ShowDialog();
             } 
         }
@@ -533,7 +533,7 @@ namespace Sollavan
                     {
                         _synchGUI = new SyncGUI();
                     }
-                    _synchGUI.SetDirection(SyncDirection.PULL);
+                    _synchGUI.SetDirection(SyncDirection.Receive);
                     _synchGUI.ShowDialog();
                 }
             }

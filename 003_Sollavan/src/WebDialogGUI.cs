@@ -170,19 +170,19 @@ namespace Sollavan
 			// Set the form size based on the action requested
 			switch (_dialogSpec.Action)
 			{
-				case WebDialogActions.FacebookFeedback:
+				case WebDialogActions.SendFeedback:
 					// set the size
 					this.Size = new Size(700, 403);
 					break;
-				case WebDialogActions.PaypalAccount:
+				case WebDialogActions.StandardForm:
 					// set the size
 					this.Size = new Size(600, 392);
 					break;
-				case WebDialogActions.SpotifyConnect:
+				case WebDialogActions.SpotifyLogin:
 					// set the size
 					this.Size = new Size(640, 750);
 					break;
-				case WebDialogActions.AppleMusicConnect:
+				case WebDialogActions.AppleIdLogin:
 					// set the size
 					this.Size = new Size(690, 720);
 					break;
@@ -216,7 +216,7 @@ namespace Sollavan
 			var documentText = webBrowser.DocumentText;
 			switch (_dialogSpec.Action)
 			{
-				case WebDialogActions.FacebookConnect:
+				case WebDialogActions.FacebookLogin:
 					// Cancel leaves immediately; otherwise LoginToFacebook runs on every
 					// navigation, and the connected page also closes.
 					if (_applicationController.URLIsFacebookCancelLoginUrl(urlString))
@@ -228,36 +228,36 @@ namespace Sollavan
 					{
 						Close();
 					}
-					if (urlString.StartsWith("https://www.musicservice.example/connected"))
+					if (urlString.StartsWith(FacebookManager.RedirectUrl))
 					{
 						Close();
 					}
 					break;
-				case WebDialogActions.FacebookDisconnect:
+				case WebDialogActions.FacebookLogout:
 					if (_applicationController.PerformFacebookDisconnect(urlString))
 					{
 						Close();
 					}
 					break;
-				case WebDialogActions.AppleIdConnect:
-					if (urlString.StartsWith("https://www.musicservice.example/connected"))
+				case WebDialogActions.FacebookShare:
+					if (urlString.StartsWith(FacebookManager.RedirectUrl))
 					{
 						Close();
 					}
 					break;
-				case WebDialogActions.SpotifyConnect:
+				case WebDialogActions.SpotifyLogin:
 					if (_applicationController.ProcessSpotifyAuthorisationResult(urlString, documentText).Processed)
 					{
 						Close();
 					}
 					break;
-				case WebDialogActions.AppleMusicConnect:
+				case WebDialogActions.AppleIdLogin:
 					if (_applicationController.ProcessAppleIdAuthorisationResult(urlString, documentText).Processed)
 					{
 						Close();
 					}
 					break;
-				case WebDialogActions.FacebookFeedback:
+				case WebDialogActions.SendFeedback:
 				{
 					// Check page for 'thank you' phrase to indicate completion
 					if (webBrowser.Document != null && webBrowser.DocumentText.ToLower().Contains("thank you"))

@@ -511,7 +511,7 @@ namespace Core.ThirdPartyAPI
 					JObject o = JObject.Parse(response);
 					if (o != null && o.HasValues)
 					{
-						var filteredItems = o.SelectTokens("$..items[?(@.name == 'Trackhunter')]");
+						var filteredItems = o.SelectTokens("$..items[?(@.name == '" + name + "')]");
 						if (filteredItems != null)
 						{
 							foreach (JToken item in filteredItems)
