@@ -244,6 +244,11 @@ namespace Core
             ConfigurationHelper.SetApplicationReportLocation(environmentSettings.ApplicationReportPath);
 
             _envSettings = environmentSettings;
+            // Every call to the product's API builds its URL from this root, so it is set before the first one.
+            if (!string.IsNullOrEmpty(environmentSettings.RestServiceRootUrl))
+            {
+                ApiUtils.RestServiceRootUrl = environmentSettings.RestServiceRootUrl;
+            }
 
             _platformIdentifier = BuildPlatformIdentifier();
 

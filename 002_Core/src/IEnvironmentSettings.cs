@@ -13,6 +13,10 @@ namespace Core
         /// Identifies the platform the app is running on.
         /// </summary>
         string PlatformIdentifier { get; }
+        /// <summary>
+        /// Root URL of the product's REST API; ApiUtils.RestServiceRootUrl is set from it at startup.
+        /// </summary>
+        string RestServiceRootUrl { get; }
         string LatestVersionUrl { get; }
         string LatestPackageUrl { get; }
         string TempAppUpdateFilePath { get; }
