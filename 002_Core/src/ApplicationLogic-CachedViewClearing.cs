@@ -87,9 +87,9 @@ namespace Core
                             {
                                 playtrack.UnPreload();
 
-                                _dataAccessManager.UpdateTrackInList(playtrack, TrackListType.TrackList, "Unpreload");
+                                _dataAccessManager.UpdateTrackInList(playtrack, TrackListType.Playlist, "Unpreload");
 
-                                RaiseTrackUpdatedEvent(playtrack, TrackListType.TrackList);
+                                RaiseTrackUpdatedEvent(playtrack, TrackListType.Playlist);
 
                                 updated = updated + 1;
                             }
@@ -101,9 +101,9 @@ namespace Core
                             if (string.IsNullOrEmpty(shorttrack.PreloadedPreviewURL) == false)
                             {
                                 shorttrack.UnPreload();
-                                _dataAccessManager.UpdateTrackInList(shorttrack, TrackListType.ShortList, "Unpreload");
+                                _dataAccessManager.UpdateTrackInList(shorttrack, TrackListType.Shortlist, "Unpreload");
 
-                                RaiseTrackUpdatedEvent(shorttrack, TrackListType.ShortList);
+                                RaiseTrackUpdatedEvent(shorttrack, TrackListType.Shortlist);
 
                                 updated = updated + 1;
                             }

@@ -374,7 +374,7 @@ namespace Core
         public List<string> GetFollowedArtists()
         {
             var artistNames = new List<string>();
-            var filters = _filterManager.GetIncludeFiltersByKey(FilterKey.Artist);
+            var filters = _filterManager.GetIncludeFiltersByKey(FilterKey.TrackArtist);
             foreach (var filter in filters)
             {
                 artistNames.Add(filter.Value.Trim());
@@ -390,7 +390,7 @@ namespace Core
             if (FollowNameIsValid(artistName))
             {
                 // use following artist filter
-                var filter = new TrackFilter(FilterKey.Artist, "include", artistName.Trim(), FilterType.OneWhichContains);
+                var filter = new TrackFilter(FilterKey.TrackArtist, "include", artistName.Trim(), FilterType.OneWhichContains);
                 return AddFilter(filter);
             }
             return false;
@@ -404,8 +404,8 @@ namespace Core
                 // either filter type is unfollowed.
                 RemoveFilters(new List<TrackFilter>
                 {
-                    new TrackFilter(FilterKey.Artist, "include", artistName.Trim(), FilterType.OneWhereEquals),
-                    new TrackFilter(FilterKey.Artist, "include", artistName.Trim(), FilterType.OneWhichContains)
+                    new TrackFilter(FilterKey.TrackArtist, "include", artistName.Trim(), FilterType.OneWhereEquals),
+                    new TrackFilter(FilterKey.TrackArtist, "include", artistName.Trim(), FilterType.OneWhichContains)
                 });
             }
         }
@@ -416,7 +416,7 @@ namespace Core
         {
             List<string> publishingLabelNames = new List<string>();
             List<TrackFilter> filters =
-                _filterManager.GetIncludeFiltersByKey(FilterKey.Publisher);
+                _filterManager.GetIncludeFiltersByKey(FilterKey.TrackPublishingLabel);
             foreach (TrackFilter filter in filters)
             {
                 publishingLabelNames.Add(filter.Value.Trim());
@@ -430,7 +430,7 @@ namespace Core
             if (FollowNameIsValid(publishingLabelName))
             {
                 // use following publishing filter
-                var filter = new TrackFilter(FilterKey.Publisher, "include", publishingLabelName.Trim(), FilterType.OneWhichContains);
+                var filter = new TrackFilter(FilterKey.TrackPublishingLabel, "include", publishingLabelName.Trim(), FilterType.OneWhichContains);
                 return AddFilter(filter);
             }
             return false;
@@ -442,8 +442,8 @@ namespace Core
             {
                 RemoveFilters(new List<TrackFilter>
                 {
-                    new TrackFilter(FilterKey.Publisher, "include", publishingLabelName.Trim(), FilterType.OneWhereEquals),
-                    new TrackFilter(FilterKey.Publisher, "include", publishingLabelName.Trim(), FilterType.OneWhichContains)
+                    new TrackFilter(FilterKey.TrackPublishingLabel, "include", publishingLabelName.Trim(), FilterType.OneWhereEquals),
+                    new TrackFilter(FilterKey.TrackPublishingLabel, "include", publishingLabelName.Trim(), FilterType.OneWhichContains)
                 });
             }
         }

@@ -1113,8 +1113,8 @@ namespace Core
                 if (_playlistManager.GetPlayingTrack() != null
                         && !string.IsNullOrEmpty(_playlistManager.GetPlayingTrack().Artist))
                 {
-                    AddFilter(new TrackFilter(FilterKey.Artist, "exclude",
-                    _playlistManager.GetPlayingTrack().Artist, FilterType.Text));
+                    AddFilter(new TrackFilter(FilterKey.TrackArtist, "exclude",
+                    _playlistManager.GetPlayingTrack().Artist, FilterType.OneWhereEquals));
                 }
             }
 

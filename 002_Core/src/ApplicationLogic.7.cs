@@ -30,7 +30,7 @@ namespace Core
                 // label is hidden too, not only this one.
                 var labelKey = _playlistManager.GetPlayingTrack().PublishingLabel;
                 if (!string.IsNullOrEmpty(labelKey))
-                    AddFilter(new TrackFilter(FilterKey.PublishingLabel, "exclude", labelKey, FilterType.TrackFilter));
+                    AddFilter(new TrackFilter(FilterKey.TrackPublishingLabel, "exclude", labelKey, FilterType.OneWhereEquals));
             }
 
             // The listened mark is applied to the track being left, not the one about to play; a

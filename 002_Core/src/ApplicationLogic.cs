@@ -142,7 +142,7 @@ namespace Core
         private const bool AutoSyncRemoveFromPlaylistBy = true;
         private const int HousekeepingPollIntervalSeconds = 300;
 
-        public const FilterType FollowIgnoreFilterType = FilterType.Label;
+        public const FilterType FollowIgnoreFilterType = FilterType.OneWhereEquals;
         public static string UserAgentString { get; private set; }
         public static string RefererString { get; private set; }
 

@@ -37,7 +37,7 @@ namespace Sollavan
                 case DialogResult.No:
                     return MessageResult.No;
                 case DialogResult.OK:
-                    return MessageResult.OK;
+                    return MessageResult.Ok;
                 case DialogResult.Cancel:
                     return MessageResult.Cancel;
                 default:
@@ -79,7 +79,7 @@ namespace Sollavan
                     return MessageBoxIcon.Information;
                 case MessageType.Question:
                     return MessageBoxIcon.Question;
-                case MessageType.Warning:
+                case MessageType.Exclamation:
                     return MessageBoxIcon.Warning;
                 default:
                     throw new ArgumentOutOfRangeException("type");
@@ -98,9 +98,9 @@ namespace Sollavan
                     return MessageBoxButtons.YesNo;
                 case MessageButtons.YesNoCancel:
                     return MessageBoxButtons.YesNoCancel;
-                case MessageButtons.OK:
+                case MessageButtons.Ok:
                     return MessageBoxButtons.OK;
-                case MessageButtons.OKCancel:
+                case MessageButtons.OkCancel:
                     return MessageBoxButtons.OKCancel;
                 default:
                     throw new ArgumentOutOfRangeException("buttons");

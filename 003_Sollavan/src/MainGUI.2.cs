@@ -96,7 +96,7 @@ namespace Sollavan
                 {
                     // Following adds an include filter that must match the artist exactly. The
                     // remixer and label entries below work the same way, keyed on their own field.
-                    var followingArtist = new TrackFilter(FilterKey.TrackArtist, "include", track.Artist, FilterType.IsExactly);
+                    var followingArtist = new TrackFilter(FilterKey.TrackArtist, "include", track.Artist, FilterType.OneWhereEquals);
                     var followArtist = new ToolStripButton { Text = "Artist \"" + track.Artist + "\"", Tag = followingArtist };
                     followArtist.Click += new EventHandler(IncludeFilterMenuButtonClick);
                     follow.DropDownItems.Add(followArtist);
@@ -104,7 +104,7 @@ namespace Sollavan
 
                 if (track != null && !string.IsNullOrEmpty(track.Remixer))
                 {
-                    var followingRemixer = new TrackFilter(FilterKey.TrackRemixer, "include", track.Remixer, FilterType.IsExactly);
+                    var followingRemixer = new TrackFilter(FilterKey.TrackRemixer, "include", track.Remixer, FilterType.OneWhereEquals);
                     var followRemixer = new ToolStripButton { Text = "Remixer \"" + track.Remixer + "\"", Tag = followingRemixer };
                     followRemixer.Click += new EventHandler(IncludeFilterMenuButtonClick);
                     follow.DropDownItems.Add(followRemixer);
@@ -112,7 +112,7 @@ namespace Sollavan
 
                 if ((track != null) && !string.IsNullOrEmpty(track.PublishingLabel))
                 {
-                    var followingLabel = new TrackFilter(FilterKey.TrackPublishingLabel, "include", track.PublishingLabel, FilterType.IsExactly);
+                    var followingLabel = new TrackFilter(FilterKey.TrackPublishingLabel, "include", track.PublishingLabel, FilterType.OneWhereEquals);
                     var followLabel = new ToolStripButton { Text = "Label \"" + track.PublishingLabel + "\"", Tag = followingLabel };
                     followLabel.Click += new EventHandler(IncludeFilterMenuButtonClick);
                     follow.DropDownItems.Add(followLabel);
@@ -523,7 +523,7 @@ namespace Sollavan
                 // checks. Only the auto-sync indicators below are still updated.
                 if (_applicationController.StorageMigrationRequired())
                 {
-                    GUIHelper.ShowMessage("Storage migration", "Some of your data needs to be migrated into a new format which may take some time depending on how much data there is to migrate.\n\nPlease do not switch off your computer or shutdown Trackhunter until it has finished or you may lose some of your data permanently.", MessageType.Information, MessageButtons.OK);
+                    GUIHelper.ShowMessage("Storage migration", "Some of your data needs to be migrated into a new format which may take some time depending on how much data there is to migrate.\n\nPlease do not switch off your computer or shutdown Trackhunter until it has finished or you may lose some of your data permanently.", MessageType.Information, MessageButtons.Ok);
                     _applicationController.StartBackgroundMigrateStorage();
                 }
                 else
@@ -567,7 +567,7 @@ namespace Sollavan
                         "Fatal",
                         "The database was corrupt and has been fixed, please send an application report to support from the help menu so we can investigate.",
                         MessageType.Error,
-                        MessageButtons.OK);
+                        MessageButtons.Ok);
                     }
                     else if (!ApplicationLogic.DataAccessIsInitialised)
                     {
@@ -575,7 +575,7 @@ namespace Sollavan
                         "Fatal",
                         "There has been a fatal problem loading the database that couldn't be corrected, please send an application report to support from the help menu so we can try to save your data.",
                         MessageType.Error,
-                        MessageButtons.OK);
+                        MessageButtons.Ok);
 
                         applyFixToolStripMenuItem.Enabled = true;
                         applyFixToolStripMenuItem.Visible = true;
@@ -786,7 +786,7 @@ namespace Sollavan
                    "New version available",
                    "A new version of Trackhunter is available, Trackhunter will download the update and will need to restart to apply the changes",
                    MessageType.Information,
-                   MessageButtons.OK);
+                   MessageButtons.Ok);
         }
 
         private void DownloadUpdateFinished()

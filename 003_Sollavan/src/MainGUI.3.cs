@@ -64,7 +64,7 @@ namespace Sollavan
 
         private void DiscussSollavanOnFacebookToolStripMenuItemClick(object sender, EventArgs e)
         {
-            AppClient.ViewScreen(Core.Analytics.Screen.ViewFacebookWeb);
+            AppClient.ViewScreen(Core.Analytics.Screen.DiscussOnFacebook);
             NetworkHelper.OpenURLInBrowser(_applicationController.GetFacebookSollavanFanPageUrl());
         }
 
@@ -358,7 +358,7 @@ namespace Sollavan
             SetProgressBarMaximum(totalTrackCount);
             // The colour is reset to the success colour so a failure colour from an earlier job
             // does not carry over.
-            UpdateProgressBarColour(JobActionResult.Successful);
+            UpdateProgressBarColour(JobActionResult.Success);
             UpdateProgressBar(0);
         }
 
@@ -425,7 +425,7 @@ namespace Sollavan
             {
                 if (GUIHelper.ShowMessageAndGetResponse("Confirm clear all",
                         "Are you sure you want to empty your playlist?",
-                        MessageType.Confirmation, MessageButtons.OKCancel) == MessageResult.OK)
+                        MessageType.Question, MessageButtons.OkCancel) == MessageResult.Ok)
                 {
                     _applicationController.ClearPlaylist(true, true);
                 }
@@ -438,7 +438,7 @@ namespace Sollavan
             {
                 if (GUIHelper.ShowMessageAndGetResponse("Confirm clear all",
                         "Are you sure you want to empty your shortlist?",
-                    MessageType.Confirmation, MessageButtons.OKCancel) == MessageResult.OK)
+                    MessageType.Question, MessageButtons.OkCancel) == MessageResult.Ok)
                 {
                     _applicationController.ClearShortlist(true);
                 }
@@ -473,13 +473,13 @@ namespace Sollavan
             {
                 GUIHelper.ShowMessage("Not found",
                     "No What's New text found, wait for the next update when it should get updated.",
-                    MessageType.Info, MessageButtons.OK);
+                    MessageType.Information, MessageButtons.Ok);
             }
         }
 
         private void SupportFaQsToolStripMenuItemClick(object sender, EventArgs e)
         {
-            AppClient.ViewScreen(Core.Analytics.Screen.ViewSupportPage);
+            AppClient.ViewScreen(Core.Analytics.Screen.SupportFAQs);
             NetworkHelper.OpenURLInBrowser(_applicationController.GetSupportPageUrl());
         }
 
@@ -788,13 +788,13 @@ namespace Sollavan
             }
             else
             {
-                GUIHelper.ShowMessage("Tagging", "Please select a track in the shortlist to tag", MessageType.Warning, MessageButtons.OK);
+                GUIHelper.ShowMessage("Tagging", "Please select a track in the shortlist to tag", MessageType.Exclamation, MessageButtons.Ok);
             }
         }
 
         private void ClearPreloadsToolStripMenuItemClick(object sender, EventArgs e)
         {
-            if (GUIHelper.ShowMessageAndGetResponse("Confirm clear offline previews","Are you sure you want to clear all your loaded offline previews?",MessageType.Confirmation, MessageButtons.OKCancel)==MessageResult.OK)
+            if (GUIHelper.ShowMessageAndGetResponse("Confirm clear offline previews","Are you sure you want to clear all your loaded offline previews?",MessageType.Question, MessageButtons.OkCancel)==MessageResult.Ok)
             {
                 _applicationController.ClearAllPreloads();
             }
@@ -891,10 +891,10 @@ namespace Sollavan
             {
                 // The menu check is set first. Both lists are cleared so the loaded view replaces
                 // the rows rather than being appended to them.
-                UpdateShowMenuCheckedState(MusicFileTypes.PreferTracks);
+                UpdateShowMenuCheckedState(MusicFileTypes.Track);
                 ClearPlaylistGUI();
                 ClearShortlistGUI();
-                _applicationController.LoadViewOfTrackListData(MusicFileTypes.PreferTracks);
+                _applicationController.LoadViewOfTrackListData(MusicFileTypes.Track);
             }
         }
 
@@ -902,10 +902,10 @@ namespace Sollavan
         {
             if (BackgroundJobManager.IsProcessing(true) == false)
             {
-                UpdateShowMenuCheckedState(MusicFileTypes.Stems);
+                UpdateShowMenuCheckedState(MusicFileTypes.Stem);
                 ClearPlaylistGUI();
                 ClearShortlistGUI();
-                _applicationController.LoadViewOfTrackListData(MusicFileTypes.Stems);
+                _applicationController.LoadViewOfTrackListData(MusicFileTypes.Stem);
             }
         }
 
@@ -913,7 +913,7 @@ namespace Sollavan
         {
             if (BackgroundJobManager.IsProcessing(true) == false)
             {
-                UpdateShowMenuCheckedState(MusicFileTypes.Both);
+                UpdateShowMenuCheckedState(MusicFileTypes.All);
                 ClearPlaylistGUI();
                 ClearShortlistGUI();
                 // "All" reloads the full data rather than a view.
@@ -931,13 +931,13 @@ namespace Sollavan
 
             switch (newType)
             {
-                case MusicFileTypes.PreferTracks:
+                case MusicFileTypes.Track:
                     justTracksToolStripMenuItem.Checked = true;
                     break;
-                case MusicFileTypes.Stems:
+                case MusicFileTypes.Stem:
                     justStemsToolStripMenuItem.Checked = true;
                     break;
-                case MusicFileTypes.Both:
+                case MusicFileTypes.All:
                     allToolStripMenuItem.Checked = true;
                     break;
                 default:

@@ -125,7 +125,7 @@ namespace Sollavan
                     {
                         // construct the filter
                         var includeArtistFilter = new TrackFilter(
-                            FilterKey.ARTIST, "include", trackMetadata.Artist, FilterType.EXACT_MATCH);
+                            FilterKey.TrackArtist, "include", trackMetadata.Artist, FilterType.OneWhereEquals);
 
                         // build the menu item
                         var IncludeArtistFilterButton = new ToolStripButton
@@ -145,7 +145,7 @@ namespace Sollavan
                     {
                         // construct the filter
                         var includeRemixerFilter = new TrackFilter(
-                            FilterKey.REMIXER, "include", trackMetadata.Remixer, FilterType.EXACT_MATCH);
+                            FilterKey.TrackRemixer, "include", trackMetadata.Remixer, FilterType.OneWhereEquals);
 
                         // build the menu item
                         var IncludeRemixerFilterButton = new ToolStripButton
@@ -162,7 +162,7 @@ namespace Sollavan
                     {
                         // construct the filter
                         var includePublishingLabelFilter = new TrackFilter(
-                            FilterKey.PUBLISHING_LABEL, "include", trackMetadata.PublishingLabel, FilterType.EXACT_MATCH);
+                            FilterKey.TrackPublishingLabel, "include", trackMetadata.PublishingLabel, FilterType.OneWhereEquals);
 
                         // build the menu item
                         var IncludePublishingLabelFilterButton = new ToolStripButton
@@ -192,7 +192,7 @@ namespace Sollavan
                     {
                         // construct the filter
                         var excludeArtistFilter = new TrackFilter(
-                            FilterKey.ARTIST, "exclude", trackMetadata.Artist, FilterType.EXACT_MATCH);
+                            FilterKey.TrackArtist, "exclude", trackMetadata.Artist, FilterType.OneWhereEquals);
 
                         // build the menu item
                         var ExcludeArtistFilterButton = new ToolStripButton
@@ -215,7 +215,7 @@ namespace Sollavan
                     {
                         // construct the filter
                         var excludeRemixerFilter = new TrackFilter(
-                            FilterKey.REMIXER, "exclude", trackMetadata.Remixer, FilterType.EXACT_MATCH);
+                            FilterKey.TrackRemixer, "exclude", trackMetadata.Remixer, FilterType.OneWhereEquals);
 
                         // build the menu item
                         var ExcludeRemixerFilterButton = new ToolStripButton
@@ -234,7 +234,7 @@ namespace Sollavan
                     {
                         // construct the filter
                         var excludePublishingLabelFilter = new TrackFilter(
-                            FilterKey.PUBLISHING_LABEL, "exclude", trackMetadata.PublishingLabel, FilterType.EXACT_MATCH);
+                            FilterKey.TrackPublishingLabel, "exclude", trackMetadata.PublishingLabel, FilterType.OneWhereEquals);
 
                         // build the menu item
                         var ExcludePublishingLabelFilterButton = new ToolStripButton
@@ -256,7 +256,7 @@ namespace Sollavan
                         foreach (string trackGenre in trackMetadata.Genres) {
                             // construct the filter
                             var excludeGenreFilter = new TrackFilter(
-                                FilterKey.GENRE, "exclude", trackGenre, FilterType.EXACT_MATCH);
+                                FilterKey.TrackGenre, "exclude", trackGenre, FilterType.OneWhereEquals);
 
                             // build the menu item
                             var ExcludeGenreFilterButton = new ToolStripButton
@@ -656,13 +656,13 @@ namespace Sollavan
             // Only the first selected row counts. Null comes back when nothing is selected or for
             // any other list type.
             switch (trackListType) {
-                case TrackListType.PLAYLIST:
+                case TrackListType.Playlist:
                     if (PlaylistTrackList.SelectedItems.Count > 0) {
                         return PlaylistTrackList.SelectedItems[0].Tag as DLL_Track;
                     }
                     
                     break;
-                case TrackListType.SHORTLIST:
+                case TrackListType.Shortlist:
                     if (ShortlistTrackList.SelectedItems.Count > 0) {
                         return ShortlistTrackList.SelectedItems[0].Tag as DLL_Track;
                     }
@@ -688,7 +688,7 @@ namespace Sollavan
             // check if the current UI tab is the playlist tab
             if (PlaylistIsFocussed()) {
                 // fetch the actual instead of visual selection, but don't clear viual seletion
-                var selectedTrack = GetTrackFromSelectedTrackListItem(TrackListType.PLAYLIST);
+                var selectedTrack = GetTrackFromSelectedTrackListItem(TrackListType.Playlist);
                 
                 // play the selected track as a priority (e.g. skip)
                 if (selectedTrack != null) {
@@ -705,7 +705,7 @@ namespace Sollavan
 
             // check if the current UI tab is the shortlist tab
             if (ShortlistIsFocussed()) {
-                var selectedTrack = GetTrackFromSelectedTrackListItem(TrackListType.SHORTLIST);
+                var selectedTrack = GetTrackFromSelectedTrackListItem(TrackListType.Shortlist);
                 
                 // play the selected track as a priority (e.g. skip)
                 if (selectedTrack != null) {
@@ -909,8 +909,8 @@ namespace Sollavan
                     // The active list can differ from the focused tab. These controls show only
                     // when the playlist tab is focused and the playlist is also the list being
                     // played.
-                    RemoteButton.Visible = _applicationController.GetActiveTrackListType().Equals(TrackListType.PLAYLIST);
-                    UpdateSkipArtistLabelButtonsVisibility(_applicationController.GetActiveTrackListType().Equals(TrackListType.PLAYLIST));
+                    RemoteButton.Visible = _applicationController.GetActiveTrackListType().Equals(TrackListType.Playlist);
+                    UpdateSkipArtistLabelButtonsVisibility(_applicationController.GetActiveTrackListType().Equals(TrackListType.Playlist));
 
                     // for the playlist, set the play button to "play" if no track was played yet and to "next" if it was
                     if (_applicationController.GetCurrentPlaylistTrack() == null) {

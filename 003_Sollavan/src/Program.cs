@@ -23,7 +23,7 @@ namespace Sollavan
             {
                 // Unbound because no MainGUI exists yet to own the dialog.
                 GUIHelper.ShowUnboundMessage("Sollavan problem", "Sollavan is already running",
-                    MessageType.Warning, MessageButtons.OK);
+                    MessageType.Exclamation, MessageButtons.Ok);
                 return;
             }
 
@@ -71,7 +71,7 @@ namespace Sollavan
                         "However, if Windows Media Player is installed and working correctly then please contact " +
                         "support@helpdesk.example and quote this error:\n\n" +
                         APICommon.Common.ErrorHandler.ExtractExceptionInfo(e, false) + "]",
-                        MessageType.Error, MessageButtons.OK);
+                        MessageType.Error, MessageButtons.Ok);
                 }
                 else
                 {

@@ -197,7 +197,7 @@ namespace Sollavan
 		{
 			// Activated fires every time the window regains focus, so the view is recorded each
 			// time.
-			AppClient.ViewScreen(Core.Analytics.Screen.StatsForm);
+			AppClient.ViewScreen(Core.Analytics.Screen.Statistics);
 		}
 
 		protected override void Dispose(bool disposing)
