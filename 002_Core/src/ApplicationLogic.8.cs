@@ -942,11 +942,11 @@ namespace Core
           // A source URL of null would throw here, since it is used before the empty check.
           if (error.sourceURL.Equals(EmptyMediaURL) || string.IsNullOrEmpty(error.sourceURL.Trim()))
           {
-            RaiseShowMessageEvent("Player Error", "Empty preview URL\n\nThere may be a problem at the source.\n\n" + messageWithSettingTip, APICommon.Common.MessageType.Error, APICommon.Common.MessageButtons.Ok);
+            RaiseShowMessageEvent("Player Error", "Empty preview URL\n\nThere may be a problem at the source.\n\n" + messageWithSettingTip, MessageType.Error, MessageButtons.Ok);
           }
           else
           {
-            RaiseShowMessageEvent("Player Error", "Failed playing preview at [" + error.sourceURL + "]\n\nYou could try preloading the track but this is usually due to a corrupt or missing preview file.\n\n" + messageWithSettingTip, APICommon.Common.MessageType.Error, APICommon.Common.MessageButtons.Ok);
+            RaiseShowMessageEvent("Player Error", "Failed playing preview at [" + error.sourceURL + "]\n\nYou could try preloading the track but this is usually due to a corrupt or missing preview file.\n\n" + messageWithSettingTip, MessageType.Error, MessageButtons.Ok);
           }
         }
         LogWriter.Error("MediaPlayer error, failed playing preview [" + error.sourceURL + "] Message[" + error.errorMessage + "]");
@@ -959,11 +959,11 @@ namespace Core
           if (error.errorCode == -1072885352 ||
             error.errorCode == -1072885581)
           {
-            RaiseShowMessageEvent("Player Error", error.errorMessage + ".\n\nYou must be connected to the internet to play remote previews.\n\n" +messageWithSettingTip, APICommon.Common.MessageType.Error, APICommon.Common.MessageButtons.Ok);
+            RaiseShowMessageEvent("Player Error", error.errorMessage + ".\n\nYou must be connected to the internet to play remote previews.\n\n" +messageWithSettingTip, MessageType.Error, MessageButtons.Ok);
           }
           else
           {
-            RaiseShowMessageEvent("Player Error", string.Format("Error [{0}]\n [{1}]\n\n{2}\n\n{3}", error.errorCode, error.errorMessage, "If this problem persists please generate a report in the help menu and send it to support.", messageWithSettingTip), APICommon.Common.MessageType.Error, APICommon.Common.MessageButtons.Ok);
+            RaiseShowMessageEvent("Player Error", string.Format("Error [{0}]\n [{1}]\n\n{2}\n\n{3}", error.errorCode, error.errorMessage, "If this problem persists please generate a report in the help menu and send it to support.", messageWithSettingTip), MessageType.Error, MessageButtons.Ok);
           }
         }
         LogWriter.Error("MediaPlayer error, ErrorCode[" + error.errorCode.ToString() + "] Message[" + error.errorMessage + "] URL[" + error.sourceURL + "]");
