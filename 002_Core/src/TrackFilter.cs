@@ -136,10 +136,5 @@ namespace Core
             }
             return string.Equals(fieldValue, filterValue, StringComparison.OrdinalIgnoreCase);
         }
-
-        public override string ToString()
-        {
-            return GetActionString() + " " + Key + " " + Type + " [" + Value + "]";
-        }
     }
 }

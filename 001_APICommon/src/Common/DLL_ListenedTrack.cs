@@ -16,17 +16,5 @@ namespace APICommon.Common
         public string Remixer { get; set; }
 
         public DateTime DateListened { get; set; }
-
-        public DLL_ListenedTrack()
-        {
-        }
-
-        public DLL_ListenedTrack(string artist, string title, string remixer, DateTime dateListened)
-        {
-            Artist = artist;
-            Title = title;
-            Remixer = remixer;
-            DateListened = dateListened;
-        }
     }
 }

@@ -216,10 +216,5 @@ namespace APICommon.Common
             }
             return builder.ToString();
         }
-
-        public override string ToString()
-        {
-            return Artist + " - " + Title;
-        }
     }
 }

@@ -30,10 +30,5 @@ namespace APICommon.Common
             Format = format;
             CatNumber = catNumber;
         }
-
-        public override string ToString()
-        {
-            return Source + " " + Format + " " + Currency + " " + Price + " CatNo[" + CatNumber + "]";
-        }
     }
 }

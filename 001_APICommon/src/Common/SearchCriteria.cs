@@ -76,10 +76,5 @@ namespace APICommon.Common
         {
             return field != null && field.IndexOf(part.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
         }
-
-        public override string ToString()
-        {
-            return "Artist[" + Artist + "] Title[" + Title + "] Label[" + Label + "]";
-        }
     }
 }
