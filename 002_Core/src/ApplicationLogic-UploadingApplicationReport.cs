@@ -11,6 +11,7 @@ using Core.WebDialog;
 using Core.ThirdPartyAPI;
 using Core.AutoSync;
 using System.Net;
+using Core.Generic;
 
 namespace Core
 {

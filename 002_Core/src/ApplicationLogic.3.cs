@@ -24,6 +24,8 @@ using log4net;
 using Newtonsoft.Json.Linq;
 using Action = APICommon.ActionTracking.Action;
 using Timer = System.Timers.Timer;
+using Core.Generic;
+using APICommon.TrackComparison;
 
 namespace Core
 {

@@ -7,6 +7,7 @@ using APICommon.Common;
 using Core;
 using Core.MediaPlayer;
 using Core.Notifications;
+using APICommon.TrackComparison;
 
 namespace Core
 {

@@ -13,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Timers;
+using APICommon.TrackComparison;
 
 namespace Core
 {

@@ -13,6 +13,8 @@ using APICommon.Common;
 using System.Linq;
 using Newtonsoft.Json;
 using APICommon.ThirdPartyAPI.Spotify;
+using Core.Generic;
+using APICommon.TrackComparison;
 
 namespace Core
 {

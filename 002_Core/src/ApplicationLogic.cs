@@ -23,6 +23,7 @@ using Core.TrackDatasourceConfiguration;
 using Core.ThirdPartyAPI;
 using APICommon.ThirdPartyAPI;
 using log4net;
+using Core.Generic;
 
 namespace Core
 {

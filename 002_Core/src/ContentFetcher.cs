@@ -9,6 +9,7 @@ using System.Text;
 using log4net;
 using System.Threading;
 using APICommon.Common;
+using Core.Generic;
 
 namespace Core
 {

@@ -12,6 +12,8 @@ using System.IO;
 using System.Json;
 using System.Linq;
 using System.Text;
+using Core.Generic;
+using APICommon.TrackComparison;
 
 namespace Core
 {

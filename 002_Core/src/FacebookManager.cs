@@ -10,6 +10,7 @@ using System.Web;
 using APICommon.Common;
 using Core.ThirdPartyAPI;
 using Core.WebDialog;
+using Core.Generic;
 
 namespace Core
 {
@@ -20,6 +21,8 @@ namespace Core
     /// </summary>
     public class FacebookManager : BaseAPIManager, IThirdPartyAPILoginManager
     {
+        private static readonly ILog LogWriter = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
         public string ApiName => "Facebook";
 
         private const string ApplicationId = "YOUR_FACEBOOK_APP_ID";

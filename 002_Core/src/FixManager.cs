@@ -10,6 +10,7 @@ using System.Security.Permissions;
 using System.Security;
 using Environment = System.Environment;
 using Core.MediaPlayer;
+using Core.Generic;
 
 namespace Core
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using APICommon.Common;
+using APICommon.TrackComparison;
 
 namespace Core
 {

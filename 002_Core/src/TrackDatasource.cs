@@ -12,6 +12,8 @@ using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
 using log4net;
 using System.Json;
+using Core.Generic;
+using APICommon.TrackComparison;
 
 namespace Core
 {

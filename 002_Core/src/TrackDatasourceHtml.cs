@@ -6,6 +6,8 @@ using HtmlAgilityPack;
 using Newtonsoft.Json;
 using System.Collections.Specialized;
 using log4net;
+using Core.Generic;
+using APICommon.TrackComparison;
 
 namespace Core
 {

@@ -8,6 +8,8 @@ using APICommon;
 using APICommon.TrackDatasourceConfig;
 using Core;
 using HtmlAgilityPack;
+using Core.Generic;
+using APICommon.TrackComparison;
 
 namespace Core
 {

@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
+using Core.Generic;
+using APICommon.TrackComparison;
 
 namespace Core
 {
