@@ -10,7 +10,8 @@ namespace Core
 {
     /// <summary>
     /// ContentFetcher's cache of downloaded pages: one file per URL in the "Cache" folder under
-    /// the application path, valid for a fixed number of minutes after it was written.
+    /// the application path, valid for a fixed number of seconds after it was written, so
+    /// repeated requests within one job are fetched once.
     /// </summary>
     public class DataCache
     {
@@ -20,11 +21,11 @@ namespace Core
         private readonly TimeSpan _lifetime;
 
         /// <param name="appPath">Directory the cache folder is made in</param>
-        /// <param name="lifetimeMinutes">How long an entry stays valid, in minutes</param>
-        public DataCache(string appPath, int lifetimeMinutes)
+        /// <param name="lifetimeSeconds">How long an entry stays valid, in seconds</param>
+        public DataCache(string appPath, int lifetimeSeconds)
         {
             _cacheDirectory = Path.Combine(appPath, "Cache");
-            _lifetime = TimeSpan.FromMinutes(lifetimeMinutes);
+            _lifetime = TimeSpan.FromSeconds(lifetimeSeconds);
         }
 
         /// <summary>

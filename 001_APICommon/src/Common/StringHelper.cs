@@ -87,8 +87,14 @@ namespace APICommon.Common
             if (string.IsNullOrWhiteSpace(dateString) || string.IsNullOrEmpty(format))
                 return DateTime.MinValue;
 
+            var cleaned = Regex.Replace(DecodeHTMLEntities(dateString), @"\s+", " ").Trim();
             DateTime parsed;
-            if (DateTime.TryParseExact(Regex.Replace(DecodeHTMLEntities(dateString), @"\s+", " ").Trim(), format, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out parsed))
+            if (DateTime.TryParseExact(cleaned, format, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out parsed))
+                return parsed;
+
+            // A value carrying more than the format describes (a time after "yyyy-MM-dd") is read
+            // by its beginning.
+            if (cleaned.Length > format.Length && DateTime.TryParseExact(cleaned.Substring(0, format.Length), format, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out parsed))
                 return parsed;
 
             return DateTime.MinValue;
