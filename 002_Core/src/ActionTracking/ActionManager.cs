@@ -1,4 +1,5 @@
 using Core.DataAccess;
+using Core.InAppMessaging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
