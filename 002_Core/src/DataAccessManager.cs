@@ -55,7 +55,7 @@ namespace Core
         private static readonly string[] Schema =
         {
             "CREATE TABLE IF NOT EXISTS settings (name TEXT PRIMARY KEY, value TEXT)",
-            "CREATE TABLE IF NOT EXISTS tracklist (id INTEGER PRIMARY KEY AUTOINCREMENT, list TEXT NOT NULL, trackkey TEXT NOT NULL, position INTEGER NOT NULL, listened INTEGER NOT NULL DEFAULT 0, data TEXT, UNIQUE (list, trackkey))",
+            "CREATE TABLE IF NOT EXISTS tracklist (id INTEGER PRIMARY KEY AUTOINCREMENT, list TEXT NOT NULL, trackkey TEXT NOT NULL, position INTEGER NOT NULL, added INTEGER NOT NULL, listened INTEGER NOT NULL DEFAULT 0, data TEXT, UNIQUE (list, trackkey))",
             "CREATE TABLE IF NOT EXISTS trackhistory (id INTEGER PRIMARY KEY AUTOINCREMENT, trackkey TEXT NOT NULL UNIQUE, artist TEXT, title TEXT, remixer TEXT, datelistened INTEGER NOT NULL)",
             "CREATE INDEX IF NOT EXISTS trackhistory_date ON trackhistory (datelistened)",
             "CREATE TABLE IF NOT EXISTS filters (id INTEGER PRIMARY KEY AUTOINCREMENT, data TEXT)",
@@ -452,8 +452,8 @@ namespace Core
         /// </summary>
         public List<DLL_Track> GetTrackList(TrackListType listType)
         {
-            var tracks = new List<DLL_Track>();
-            return ReadTrackList(listType, tracks.AddRange) ? tracks : null;
+            var rows = ReadTrackRows(listType);
+            return rows == null ? null : rows.Select(r => r.Key).ToList();
         }
 
         /// <summary>
@@ -462,23 +462,94 @@ namespace Core
         /// </summary>
         public bool LoadTrackList(TrackListType listType)
         {
-            return ReadTrackList(listType, chunk =>
+            return LoadTrackList(listType, null, null, MusicFileTypes.All);
+        }
+
+        /// <summary>
+        /// As LoadTrackList, sorted by sortKey ("DateTimeAdded" is the time the track joined the
+        /// list, "BPM" the Bpm, otherwise a DLL_Track property name; unknown keys keep the stored
+        /// order) in sortOrder ("desc" or ascending), keeping only typeToShow: a stem is a track
+        /// with a stem price format, All keeps every track.
+        /// </summary>
+        public bool LoadTrackList(TrackListType listType, string sortKey, string sortOrder, MusicFileTypes typeToShow)
+        {
+            var rows = ReadTrackRows(listType);
+            if (rows == null)
+            {
+                return false;
+            }
+
+            IEnumerable<KeyValuePair<DLL_Track, long>> selected = rows;
+            if (typeToShow != MusicFileTypes.All)
+            {
+                var wantStems = typeToShow == MusicFileTypes.Stem;
+                selected = selected.Where(r => IsStem(r.Key) == wantStems);
+            }
+            var sortValue = SortValue(sortKey);
+            if (sortValue != null)
+            {
+                selected = string.Equals(sortOrder, "desc", StringComparison.OrdinalIgnoreCase)
+                    ? selected.OrderByDescending(sortValue)
+                    : selected.OrderBy(sortValue);
+            }
+
+            var tracks = selected.Select(r => r.Key).ToList();
+            for (var start = 0; start < tracks.Count; start += TrackLoadChunkSize)
             {
                 if (TracksLoadedToTracklistEvent != null)
                 {
-                    TracksLoadedToTracklistEvent(chunk, ListType(ListName(listType)));
+                    TracksLoadedToTracklistEvent(tracks.Skip(start).Take(TrackLoadChunkSize).ToList(), ListType(ListName(listType)));
                 }
-            });
+            }
+            return true;
         }
 
-        private bool ReadTrackList(TrackListType listType, System.Action<List<DLL_Track>> chunkHandler)
+        private static bool IsStem(DLL_Track track)
+        {
+            return track.Prices != null && track.Prices.Any(p => p.Format != null && p.Format.ToLowerInvariant().Contains("stem"));
+        }
+
+        private static Func<KeyValuePair<DLL_Track, long>, IComparable> SortValue(string sortKey)
+        {
+            if (string.IsNullOrEmpty(sortKey))
+            {
+                return null;
+            }
+            switch (sortKey)
+            {
+                case "DateTimeAdded":
+                    return r => r.Value;
+                case "BPM":
+                    return r => r.Key.Bpm;
+                case "Genres":
+                    return r => string.Join(",", r.Key.Genres ?? new List<string>()).ToLowerInvariant();
+                case "Sources":
+                    return r => string.Join(",", (r.Key.Sources ?? new List<DLL_TrackSource>()).Select(s => s.Source)).ToLowerInvariant();
+            }
+            var property = typeof(DLL_Track).GetProperty(sortKey, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+            if (property == null)
+            {
+                return null;
+            }
+            return r =>
+            {
+                var value = property.GetValue(r.Key);
+                var text = value as string;
+                return text != null ? text.ToLowerInvariant() : value as IComparable;
+            };
+        }
+
+        /// <summary>
+        /// The tracks of a list in stored order with the time each was added, or null on a database error.
+        /// </summary>
+        private List<KeyValuePair<DLL_Track, long>> ReadTrackRows(TrackListType listType)
         {
             try
             {
                 var listName = ListName(listType);
-                var table = _database.GetDataTable("SELECT listened, data FROM tracklist WHERE list = @list ORDER BY position, id",
+                var table = _database.GetDataTable("SELECT listened, added, data FROM tracklist WHERE list = @list ORDER BY position, id",
                     new Dictionary<string, object> { { "@list", listName } });
-                var chunk = new List<DLL_Track>();
+                var rows = new List<KeyValuePair<DLL_Track, long>>();
                 var unreadable = 0;
                 foreach (DataRow row in table.Rows)
                 {
@@ -497,28 +568,19 @@ namespace Core
                         continue;
                     }
                     track.Listened = Convert.ToInt64(row["listened"]) != 0;
-                    chunk.Add(track);
-                    if (chunk.Count == TrackLoadChunkSize)
-                    {
-                        chunkHandler(chunk);
-                        chunk = new List<DLL_Track>();
-                    }
-                }
-                if (chunk.Count > 0)
-                {
-                    chunkHandler(chunk);
+                    rows.Add(new KeyValuePair<DLL_Track, long>(track, Convert.ToInt64(row["added"])));
                 }
                 if (unreadable > 0)
                 {
                     RaiseShowMessageEvent("Tracks not loaded", unreadable + " track(s) of your " + listName.ToLowerInvariant() + " could not be read and were left out.",
                         MessageType.Error, MessageButtons.Ok);
                 }
-                return true;
+                return rows;
             }
             catch (Exception ex)
             {
                 LogWriter.Error("[" + _name + "] Failed loading track list [" + listType + "]", ex);
-                return false;
+                return null;
             }
         }
 
@@ -543,27 +605,38 @@ namespace Core
                     if (_database.ExecuteNonQuery("UPDATE tracklist SET listened = @listened, data = @data WHERE list = @list AND trackkey = @trackkey", parameters) == 0)
                     {
                         parameters["@position"] = next++;
-                        _database.ExecuteNonQuery("INSERT INTO tracklist (list, trackkey, position, listened, data) VALUES (@list, @trackkey, @position, @listened, @data)", parameters);
+                        parameters["@added"] = DateTime.Now.Ticks;
+                        _database.ExecuteNonQuery("INSERT INTO tracklist (list, trackkey, position, added, listened, data) VALUES (@list, @trackkey, @position, @added, @listened, @data)", parameters);
                     }
                 }
             });
         }
 
         /// <summary>
-        /// Replaces the whole list; the positions follow the order of the given tracks.
+        /// Replaces the whole list; the positions follow the order of the given tracks and a track
+        /// already stored keeps the time it was added.
         /// </summary>
         public bool SaveTrackList(List<DLL_Track> tracks, TrackListType listType)
         {
             return RunInTransaction("saving " + listType, () =>
             {
                 var listName = ListName(listType);
-                _database.ExecuteNonQuery("DELETE FROM tracklist WHERE list = @list", new Dictionary<string, object> { { "@list", listName } });
+                var listParameter = new Dictionary<string, object> { { "@list", listName } };
+                var added = new Dictionary<string, long>();
+                foreach (DataRow row in _database.GetDataTable("SELECT trackkey, added FROM tracklist WHERE list = @list", listParameter).Rows)
+                {
+                    added[(string)row["trackkey"]] = Convert.ToInt64(row["added"]);
+                }
+                _database.ExecuteNonQuery("DELETE FROM tracklist WHERE list = @list", listParameter);
                 var position = 0;
+                var now = DateTime.Now.Ticks;
                 foreach (var track in tracks)
                 {
                     var parameters = TrackParameters(track, listName);
+                    long addedTime;
                     parameters["@position"] = position++;
-                    _database.ExecuteNonQuery("INSERT OR REPLACE INTO tracklist (list, trackkey, position, listened, data) VALUES (@list, @trackkey, @position, @listened, @data)", parameters);
+                    parameters["@added"] = added.TryGetValue((string)parameters["@trackkey"], out addedTime) ? addedTime : now;
+                    _database.ExecuteNonQuery("INSERT OR REPLACE INTO tracklist (list, trackkey, position, added, listened, data) VALUES (@list, @trackkey, @position, @added, @listened, @data)", parameters);
                 }
             });
         }
@@ -575,20 +648,42 @@ namespace Core
         public bool UpdateTrackInList(DLL_Track track, TrackListType listType, string reason)
         {
             LogWriter.Debug("[" + _name + "] Updating track in [" + listType + "] Reason[" + reason + "] Artist[" + track.Artist + "] Title[" + track.Title + "]");
-            return UpdateTracksInList(new List<DLL_Track> { track }, listType);
+            return WriteTracks(new List<DLL_Track> { track }, listType, false);
         }
 
-        public bool UpdateTracksInList(List<DLL_Track> tracks, TrackListType listType)
+        /// <summary>
+        /// UpdateTrackInList for many tracks, in chunks, raising BulkOperationProgressEvent after each.
+        /// </summary>
+        public bool UpdateTracksInList(List<DLL_Track> tracks, TrackListType listType, string reason)
         {
-            return RunInTransaction("updating tracks in " + listType, () =>
+            LogWriter.Debug("[" + _name + "] Updating [" + tracks.Count + "] tracks in [" + listType + "] Reason[" + reason + "]");
+            return WriteTracks(tracks, listType, true);
+        }
+
+        private bool WriteTracks(List<DLL_Track> tracks, TrackListType listType, bool raiseProgress)
+        {
+            var listName = ListName(listType);
+            for (var start = 0; start < tracks.Count; start += BulkOperationChunkSize)
             {
-                var listName = ListName(listType);
-                foreach (var track in tracks)
+                var chunk = tracks.Skip(start).Take(BulkOperationChunkSize).ToList();
+                var ok = RunInTransaction("updating tracks in " + listType, () =>
                 {
-                    _database.ExecuteNonQuery("UPDATE tracklist SET listened = @listened, data = @data WHERE list = @list AND trackkey = @trackkey",
-                        TrackParameters(track, listName));
+                    foreach (var track in chunk)
+                    {
+                        _database.ExecuteNonQuery("UPDATE tracklist SET listened = @listened, data = @data WHERE list = @list AND trackkey = @trackkey",
+                            TrackParameters(track, listName));
+                    }
+                });
+                if (!ok)
+                {
+                    return false;
                 }
-            });
+                if (raiseProgress && BulkOperationProgressEvent != null)
+                {
+                    BulkOperationProgressEvent(chunk.Count, "Updated " + (start + chunk.Count) + " of " + tracks.Count);
+                }
+            }
+            return true;
         }
 
         public bool RemoveTrackFromList(DLL_Track track, TrackListType listType)

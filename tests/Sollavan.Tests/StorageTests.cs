@@ -66,6 +66,10 @@ namespace Sollavan.Tests
             Assert.True(again.LoadTrackList(TrackListType.Playlist));
             Assert.Equal(new[] { "One", "Two", "Three" }, loaded.Select(t => t.Title));
             Assert.Equal(new[] { true, false, false }, loaded.Select(t => t.Listened));
+            var sorted = new List<DLL_Track>();
+            again.TracksLoadedToTracklistEvent += (chunk, list) => sorted.AddRange(chunk);
+            Assert.True(again.LoadTrackList(TrackListType.Playlist, "Title", "desc", MusicFileTypes.All));
+            Assert.Equal(new[] { "Two", "Three", "One" }, sorted.Select(t => t.Title));
             Assert.Equal(3, again.GetTrackListCount("Playlist"));
             Assert.Equal(1, again.GetTrackListCount("Shortlist"));
 
