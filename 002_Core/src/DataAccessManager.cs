@@ -457,33 +457,33 @@ namespace Core
         }
 
         /// <summary>
-        /// Reads a list in chunks and raises TracksLoadedToTracklistEvent for each; returns false on
-        /// a database error.
+        /// Reads a list, raises TracksLoadedToTracklistEvent for each chunk and returns all of it in
+        /// the same order; null on a database error.
         /// </summary>
-        public bool LoadTrackList(TrackListType listType)
+        public List<DLL_Track> LoadTrackList(TrackListType listType)
         {
             return LoadTrackList(listType, null, null, MusicFileTypes.All);
         }
 
         /// <summary>
         /// As LoadTrackList, sorted by sortKey ("DateTimeAdded" is the time the track joined the
-        /// list, "BPM" the Bpm, otherwise a DLL_Track property name; unknown keys keep the stored
-        /// order) in sortOrder ("desc" or ascending), keeping only typeToShow: a stem is a track
-        /// with a stem price format, All keeps every track.
+        /// list, "BPM" the Bpm, "Genres"/"Sources" the first genre/source, otherwise a DLL_Track
+        /// property name; unknown keys keep the stored order) in sortOrder ("desc" or ascending),
+        /// keeping only typeToShow: a stem is a track with a stem price format, a track one with a
+        /// price in another format or none, All keeps every track.
         /// </summary>
-        public bool LoadTrackList(TrackListType listType, string sortKey, string sortOrder, MusicFileTypes typeToShow)
+        public List<DLL_Track> LoadTrackList(TrackListType listType, string sortKey, string sortOrder, MusicFileTypes typeToShow)
         {
             var rows = ReadTrackRows(listType);
             if (rows == null)
             {
-                return false;
+                return null;
             }
 
             IEnumerable<KeyValuePair<DLL_Track, long>> selected = rows;
             if (typeToShow != MusicFileTypes.All)
             {
-                var wantStems = typeToShow == MusicFileTypes.Stem;
-                selected = selected.Where(r => IsStem(r.Key) == wantStems);
+                selected = selected.Where(r => typeToShow == MusicFileTypes.Stem ? HasStemPrice(r.Key) : HasTrackPrice(r.Key));
             }
             var sortValue = SortValue(sortKey);
             if (sortValue != null)
@@ -501,12 +501,17 @@ namespace Core
                     TracksLoadedToTracklistEvent(tracks.Skip(start).Take(TrackLoadChunkSize).ToList(), ListType(ListName(listType)));
                 }
             }
-            return true;
+            return tracks;
         }
 
-        private static bool IsStem(DLL_Track track)
+        private static bool HasStemPrice(DLL_Track track)
         {
             return track.Prices != null && track.Prices.Any(p => p.Format != null && p.Format.ToLowerInvariant().Contains("stem"));
+        }
+
+        private static bool HasTrackPrice(DLL_Track track)
+        {
+            return track.Prices == null || track.Prices.Count == 0 || track.Prices.Any(p => p.Format == null || !p.Format.ToLowerInvariant().Contains("stem"));
         }
 
         private static Func<KeyValuePair<DLL_Track, long>, IComparable> SortValue(string sortKey)
@@ -522,9 +527,9 @@ namespace Core
                 case "BPM":
                     return r => r.Key.Bpm;
                 case "Genres":
-                    return r => string.Join(",", r.Key.Genres ?? new List<string>()).ToLowerInvariant();
+                    return r => (r.Key.Genres != null && r.Key.Genres.Count > 0 ? r.Key.Genres[0] ?? "" : "").ToLowerInvariant();
                 case "Sources":
-                    return r => string.Join(",", (r.Key.Sources ?? new List<DLL_TrackSource>()).Select(s => s.Source)).ToLowerInvariant();
+                    return r => (r.Key.Sources != null && r.Key.Sources.Count > 0 ? r.Key.Sources[0].Source ?? "" : "").ToLowerInvariant();
             }
             var property = typeof(DLL_Track).GetProperty(sortKey, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
             if (property == null)
@@ -654,7 +659,7 @@ namespace Core
         /// <summary>
         /// UpdateTrackInList for many tracks, in chunks, raising BulkOperationProgressEvent after each.
         /// </summary>
-        public bool UpdateTracksInList(List<DLL_Track> tracks, TrackListType listType, string reason)
+        public bool UpdateTracksInList(List<DLL_Track> tracks, TrackListType listType, string reason = "Update")
         {
             LogWriter.Debug("[" + _name + "] Updating [" + tracks.Count + "] tracks in [" + listType + "] Reason[" + reason + "]");
             return WriteTracks(tracks, listType, true);

@@ -63,12 +63,12 @@ namespace Sollavan.Tests
             var again = Open();
             var loaded = new List<DLL_Track>();
             again.TracksLoadedToTracklistEvent += (chunk, list) => { if (list == TrackListType.Playlist) loaded.AddRange(chunk); };
-            Assert.True(again.LoadTrackList(TrackListType.Playlist));
+            Assert.Equal(3, again.LoadTrackList(TrackListType.Playlist).Count);
             Assert.Equal(new[] { "One", "Two", "Three" }, loaded.Select(t => t.Title));
             Assert.Equal(new[] { true, false, false }, loaded.Select(t => t.Listened));
             var sorted = new List<DLL_Track>();
             again.TracksLoadedToTracklistEvent += (chunk, list) => sorted.AddRange(chunk);
-            Assert.True(again.LoadTrackList(TrackListType.Playlist, "Title", "desc", MusicFileTypes.All));
+            Assert.Equal(new[] { "Two", "Three", "One" }, again.LoadTrackList(TrackListType.Playlist, "Title", "desc", MusicFileTypes.All).Select(t => t.Title));
             Assert.Equal(new[] { "Two", "Three", "One" }, sorted.Select(t => t.Title));
             Assert.Equal(3, again.GetTrackListCount("Playlist"));
             Assert.Equal(1, again.GetTrackListCount("Shortlist"));
