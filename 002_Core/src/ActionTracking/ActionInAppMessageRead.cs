@@ -1,5 +1,5 @@
 using APICommon.ActionTracking;
-using Core.InAppMessaging;
+using APICommon.Common;
 using System;
 
 namespace Core.ActionTracking

@@ -1,5 +1,4 @@
 using Core.DataAccess;
-using Core.InAppMessaging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
