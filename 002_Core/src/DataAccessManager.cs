@@ -106,7 +106,7 @@ namespace Core
 
         public delegate void BulkOperationProgressEventHandler(int numberOfTracksDone, string message);
         /// <summary>
-        /// Raised by MarkTracksListened for every chunk written.
+        /// Raised by MarkTracksListened and UpdateTracksInList for every chunk written.
         /// </summary>
         public event BulkOperationProgressEventHandler BulkOperationProgressEvent;
 
