@@ -284,7 +284,7 @@ namespace Core
             
             SerializableDictionary<string, SerializableDictionary<string, bool>> datasourceSettings = _datasourceManager.GetDatasourceSettings();
 
-            foreach (string dsName in datasourceSettings.Keys)
+            foreach (string dsName in _datasourceManager.GetAllRegisteredDatasources().Select(d => d.GetName()))
             {
                 LogWriter.Debug(string.Format("Setting  UseWhenSearching and UseWhenRecheckingPrices for [{0}]", dsName));
                 var ds = _datasourceManager.GetRegisteredDatasourceByName(dsName);

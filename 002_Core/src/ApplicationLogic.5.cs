@@ -649,36 +649,36 @@ namespace Core
 
             foreach (var chart in charts)
             {
-                if (chart.ChartType.Equals(TrackDatasourceConfig.StoreChartType.Genre))
+                if (chart.ChartType.Equals(TrackDatasourceConfig.StoreChartType.Sales))
                 {
                     genreStores.Add(chart.StoreName);
                 }
             }
 
-            var genreDatasources = _datasourceManager.GetActiveDatasourcesForGetStoreCharts(TrackDatasourceConfig.StoreChartType.Genre, genreStores);
+            var genreDatasources = _datasourceManager.GetActiveDatasourcesForGetStoreCharts(TrackDatasourceConfig.StoreChartType.Sales, genreStores);
 
             var globalStores = new List<String>();
 
             foreach (var chart in charts)
             {
-                if (chart.ChartType.Equals(TrackDatasourceConfig.StoreChartType.Global))
+                if (chart.ChartType.Equals(TrackDatasourceConfig.StoreChartType.Curated))
                 {
                     globalStores.Add(chart.StoreName);
                 }
             }
 
-            var globalDatasources = _datasourceManager.GetActiveDatasourcesForGetStoreCharts(TrackDatasourceConfig.StoreChartType.Global, globalStores);
+            var globalDatasources = _datasourceManager.GetActiveDatasourcesForGetStoreCharts(TrackDatasourceConfig.StoreChartType.Curated, globalStores);
 
             var noOfCharts = 0;
 
             foreach (var datasource in genreDatasources)
             {
-                noOfCharts += datasource.GetChartURLs(TrackDatasourceConfig.StoreChartType.Genre).Count;
+                noOfCharts += datasource.GetChartURLs(TrackDatasourceConfig.StoreChartType.Sales).Count;
             }
 
             foreach (var datasource in globalDatasources)
             {
-                noOfCharts += datasource.GetChartURLs(TrackDatasourceConfig.StoreChartType.Global).Count;
+                noOfCharts += datasource.GetChartURLs(TrackDatasourceConfig.StoreChartType.Curated).Count;
             }
 
             var chartStepIncrementsProgressBy = 100;
@@ -694,9 +694,9 @@ namespace Core
 
             foreach (var datasource in genreDatasources)
             {
-                foreach (var kvp in datasource.GetChartURLs(TrackDatasourceConfig.StoreChartType.Genre))
+                foreach (var kvp in datasource.GetChartURLs(TrackDatasourceConfig.StoreChartType.Sales))
                 {
-                    var jobResult = FetchStoreChartsTracks(datasource, filterMode, TrackDatasourceConfig.StoreChartType.Genre, kvp.Key, kvp.Value, ref tracksAlreadyListened, ref tracksFilteredOut, ref tracksOnCompilations, ref newTracks, ref tracksAlreadyOnPlaylist);
+                    var jobResult = FetchStoreChartsTracks(datasource, filterMode, TrackDatasourceConfig.StoreChartType.Sales, kvp.Key, kvp.Value, ref tracksAlreadyListened, ref tracksFilteredOut, ref tracksOnCompilations, ref newTracks, ref tracksAlreadyOnPlaylist);
 
                     progressPercentage += chartStepIncrementsProgressBy;
                     TrackUpdateProgressEvent?.Invoke((int)progressPercentage, jobResult);
@@ -721,9 +721,9 @@ namespace Core
             // was requested during the genre charts.
             foreach (var datasource in globalDatasources)
             {
-                foreach (var kvp in datasource.GetChartURLs(TrackDatasourceConfig.StoreChartType.Global))
+                foreach (var kvp in datasource.GetChartURLs(TrackDatasourceConfig.StoreChartType.Curated))
                 {
-                    var jobResult = FetchStoreChartsTracks(datasource, filterMode, TrackDatasourceConfig.StoreChartType.Global, kvp.Key, kvp.Value, ref tracksAlreadyListened, ref tracksFilteredOut, ref tracksOnCompilations, ref newTracks, ref tracksAlreadyOnPlaylist);
+                    var jobResult = FetchStoreChartsTracks(datasource, filterMode, TrackDatasourceConfig.StoreChartType.Curated, kvp.Key, kvp.Value, ref tracksAlreadyListened, ref tracksFilteredOut, ref tracksOnCompilations, ref newTracks, ref tracksAlreadyOnPlaylist);
 
                     progressPercentage += chartStepIncrementsProgressBy;
                     TrackUpdateProgressEvent?.Invoke((int)progressPercentage, jobResult);

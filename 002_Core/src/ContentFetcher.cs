@@ -9,6 +9,7 @@ using System.Text;
 using log4net;
 using System.Threading;
 using APICommon.Common;
+using APICommon.WebClientWrapper;
 
 namespace Core
 {
@@ -46,6 +47,14 @@ namespace Core
 
             if (_webProxy != null)
                 _webClient.Proxy = _webProxy;
+        }
+
+        /// <summary>
+        /// Caches fetched content under the given path (none when it is null), as UseCache's default says.
+        /// </summary>
+        public ContentFetcher(string sAppPath)
+            : this(sAppPath, true)
+        {
         }
 
         public ContentFetcher()

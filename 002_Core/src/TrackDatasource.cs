@@ -65,7 +65,7 @@ namespace Core
         /// </summary>
         protected Dictionary<string, string> TrackDataCache = new Dictionary<string, string>();
         protected Dictionary<string, string> GetFromUrlCache = new Dictionary<string, string>();
-        protected CurrencyDefinitionTypes CurrencyDefinitionType = CurrencyDefinitionTypes.Fixed;
+        protected CurrencyDefinitionTypes CurrencyDefinitionType = CurrencyDefinitionTypes.FixedValue;
         protected string FixedCurrencyCode;
         protected string UserDefinedCurrencyCode;
         protected string GeoLocationCountryCode;
@@ -177,11 +177,11 @@ namespace Core
                 stringToTest.Contains("__SplitGenreValue");
         }
         
-        internal Dictionary<string, string> GetChartURLs(StoreChartType chartType)
+        internal Dictionary<string, string> GetChartURLs(TrackDatasourceConfig.StoreChartType chartType)
         {
             var urlsToGet = new Dictionary<string, string>();
 
-            var sourceUrls = chartType == StoreChartType.Sales
+            var sourceUrls = chartType == TrackDatasourceConfig.StoreChartType.Sales
                 ? Configuration.BaseSalesChartURLs
                 : Configuration.BaseCuratedChartURLs;
 
@@ -210,7 +210,7 @@ namespace Core
             return false;
         }
 
-        internal List<DLL_Track> GetChartTracks(StoreChartType chartType, string genre, string url)
+        internal List<DLL_Track> GetChartTracks(TrackDatasourceConfig.StoreChartType chartType, string genre, string url)
         {
             var results = new List<DLL_Track>();
 
@@ -223,7 +223,7 @@ namespace Core
                     if(fetchCount > 0)
                         pageString = ", page " + (fetchCount + 1);
 
-                    var chartTypString = chartType.Equals(StoreChartType.BeatportCurated)
+                    var chartTypString = chartType.Equals(TrackDatasourceConfig.StoreChartType.Curated)
                                     ? "curated"
                                     : "sales";
                     ApplicationLogic.RaiseUpdateJobLabelEvent("Getting " + chartTypString + " charts for " + genre + " from " + Name + pageString + "..");
@@ -1429,14 +1429,14 @@ namespace Core
                         {
                             var genreFilters = activeGenres.Values.ToList();
                             var genreFilterString = StringHelper.StringListToString(genreFilters, ",");
-                            LogWriter.Debug("Adding GenreFilterString[" + genreFilterString + "] to BaseRequest URL[{requestToRegister.URL}]");
+                            LogWriter.Debug("Adding GenreFilterString[" + genreFilterString + $"] to BaseRequest URL[{requestToRegister.URL}]");
                             requestToRegister.URL = ParseGenreValuesIntoUrlString(null, null, genreFilterString, requestToRegister.URL);
                         }
                         if (!string.IsNullOrEmpty(requestToRegister.RawBody) && StringContainsToken(requestToRegister.RawBody))
                         {
                             var genreFilters = activeGenres.Values.ToList();
                             var genreFilterString = StringHelper.StringListToString(genreFilters, ",");
-                            LogWriter.Debug("Adding GenreFilterString[" + genreFilterString + "] to BaseRequest RawBody[{requestToRegister.RawBody}]");
+                            LogWriter.Debug("Adding GenreFilterString[" + genreFilterString + $"] to BaseRequest RawBody[{requestToRegister.RawBody}]");
                             requestToRegister.RawBody = ParseGenreValuesIntoUrlString(null, null, genreFilterString, requestToRegister.RawBody);
                         }
 
@@ -2025,7 +2025,8 @@ namespace Core
         {
             switch (CurrencyDefinitionType)
             {
-                case CurrencyDefinitionTypes.Fixed:
+                case CurrencyDefinitionTypes.FixedValue:
+                case CurrencyDefinitionTypes.FixedValueConvertedForTax:
                     return FixedCurrencyCode;
                 case CurrencyDefinitionTypes.UserDefined:
                     return UserDefinedCurrencyCode;
@@ -2260,7 +2261,7 @@ namespace Core
             if (!string.IsNullOrEmpty(searchCriteria.Title))
             {
                 title = searchCriteria.Title;
-                StringHelper.RemoveOriginalMixSuffixFromTrackTitle(title);
+                title = StringHelper.RemoveOriginalMixSuffixFromTrackTitle(title);
             }
 
             if (!string.IsNullOrEmpty(BaseSearchURL))
@@ -2522,7 +2523,7 @@ namespace Core
             {
                 foreach (var format in Configuration.AvailableFormats)
                 {
-                    if(format.Equals(ValidMusicFormat.MULTI) || format.Equals(ValidMusicFormat.NATIVE) || format.Equals(ValidMusicFormat.OTHER))
+                    if(format.Equals(ValidMusicFormat.Lossy))
                     {
                         var lossyData = new PriceData(
                             rawPriceData.Price,
@@ -2532,7 +2533,7 @@ namespace Core
                             catNumber);
                         returnValues.Add(lossyData);
                     }
-                    if(format.Equals(ValidMusicFormat.LOSSLESS))
+                    if(format.Equals(ValidMusicFormat.Lossless))
                     {
                         var losslessData = new PriceData(
                             AddLosslessWeighting(rawPriceData.Price, rawPriceData.CurrencyCode),
@@ -2542,7 +2543,7 @@ namespace Core
                             catNumber);
                         returnValues.Add(losslessData);
                     }
-                    if(format.Equals(ValidMusicFormat.NONLOSSLESS))
+                    if(format.Equals(ValidMusicFormat.LossyStem))
                     {
                         var lossyData = new PriceData(
                             rawPriceData.Price,
@@ -2552,7 +2553,7 @@ namespace Core
                             catNumber);
                         returnValues.Add(lossyData);
                     }
-                    if (format.Equals(ValidMusicFormat.LOSSLESSSTEM))
+                    if (format.Equals(ValidMusicFormat.LosslessStem))
                     {
                         var losslessData = new PriceData(
                             AddLosslessWeighting(rawPriceData.Price, rawPriceData.CurrencyCode),

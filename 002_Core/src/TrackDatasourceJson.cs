@@ -369,19 +369,17 @@ namespace Core
                     }
 
                     List<PriceData> prices = new List<PriceData>();
-                    // One price entry is created per configured format. FULL, CUTS and SAMPLES all
-                    // map to the lossy key, so listing more than one of them adds duplicate lossy
-                    // entries.
+                    // One price entry is created per configured format.
                     if (Configuration.AvailableFormats != null && Configuration.AvailableFormats.Count > 0)
                     {
                         foreach (ValidMusicFormat opt in Configuration.AvailableFormats)
                         {
-                            if (opt.Equals(ValidMusicFormat.FULL) || opt.Equals(ValidMusicFormat.CUTS) || opt.Equals(ValidMusicFormat.SAMPLES))
+                            if (opt.Equals(ValidMusicFormat.Lossy))
                             {
                                 PriceData lossyPrice = new PriceData(rawPrice.Price, rawPrice.CurrencyIndicator, rawPrice.CurrencyCode, Configuration.LossyFormatKey, catNo);
                                 prices.Add(lossyPrice);
                             }
-                            if (opt.Equals(ValidMusicFormat.LOSSLESS))
+                            if (opt.Equals(ValidMusicFormat.Lossless))
                             {
                                 // Lossless prices are the raw price passed through the lossless
                                 // weighting for that currency. Lossy prices use the raw price
@@ -390,12 +388,12 @@ namespace Core
                                     catNo);
                                 prices.Add(losslessPrice);
                             }
-                            if (opt.Equals(ValidMusicFormat.STEMS_FULL))
+                            if (opt.Equals(ValidMusicFormat.LossyStem))
                             {
                                 PriceData lossyStemPrice = new PriceData(rawPrice.Price, rawPrice.CurrencyIndicator, rawPrice.CurrencyCode, Configuration.LossyStemFormatKey, catNo);
                                 prices.Add(lossyStemPrice);
                             }
-                            if (opt.Equals(ValidMusicFormat.STEMS_LOSSLESS))
+                            if (opt.Equals(ValidMusicFormat.LosslessStem))
                             {
                                 PriceData losslessStemPrice = new PriceData(AddLosslessWeighting(rawPrice.Price, rawPrice.CurrencyCode), rawPrice.CurrencyIndicator, rawPrice.CurrencyCode, Configuration.LosslessStemFormatKey, catNo);
                                 prices.Add(losslessStemPrice);

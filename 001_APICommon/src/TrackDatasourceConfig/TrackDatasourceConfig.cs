@@ -16,6 +16,17 @@ namespace APICommon.TrackDatasourceConfig
     public class TrackDatasourceConfig
     {
         /// <summary>
+        /// The kinds of store chart: the sales chart (BaseSalesChartURLs) and the curated chart
+        /// (BaseCuratedChartURLs), each fetched per genre.
+        /// </summary>
+        public enum StoreChartType
+        {
+            Sales,
+
+            Curated
+        }
+
+        /// <summary>
         /// Friendly name of the datasource e.g. "Beatport"
         /// </summary>
         public String Name { get; set; }

@@ -48,7 +48,10 @@ public static class TrackDatasourceConfigFactory
                 if (lDatasourceName.Equals(lConfig.Name))
                 {
                     LogWriter.Debug($"Updating [{lDatasourceIndex}] of [{result.Count}] [{lDatasourceName}]");
-                    result[lDatasourceIndex] = new TrackDatasourceBeatport(lConfig);
+                    // The updated config goes into a datasource of the same kind as the default one for this store.
+                    result[lDatasourceIndex] = (TrackDatasource)System.Activator.CreateInstance(result[lDatasourceIndex].GetType(),
+                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
+                        null, new object[] { lConfig }, null);
                     LogWriter.Debug("Updated");
                 }
             }
@@ -75,7 +78,7 @@ public static class TrackDatasourceConfigFactory
             new TrackDatasourceHtml(GetTrackDatasourceConfig("Soundeo")),
             new TrackDatasourceHtml(GetTrackDatasourceConfig("Traxsource")),
             new TrackDatasourceHtml(GetTrackDatasourceConfig("TraxsourceStems")),
-            new TrackDatasourceWhatPeoplePlay(GetTrackDatasourceConfig("WhatPeoplePlay")),
+            new TrackDatasourceWhatPeoplePlay(GetTrackDatasourceConfig("What People Play")),
             new TrackDatasourceWhatPeoplePlayStems(GetTrackDatasourceConfig("WhatPeoplePlayStems"))
         };
 
@@ -128,7 +131,7 @@ public static class TrackDatasourceConfigFactory
             case "TraxsourceStems":
                 defaultConfig = CreateDefaultTraxsourceStemsConfig();
                 break;
-            case "WhatPeoplePlay":
+            case "What People Play":
                 defaultConfig = CreateDefaultWhatPeoplePlayConfig();
                 break;
             case "WhatPeoplePlayStems":
@@ -436,7 +439,7 @@ public static class TrackDatasourceConfigFactory
         result.DateFormat = "MMMM d, yyyy";
         result.TaxRate = 0;
         result.LosslessWeighting = 0.75;
-        result.LosslessChargeType = LosslessChargeType.On30SecondPreviews;
+        result.LosslessChargeType = LosslessChargeType.PERCENTAGE;
         result.LossyFormatKey = "320 MP3";
         result.LosslessFormatKey = "WAV";
         result.CurrencyNeedsSettingOnSession = false;
@@ -778,7 +781,7 @@ public static class TrackDatasourceConfigFactory
         result.CurrencyCodesForTaxRate = new List<string> { "GBP", "EUR" };
 
         result.LosslessWeighting = 0.75;
-        result.LosslessChargeType = LosslessChargeType.On30SecondPreviews;
+        result.LosslessChargeType = LosslessChargeType.PERCENTAGE;
         result.LossyFormatKey = "320 MP3";
         result.LosslessFormatKey = "WAV";
         result.CurrencyNeedsSettingOnSession = false;
@@ -868,7 +871,7 @@ public static class TrackDatasourceConfigFactory
         result.LossyStemFormatKey = "stem-lossy";
         result.LosslessStemFormatKey = "stem-lossless";
         result.LosslessWeighting = 0.0;
-        result.LosslessChargeType = LosslessChargeType.AllTracks;
+        result.LosslessChargeType = LosslessChargeType.WAVONLY;
 
         result.HtmlScrapeConfig.RootTracksPath = CreateJsonRootNodeScrapeItem("stems");
 
@@ -949,7 +952,7 @@ public static class TrackDatasourceConfigFactory
         result.TaxRate = 0;
             
         result.LosslessWeighting = 0.46;
-        result.LosslessChargeType = LosslessChargeType.On30SecondPreviews;
+        result.LosslessChargeType = LosslessChargeType.PERCENTAGE;
         result.LossyFormatKey = "320 MP3";
         result.LosslessFormatKey = "WAV";
         result.CurrencyNeedsSettingOnSession = false;
@@ -1070,7 +1073,7 @@ public static class TrackDatasourceConfigFactory
         result.TaxRate = 0;
             
         result.LosslessWeighting = 0.104;
-        result.LosslessChargeType = LosslessChargeType.On30SecondPreviews;
+        result.LosslessChargeType = LosslessChargeType.PERCENTAGE;
         result.LossyFormatKey = "320 MP3";
         result.LosslessFormatKey = "WAV";
         result.CurrencyNeedsSettingOnSession = false;
@@ -1181,7 +1184,7 @@ public static class TrackDatasourceConfigFactory
         result.TaxRate = 0;
 
         result.LosslessWeighting = 0;
-        result.LosslessChargeType = LosslessChargeType.AllTracks;
+        result.LosslessChargeType = LosslessChargeType.WAVONLY;
         result.AvailableFormats = new List<ValidMusicFormat> { ValidMusicFormat.LosslessStem };
         result.LossyFormatKey = "mp3";
         result.LosslessFormatKey = "wav";
@@ -1344,7 +1347,7 @@ public static class TrackDatasourceConfigFactory
         result.TaxRate = 0;
 
         result.LosslessWeighting = 1.99;
-        result.LosslessChargeType = LosslessChargeType.WholeRelease;
+        result.LosslessChargeType = LosslessChargeType.FIXED;
         result.LossyFormatKey = "mp3_192";
         result.LosslessFormatKey = "wav";
         result.CurrencyNeedsSettingOnSession = false;
@@ -1430,7 +1433,7 @@ public static class TrackDatasourceConfigFactory
         result.LossyStemFormatKey = "stem-lossy";
         result.LosslessStemFormatKey = "stem-lossless";
         result.LosslessWeighting = 0.0;
-        result.LosslessChargeType = LosslessChargeType.AllTracks;
+        result.LosslessChargeType = LosslessChargeType.WAVONLY;
 
         return result;
     }
@@ -1696,7 +1699,7 @@ public static class TrackDatasourceConfigFactory
         result.TaxRate = 0;
 
         result.LosslessWeighting = 0;
-        result.LosslessChargeType = LosslessChargeType.AllTracks;
+        result.LosslessChargeType = LosslessChargeType.WAVONLY;
         result.LossyFormatKey = "mp3";
         result.LosslessFormatKey = "wav";
         result.CurrencyNeedsSettingOnSession = false;
@@ -1857,7 +1860,7 @@ public static class TrackDatasourceConfigFactory
         result.TaxRate = 0;
 
         result.LosslessWeighting = 0.75;
-        result.LosslessChargeType = LosslessChargeType.On30SecondPreviews;
+        result.LosslessChargeType = LosslessChargeType.PERCENTAGE;
         result.LossyFormatKey = "mp3";
         result.LosslessFormatKey = "wav";
         result.CurrencyNeedsSettingOnSession = false;
@@ -1948,7 +1951,7 @@ public static class TrackDatasourceConfigFactory
         result.LossyStemFormatKey = "stem-lossy";
         result.LosslessStemFormatKey = "stem-lossless";
         result.LosslessWeighting = 0.0;
-        result.LosslessChargeType = LosslessChargeType.AllTracks;
+        result.LosslessChargeType = LosslessChargeType.WAVONLY;
 
         result.HtmlScrapeConfig.Title = CreateHtmlNodeScrapeItem(".//div[contains(@class,'title')]/a/img/following-sibling::text()");
         result.HtmlScrapeConfig.Title.DecodeHtmlEntities = true;
@@ -2025,7 +2028,7 @@ public static class TrackDatasourceConfigFactory
         result.TaxRate = 0;
 
         result.LosslessWeighting = 1.99;
-        result.LosslessChargeType = LosslessChargeType.WholeRelease; 
+        result.LosslessChargeType = LosslessChargeType.FIXED; 
         result.CurrencyNeedsSettingOnSession = false;
         result.CurrencyDefinitionType = CurrencyDefinitionTypes.FixedValue;
         result.FixedCurrencyCode = "EUR";
