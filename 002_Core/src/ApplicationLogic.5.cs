@@ -1,5 +1,6 @@
 using APICommon;
 using APICommon.Common;
+using APICommon.TrackDatasourceConfig;
 using Core.Analytics;
 using Core.Notifications;
 using Core.OperationResults;
@@ -152,7 +153,7 @@ namespace Core
 
         public string GetCheapestPriceForTrackAsString(DLL_Track track)
         {
-            var accuratePrice = _datasourceManager.GetCheapestAccuratePrice(track, _appSettings.bPreferredFormatIsLossless, _appSettings.CurrencyCode);
+            var accuratePrice = _datasourceManager.GetCheapestAccuratePrice(track, _appSettings.bPreferredFormatIsLossless, _appSettings.CurrencyCode, false);
             if (accuratePrice != null)
             {
                 var retVal = _datasourceManager.BuildAccuratePriceString(accuratePrice, _appSettings.bPreferredFormatIsLossless, _appSettings.CurrencyCode);

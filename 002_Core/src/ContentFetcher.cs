@@ -1,4 +1,5 @@
 using System;
+using APICommon.WebClientWrapper;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -9,7 +10,6 @@ using System.Text;
 using log4net;
 using System.Threading;
 using APICommon.Common;
-using APICommon.WebClientWrapper;
 
 namespace Core
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using APICommon;
 using APICommon.Common;
+using APICommon.TrackDatasourceConfig;
 using Core.AutoSync;
 using Core.DataAccess;
 using Core.WebClientWrapper;

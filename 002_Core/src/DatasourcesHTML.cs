@@ -166,7 +166,7 @@ namespace Core
 
                                 // Cancellation is checked once per album. Tracks already collected
                                 // are still returned along with the next page URL.
-                                if (APICommon.Common.BackgroundJobManager.StopIsPending())
+                                if (BackgroundJobManager.StopIsPending())
                                 {
                                     LogWriter.Warn("Name[" + this.Name + "] Background job cancel is pending so cancelled extraction");
                                     break;
@@ -431,7 +431,7 @@ namespace Core
             {
                 foreach (HtmlNode cell in resultCells)
                 {
-                    if (APICommon.Common.BackgroundJobManager.StopIsPending())
+                    if (BackgroundJobManager.StopIsPending())
                     {
                         break;
                     }
