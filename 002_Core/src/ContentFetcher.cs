@@ -1,4 +1,5 @@
 using System;
+using APICommon.WebClientWrapper;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -47,6 +48,14 @@ namespace Core
 
             if (_webProxy != null)
                 _webClient.Proxy = _webProxy;
+        }
+
+        /// <summary>
+        /// Caches fetched content under the given path (none when it is null), as UseCache's default says.
+        /// </summary>
+        public ContentFetcher(string sAppPath)
+            : this(sAppPath, true)
+        {
         }
 
         public ContentFetcher()

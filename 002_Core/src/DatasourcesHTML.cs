@@ -168,7 +168,7 @@ namespace Core
 
                                 // Cancellation is checked once per album. Tracks already collected
                                 // are still returned along with the next page URL.
-                                if (APICommon.Common.BackgroundJobManager.StopIsPending())
+                                if (BackgroundJobManager.StopIsPending())
                                 {
                                     LogWriter.Warn("Name[" + this.Name + "] Background job cancel is pending so cancelled extraction");
                                     break;
@@ -433,7 +433,7 @@ namespace Core
             {
                 foreach (HtmlNode cell in resultCells)
                 {
-                    if (APICommon.Common.BackgroundJobManager.StopIsPending())
+                    if (BackgroundJobManager.StopIsPending())
                     {
                         break;
                     }
