@@ -183,10 +183,10 @@ namespace Core
             List<DLL_Track> stored;
             try
             {
-                // The data layer also hands the tracks over in chunks through its loaded event,
-                // which ApplicationLogic passes to LoadTracksToList; the list is set from the full
-                // result below so the order and the view are right whichever way they arrived.
-                stored = _dataAccessManager.LoadTrackList(_listType);
+                // The data layer hands the tracks, in this order, in chunks through its loaded
+                // event too; ApplicationLogic passes each chunk to LoadTracksToList and on to the
+                // window, so the window's rows and this list line up index for index.
+                stored = _dataAccessManager.LoadTrackList(_listType, sortKey, sortOrder, typeToShow);
             }
             catch (Exception ex)
             {
@@ -200,23 +200,34 @@ namespace Core
                 return false;
             }
 
-            var tracks = SortTracks(stored.Where(t => t != null && TrackIsOfType(t, typeToShow)), sortKey, sortOrder);
-
             lock (_listLock)
             {
+                // Keep the instances the chunks already brought in (the window holds those).
+                var loaded = new Dictionary<string, DLL_Track>();
+                foreach (var track in _trackList)
+                {
+                    loaded[MakeKey(track)] = track;
+                }
+                var tracks = new List<DLL_Track>();
+                foreach (var track in stored)
+                {
+                    if (track != null)
+                    {
+                        tracks.Add(loaded.TryGetValue(MakeKey(track), out var held) ? held : track);
+                    }
+                }
                 _trackList = tracks;
                 RelocateCursor();
             }
 
             TrackSkipBufferValid = false;
             IsLoaded = true;
-            LogWriter.Info($"Loaded {_listType} Count[{tracks.Count}]");
+            LogWriter.Info($"Loaded {_listType} Count[{_trackList.Count}]");
             return true;
         }
 
         /// <summary>
-        /// Appends tracks handed over by the data layer while a list loads. Tracks already held are
-        /// not added twice.
+        /// Appends tracks handed over by the data layer while a list loads (after ClearMemory).
         /// </summary>
         public void LoadTracksToList(List<DLL_Track> tracks)
         {
@@ -226,13 +237,7 @@ namespace Core
             }
             lock (_listLock)
             {
-                foreach (var track in tracks)
-                {
-                    if (track != null && FindIndex(track) < 0)
-                    {
-                        _trackList.Add(track);
-                    }
-                }
+                _trackList.AddRange(tracks.Where(t => t != null));
             }
         }
 
@@ -282,6 +287,16 @@ namespace Core
             var item = GetTrackListItemThatMatches(track) ?? track;
             _dataAccessManager.UpdateTrackInList(item, _listType, "SaveTrackData");
             MarkForRedraw(item);
+        }
+
+        /// <summary>
+        /// The tracks of the type to show, in the order of the sort key and order the settings
+        /// hold. The data layer orders a list with this before handing it over, so every list is
+        /// ordered the same way.
+        /// </summary>
+        public static List<DLL_Track> SortAndFilterTracks(IEnumerable<DLL_Track> tracks, string sortKey, string sortOrder, MusicFileTypes typeToShow)
+        {
+            return SortTracks(tracks.Where(t => t != null && TrackIsOfType(t, typeToShow)), sortKey, sortOrder);
         }
 
         private static bool TrackIsOfType(DLL_Track track, MusicFileTypes typeToShow)
@@ -1257,6 +1272,11 @@ namespace Core
                 }
             }
             return -1;
+        }
+
+        private static string MakeKey(DLL_Track track)
+        {
+            return ((track.Artist ?? "").Trim() + "|" + (track.Title ?? "").Trim() + "|" + (track.Remixer ?? "").Trim()).ToLowerInvariant();
         }
 
         /// <summary>
