@@ -460,7 +460,7 @@ namespace Core
                         {
                             MergeTrackData(existing, track);
                         }
-                        if (!result.TracksUpdated.Contains(existing))
+                        if (!result.TracksUpdated.Contains(existing) && !result.TracksAdded.Contains(existing))
                         {
                             result.TracksUpdated.Add(existing);
                         }
@@ -664,7 +664,7 @@ namespace Core
             }
             if (recordForAutoSync)
             {
-                AutoSyncManager.RecordTrackListened(item, timeListened);
+                AutoSyncManager.RecordTrackListened(item);
             }
             MarkForRedraw(item);
             TrackSkipBufferValid = false;
@@ -1072,7 +1072,6 @@ namespace Core
                 }
 
                 LogWriter.Debug($"Playing {_listType} [{_cursor}] [{url}]");
-                _mediaPlayer.Stop();
                 _mediaPlayer.SetMediaUrl(url);
                 _mediaPlayer.Play();
             }
