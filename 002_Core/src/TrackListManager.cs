@@ -183,8 +183,8 @@ namespace Core
             List<DLL_Track> stored;
             try
             {
-                // The data layer hands the tracks, in this order, in chunks through its loaded
-                // event too; ApplicationLogic passes each chunk to LoadTracksToList and on to the
+                // The data layer sorts and filters the list and hands the tracks, in this order,
+                // in chunks through its loaded event too; ApplicationLogic passes each chunk to LoadTracksToList and on to the
                 // window, so the window's rows and this list line up index for index.
                 stored = _dataAccessManager.LoadTrackList(_listType, sortKey, sortOrder, typeToShow);
             }
@@ -287,78 +287,6 @@ namespace Core
             var item = GetTrackListItemThatMatches(track) ?? track;
             _dataAccessManager.UpdateTrackInList(item, _listType, "SaveTrackData");
             MarkForRedraw(item);
-        }
-
-        /// <summary>
-        /// The tracks of the type to show, in the order of the sort key and order the settings
-        /// hold. The data layer orders a list with this before handing it over, so every list is
-        /// ordered the same way.
-        /// </summary>
-        public static List<DLL_Track> SortAndFilterTracks(IEnumerable<DLL_Track> tracks, string sortKey, string sortOrder, MusicFileTypes typeToShow)
-        {
-            return SortTracks(tracks.Where(t => t != null && TrackIsOfType(t, typeToShow)), sortKey, sortOrder);
-        }
-
-        private static bool TrackIsOfType(DLL_Track track, MusicFileTypes typeToShow)
-        {
-            if (typeToShow == MusicFileTypes.All)
-            {
-                return true;
-            }
-            // Stems are sold under the stem formats ("stem-lossy", "stem-lossless"); a track with
-            // no price of its kind at all still counts as a track.
-            var prices = track.Prices ?? new List<DLL_TrackPrice>();
-            var hasStem = prices.Any(p => p.Format != null && p.Format.ToLower().Contains("stem"));
-            var hasTrack = prices.Count == 0 || prices.Any(p => p.Format == null || !p.Format.ToLower().Contains("stem"));
-            return typeToShow == MusicFileTypes.Stem ? hasStem : hasTrack;
-        }
-
-        private static List<DLL_Track> SortTracks(IEnumerable<DLL_Track> tracks, string sortKey, string sortOrder)
-        {
-            var list = tracks.ToList();
-            Func<DLL_Track, object> key;
-            switch (sortKey)
-            {
-                case "Title":
-                    key = t => t.Title ?? "";
-                    break;
-                case "Artist":
-                    key = t => t.Artist ?? "";
-                    break;
-                case "PublishingLabel":
-                    key = t => t.PublishingLabel ?? "";
-                    break;
-                case "Genres":
-                    key = t => t.Genres != null && t.Genres.Count > 0 ? t.Genres[0] ?? "" : "";
-                    break;
-                case "ReleaseDate":
-                    key = t => t.ReleaseDate;
-                    break;
-                case "BPM":
-                    key = t => t.Bpm;
-                    break;
-                case "Sources":
-                    key = t => t.Sources != null && t.Sources.Count > 0 ? t.Sources[0].Source ?? "" : "";
-                    break;
-                default:
-                    // "DateTimeAdded" and anything unknown: the stored order is the order added.
-                    key = null;
-                    break;
-            }
-
-            var descending = "desc".Equals(sortOrder, StringComparison.OrdinalIgnoreCase);
-            if (key == null)
-            {
-                if (descending)
-                {
-                    list.Reverse();
-                }
-                return list;
-            }
-
-            var comparer = Comparer<object>.Create((a, b) =>
-                a is string sa && b is string sb ? string.Compare(sa, sb, StringComparison.OrdinalIgnoreCase) : Comparer<object>.Default.Compare(a, b));
-            return (descending ? list.OrderByDescending(key, comparer) : list.OrderBy(key, comparer)).ToList();
         }
 
         #endregion
