@@ -778,11 +778,8 @@ namespace Core
         /// </summary>
         private void RelocateCursor()
         {
-            _cursor = _playingTrack == null ? -1 : _trackList.IndexOf(_playingTrack);
-            if (_cursor < 0)
-            {
-                _playingTrack = null;
-            }
+            _cursor = _playingTrack == null ? -1 : FindIndex(_playingTrack);
+            _playingTrack = _cursor < 0 ? null : _trackList[_cursor];
         }
 
         #endregion
