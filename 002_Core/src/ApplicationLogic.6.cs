@@ -116,7 +116,7 @@ namespace Core
                 }
 
                 ProcessTracksForListeningHistoryResult lhResult = 
-                    RemoveOrMarkTracksInListeningHistory(filteredTracks);
+                    RemoveOrMarkTracksInListeningHistory(filteredTracks, true);
 
                 LogWriter.Debug(string.Format("Processed Tracks for Listening History ListenedCount[{0}]",
                     lhResult.NoOfTracksListened));

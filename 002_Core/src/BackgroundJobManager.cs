@@ -66,7 +66,7 @@ namespace Core
         /// <summary>
         /// Returns null when the job is queued. Callers must not assume a thread is returned.
         /// </summary>
-        public static Thread StartOrQueueJob(ThreadStart oJob, string sJobName, string jobMessage, bool bShowCancelButton)
+        public static Thread StartOrQueueJob(ThreadStart oJob, string sJobName, string jobMessage = "", bool bShowCancelButton = false)
         {
             // Passing false means a queued request never shows the busy dialog.
             if (IsProcessing(false))
@@ -97,7 +97,7 @@ namespace Core
             return ActiveJob;
         }
 
-        public static Thread StartJob(ThreadStart oJob, string sJobName, string jobMessage, bool bShowCancelButton)
+        public static Thread StartJob(ThreadStart oJob, string sJobName, string jobMessage, bool bShowCancelButton = false)
         {
             _jobProcessing = true;
             _stopThread = false;
@@ -125,7 +125,7 @@ namespace Core
                 UpdateGUIForJobState("Done", 100, false);
         }
 
-        public static void UpdateGUIForJobState(string sMessage, int iProgressAmount, bool bShowCancelJobButton)
+        public static void UpdateGUIForJobState(string sMessage, int iProgressAmount = 0, bool bShowCancelJobButton = false)
         {
             if (UpdateGUIEvent != null)
                 UpdateGUIEvent(sMessage, iProgressAmount, bShowCancelJobButton);

@@ -286,7 +286,7 @@ namespace Core
             return iCount;
         }
 
-		public List<DLL_Track> FilterTracks(List<DLL_Track> oTracksToFilter, FilterMode filterMode, bool bUpdateGUI)
+		public List<DLL_Track> FilterTracks(List<DLL_Track> oTracksToFilter, FilterMode filterMode, bool bUpdateGUI = false)
 		{
 			var filteredTracks = new List<DLL_Track>();
 			int i = 0;

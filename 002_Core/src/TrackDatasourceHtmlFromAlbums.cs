@@ -108,7 +108,7 @@ namespace Core
                                     APICommon.Common.ErrorHandler.ExtractExceptionInfo(e,
                                         String.Format("[{0}] Failed loading json value from ResponseLength[{1}] of URL[{2}]",
                                            Name, (oResponseData ?? "").Length,sourceUrl),
-                                        onlyMarkEntryProcessed: false));
+                                        includeStackTrace: false));
                                 // Unparseable JSON falls back to an empty object, so the run
                                 // yields no albums instead of failing.
                                 using (var ms = new MemoryStream(Encoding.UTF8.GetBytes("{}")))
@@ -247,7 +247,7 @@ namespace Core
                     TrackDatasource.LogWriter.Error(
                         APICommon.Common.ErrorHandler.ExtractExceptionInfo(ex,
                             String.Format("Source[{0}] Failed extracting album data from response", Name),
-                            onlyMarkEntryProcessed: false));
+                            includeStackTrace: false));
                 }
                 GetFromUrlCache.Clear();
 

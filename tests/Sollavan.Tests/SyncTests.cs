@@ -24,14 +24,14 @@ namespace Sollavan.Tests
                 DataTypes = new List<SyncDataType> { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.Filters, SyncDataType.History },
                 Playlist = new List<DLL_Track> { track },
                 Shortlist = new List<DLL_Track> { track, track },
-                Filters = new List<TrackFilter> { new TrackFilter(FilterKey.Artist, "include", "Artist One", FilterType.OneWhereEquals) }
+                Filters = new List<TrackFilter> { new TrackFilter(FilterKey.TrackArtist, "include", "Artist One", FilterType.OneWhereEquals) }
             };
             var package = Path.Combine(folder, "package");
 
             Assert.True(manager.Send(archive, method, package));
             var received = manager.Receive(method, package);
 
-            Assert.Equal(new[] { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.Filters }, received.DataTypes);
+            Assert.Equal(new List<SyncDataType> { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.Filters }, received.DataTypes);
             Assert.Equal("Title One", received.Playlist[0].Title);
             Assert.Equal(2, received.Shortlist.Count);
             Assert.Equal("Artist One", received.Filters[0].Value);

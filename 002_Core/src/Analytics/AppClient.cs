@@ -22,9 +22,9 @@ namespace Core.Analytics
             LogWriter.Info("Analytics session started " + _identification);
         }
 
-        public static void SendEvent(Event analyticsEvent)
+        public static void SendEvent(Event analyticsEvent, string label = null)
         {
-            Record("Event[" + analyticsEvent + "]");
+            Record("Event[" + analyticsEvent + "]" + (label != null ? " Label[" + label + "]" : ""));
         }
 
         public static void SendEventWithValue(Event analyticsEvent, long value)

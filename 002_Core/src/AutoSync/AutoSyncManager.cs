@@ -1,4 +1,5 @@
 using System;
+using APICommon.TrackComparison;
 using System.Collections.Generic;
 using System.Linq;
 using APICommon.ActionTracking;
