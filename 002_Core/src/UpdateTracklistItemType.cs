@@ -6,6 +6,10 @@ namespace Core
     public enum UpdateTracklistItemType
     {
         Highlight,
-        Unhighlight
+        Unhighlight,
+        /// <summary>
+        /// Redraw a playlist item for its changed listened state.
+        /// </summary>
+        UPDATE_LISTENED_PLAYLIST
     }
 }

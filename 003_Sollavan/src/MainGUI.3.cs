@@ -854,7 +854,7 @@ namespace Sollavan
             getStartedWithEmailToolStripMenuItem.Enabled = !_applicationController.IsConnectedToEmailAccount(true);
 
             connectToFacebookToolStripMenuItem.Enabled = !_applicationController.IsConnectedToFacebook(true);
-            shareSollavanOnFacebookToolStripMenuItem.Enabled = _applicationController.IsConnectedToFacebook(true);
+            shareTrackhunterOnFacebookToolStripMenuItem.Enabled = _applicationController.IsConnectedToFacebook(true);
             disconnectFromFacebookToolStripMenuItem.Enabled = _applicationController.IsConnectedToFacebook(true);
 
             connectToSpotifyToolStripMenuItem.Enabled = !_applicationController.IsConnectedToSpotify(true);

@@ -4,6 +4,8 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using Core;
+using Analytics = Core.Analytics;
 
 namespace Sollavan
 {

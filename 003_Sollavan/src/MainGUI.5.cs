@@ -83,10 +83,6 @@ namespace Sollavan
 
         private delegate void AddTracksToPlaylistGUICallback(List<DLL_Track> tracksToAdd);
 
-        private delegate void AlignPlaylistColumnsToFitCallback();
-
-        private delegate void AlignShortlistColumnsToFitCallback();
-
         private delegate void ApplicationControllerPreloadsChangedEventCallback();
 
         private delegate void ApplicationControllerTrackListClearedEventCallback(ApplicationLogic l,
@@ -124,11 +120,6 @@ namespace Sollavan
 
         private delegate void HandleOpenGetStartedWithEmailEventCallback();
 
-        /// <summary>
-        /// Returns bool, so an Invoke through it yields a boxed bool the caller must unbox.
-        /// </summary>
-        private delegate bool PlaylistIsFocussedCallback();
-
         private delegate void RebuildGUIPlaylistCallback();
 
         private delegate void RebuildGUIShortlistCallback();
@@ -138,8 +129,6 @@ namespace Sollavan
         private delegate void SetJobLabelCallback(string text);
 
         private delegate void SetProgressBarMaximumCallback(int newValue);
-
-        private delegate bool ShortlistIsFocussedCallback();
 
         private delegate void ShowCancelJobButtonCallback(bool show);
 
@@ -159,19 +148,11 @@ namespace Sollavan
 
         private delegate void UpdatePlaylistGUICallback();
 
-        private delegate void UpdatePreloadMenuItemStatusCallback();
-
         private delegate void UpdateProgressBarCallback(int newValue);
 
         private delegate void UpdateProgressBarColourCallback(JobActionResult actionResult);
 
-        private delegate void UpdateShortlistBasedControlsCallback();
-
         private delegate void UpdateShortlistGUICallback();
-
-        private delegate void UpdateTabHeadingsCallback();
-
-        private delegate void UpdateTrackListGUIControlsCallback();
 
         private delegate void UpdateTracksOnPlaylistGUICallback(List<DLL_Track> tracksToUpdate);
 

@@ -577,7 +577,7 @@ namespace Sollavan
             this.shareTrackhunterOnFacebookToolStripMenuItem.Name = "shareTrackhunterOnFacebookToolStripMenuItem";
             this.shareTrackhunterOnFacebookToolStripMenuItem.Size = new System.Drawing.Size(283, 24);
             this.shareTrackhunterOnFacebookToolStripMenuItem.Text = "Share Trackhunter on Facebook";
-            this.shareTrackhunterOnFacebookToolStripMenuItem.Click += new System.EventHandler(this.ShareTrackhunterOnFacebookToolStripMenuItemClick);
+            this.shareTrackhunterOnFacebookToolStripMenuItem.Click += new System.EventHandler(this.ShareSollavanOnFacebookToolStripMenuItemClick);
             // disconnectFromFacebookToolStripMenuItem
             this.disconnectFromFacebookToolStripMenuItem.Name = "disconnectFromFacebookToolStripMenuItem";
             this.disconnectFromFacebookToolStripMenuItem.Size = new System.Drawing.Size(283, 24);
@@ -683,7 +683,7 @@ namespace Sollavan
             this.discussTrackhunterOnFacebookToolStripMenuItem.Name = "discussTrackhunterOnFacebookToolStripMenuItem";
             this.discussTrackhunterOnFacebookToolStripMenuItem.Size = new System.Drawing.Size(214, 24);
             this.discussTrackhunterOnFacebookToolStripMenuItem.Text = "&Discuss on Facebook";
-            this.discussTrackhunterOnFacebookToolStripMenuItem.Click += new System.EventHandler(this.DiscussTrackhunterOnFacebookToolStripMenuItemClick);
+            this.discussTrackhunterOnFacebookToolStripMenuItem.Click += new System.EventHandler(this.DiscussSollavanOnFacebookToolStripMenuItemClick);
             // supportFAQsToolStripMenuItem
             this.supportFAQsToolStripMenuItem.Name = "supportFAQsToolStripMenuItem";
             this.supportFAQsToolStripMenuItem.Size = new System.Drawing.Size(214, 24);
