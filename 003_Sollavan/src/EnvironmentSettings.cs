@@ -12,8 +12,10 @@ namespace Sollavan
 	{
 		// fixed variables
         private const string _platformIdentifier = "WIN";
-		private const string _latestVersionUrl = "https://static.musicservice.example/software/windows/latest.txt";
-		private const string _latestPackageUrl = "https://static.musicservice.example/software/windows/full/Trackhunter.exe";
+		// The API root and the update check's URLs are settings (App.config), so a run can point them elsewhere.
+		private readonly string _restServiceRootUrl = Properties.Settings.Default.RestServiceRootUrl;
+		private readonly string _latestVersionUrl = Properties.Settings.Default.LatestVersionUrl;
+		private readonly string _latestPackageUrl = Properties.Settings.Default.LatestPackageUrl;
 		/// <summary>
 		/// Same text as the folder name in ApplicationDataPath; changing one does not change the
 		/// other.
@@ -79,6 +81,7 @@ namespace Sollavan
 
 		// common environment settings
 		public string PlatformIdentifier { get { return _platformIdentifier; } }
+		public string RestServiceRootUrl { get { return _restServiceRootUrl; } }
 		public string LatestVersionUrl { get { return _latestVersionUrl; } }
 		public string LatestPackageUrl { get { return _latestPackageUrl; } }
 		public string TempAppUpdateFilePath { get { return _tempAppUpdateFilePath; } }

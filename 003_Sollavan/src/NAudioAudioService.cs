@@ -11,7 +11,7 @@ namespace Sollavan
     /// </summary>
     public class NAudioAudioService : IAudioService
     {
-        private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(typeof(NAudioAudioService));
+        private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         private string _localFile;
 

@@ -12,7 +12,7 @@ namespace Sollavan
     /// </summary>
     public class SimulatedMediaPlayer : Core.MediaPlayer.MediaPlayer
     {
-        private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(typeof(SimulatedMediaPlayer));
+        private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         private readonly SimulatedMediaDevice _device = new SimulatedMediaDevice();
 

@@ -14,5 +14,38 @@ namespace Sollavan.Properties
                 return defaultInstance;
             }
         }
+        
+        /// <summary>
+        /// Root URL of the product's REST API (App.config); a local run points it at the stand-in server.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.sollavan.example/api")]
+        public string RestServiceRootUrl {
+            get {
+                return ((string)(this["RestServiceRootUrl"]));
+            }
+        }
+        
+        /// <summary>
+        /// The update check's file naming the latest version.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://static.musicservice.example/software/windows/latest.txt")]
+        public string LatestVersionUrl {
+            get {
+                return ((string)(this["LatestVersionUrl"]));
+            }
+        }
+        
+        /// <summary>
+        /// The update check's installer download.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://static.musicservice.example/software/windows/full/Trackhunter.exe")]
+        public string LatestPackageUrl {
+            get {
+                return ((string)(this["LatestPackageUrl"]));
+            }
+        }
     }
 }
