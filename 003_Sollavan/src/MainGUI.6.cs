@@ -18,8 +18,6 @@ namespace Sollavan
     /// </summary>
     public partial class MainGUI : Form
     {
-        private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-
         /// <summary>
         /// How often the catch-up timer asks for the next auto-sync poll while catch-up is on.
         /// </summary>

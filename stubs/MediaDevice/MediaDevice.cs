@@ -203,7 +203,7 @@ namespace MediaDevice
                     return reader.TotalTime.TotalSeconds;
                 }
             }
-            using (var reader = new Mp3FileReader(new NonClosingStream(audio), format => null))
+            using (var reader = new Mp3FileReader(new NonClosingStream(audio), format => new IndexOnlyDecompressor(format)))
             {
                 return reader.TotalTime.TotalSeconds;
             }
@@ -358,6 +358,33 @@ namespace MediaDevice
             if (handler != null)
             {
                 handler();
+            }
+        }
+
+        /// <summary>
+        /// Lets Mp3FileReader index the frames (which gives the duration) without an MP3 decoder,
+        /// which NAudio takes from Windows.
+        /// </summary>
+        private class IndexOnlyDecompressor : IMp3FrameDecompressor
+        {
+            public IndexOnlyDecompressor(WaveFormat mp3Format)
+            {
+                OutputFormat = new WaveFormat(mp3Format.SampleRate, mp3Format.Channels);
+            }
+
+            public WaveFormat OutputFormat { get; private set; }
+
+            public int DecompressFrame(Mp3Frame frame, byte[] dest, int destOffset)
+            {
+                throw new NotSupportedException("No MP3 decoder: the device only measures MP3 media");
+            }
+
+            public void Reset()
+            {
+            }
+
+            public void Dispose()
+            {
             }
         }
 
