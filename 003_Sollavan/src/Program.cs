@@ -18,6 +18,7 @@ namespace Sollavan
             // Requesting initial ownership under a fixed name means only the first process gets
             // createdNew true; every later launch warns and returns.
             Mutex mutex = new Mutex(true, "Sollavan", out createdNew);
+            createdNew = createdNew && InstanceFileLock.Acquire("Sollavan");
 
             if (!createdNew)
             {
