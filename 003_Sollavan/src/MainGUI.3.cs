@@ -12,7 +12,6 @@ using Core.SyncLogic;
 using Core.WebDialog;
 using Sollavan.Properties;
 using Sollavan.ShoppingCart;
-using static Core.MusicPlayer;
 using static System.String;
 
 namespace Sollavan
