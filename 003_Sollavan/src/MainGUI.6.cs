@@ -583,6 +583,7 @@ namespace Sollavan
         private void FillPlaylistItem(ListViewItem item, DLL_Track track)
         {
             item.Tag = track;
+            item.ImageIndex = TrackTypeImageIndex(track);
             item.SubItems[1].Text = track.Title;
             item.SubItems[2].Text = track.Artist;
             item.SubItems[3].Text = track.Remixer;
@@ -606,11 +607,24 @@ namespace Sollavan
         private void FillShortlistItem(ListViewItem item, DLL_Track track)
         {
             item.Tag = track;
+            item.ImageIndex = TrackTypeImageIndex(track);
             item.SubItems[1].Text = track.Title;
             item.SubItems[2].Text = track.Artist;
             item.SubItems[3].Text = track.Remixer;
             item.SubItems[4].Text = track.ReleaseDate.ToShortDateString();
             item.SubItems[5].Text = _applicationController.GetCheapestPriceForTrackAsString(track);
+        }
+
+        /// <summary>
+        /// The Formats icon in TrackTypeImageList: 0 track, 1 stem, 2 track and stem. Stems are the
+        /// prices in a stem format.
+        /// </summary>
+        private static int TrackTypeImageIndex(DLL_Track track)
+        {
+            var formats = (track.Prices ?? new List<DLL_TrackPrice>()).Select(p => (p.Format ?? "").ToLower()).ToList();
+            bool hasStem = formats.Any(f => f.Contains("stem"));
+            bool hasTrack = formats.Count == 0 || formats.Any(f => !f.Contains("stem"));
+            return hasStem ? (hasTrack ? 2 : 1) : 0;
         }
 
         #endregion
