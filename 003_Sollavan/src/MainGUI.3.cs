@@ -12,7 +12,6 @@ using Core.SyncLogic;
 using Core.WebDialog;
 using Sollavan.Properties;
 using Sollavan.ShoppingCart;
-using static Core.MusicPlayer;
 using static System.String;
 
 namespace Sollavan
@@ -854,7 +853,7 @@ namespace Sollavan
             getStartedWithEmailToolStripMenuItem.Enabled = !_applicationController.IsConnectedToEmailAccount(true);
 
             connectToFacebookToolStripMenuItem.Enabled = !_applicationController.IsConnectedToFacebook(true);
-            shareSollavanOnFacebookToolStripMenuItem.Enabled = _applicationController.IsConnectedToFacebook(true);
+            shareTrackhunterOnFacebookToolStripMenuItem.Enabled = _applicationController.IsConnectedToFacebook(true);
             disconnectFromFacebookToolStripMenuItem.Enabled = _applicationController.IsConnectedToFacebook(true);
 
             connectToSpotifyToolStripMenuItem.Enabled = !_applicationController.IsConnectedToSpotify(true);
