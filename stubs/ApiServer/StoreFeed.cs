@@ -85,6 +85,7 @@ namespace ApiServer
                 LossyFormatKey = "320 MP3",
                 LosslessFormatKey = "WAV",
                 LosslessWeighting = 0.5,
+                LosslessChargeType = LosslessChargeType.PERCENTAGE,
                 CurrencyDefinitionType = CurrencyDefinitionTypes.FixedValue,
                 FixedCurrencyCode = _catalogue.Currency,
                 CanUseShoppingCart = true,
@@ -117,8 +118,8 @@ namespace ApiServer
                 CoverUrl = JsonItem("Path", "images.cover"),
                 Bpm = JsonItem("RootNode", "bpm")
             };
-            scrape.Artist.MultiValueSeparator = ",";
-            scrape.Remixer.MultiValueSeparator = ",";
+            scrape.Artist.MultiValueSeparator = ", ";
+            scrape.Remixer.MultiValueSeparator = ", ";
             config.HtmlScrapeConfig = scrape;
             return config;
         }
