@@ -14,7 +14,8 @@ using APICommon.TrackDatasourceConfig;
 using ApiServer;
 using Core;
 using Core.AutoSync;
-using Newtonsoft.Json.Linq;
+using Core.DataAccess;
+using Core.TrackDatasourceConfiguration;
 using Xunit;
 
 namespace Sollavan.Tests
@@ -120,25 +121,22 @@ namespace Sollavan.Tests
         }
 
         [Fact]
-        public void NewerDatasourceConfigIsDeliveredPointingAtTheStandInStore()
+        public void ServedDatasourceConfigIsStoredAndGetsLatestFromTheStandInStore()
         {
-            var local = new LocalTrackDatasourceConfigInfo { ApplicationInstanceID = Guid.NewGuid().ToString(), ApplicationVersion = "1.0.0.0",
-                ConfigVersions = new SerializableDictionary<string, long> { { _server.StoreName, 27 } } };
+            var data = new DataAccessManager(Path.Combine(Path.GetTempPath(), "sollavan-test-" + Guid.NewGuid().ToString("N"), "api.s3db"), "ApiTests");
+            TrackDatasourceConfigFactory.Initialise(data);
 
-            var config = TrackDatasourceConfigManager.GetNewTrackDatasourceConfigurations(local, 10).Single();
+            var store = TrackDatasourceConfigFactory.CreateDatasourceList(new DLL_Settings { ApplicationInstanceId = Guid.NewGuid().ToString() }, new Version(1, 0, 0, 0))
+                .Single(d => d.GetName() == _server.StoreName);
 
-            Assert.Equal(_server.StoreName, config.Name);
-            Assert.True(config.ConfigurationVersion > 27);
-            string from = DateTime.Today.AddDays(-5).ToString(config.DateFormat), to = DateTime.Today.ToString(config.DateFormat);
-            string url = config.BaseDatasourceURLs[0].Replace("__GenreValue__", config.AvailableGenres["Techno"]).Replace("__FromDate__", from).Replace("__ToDate__", to);
-            Assert.StartsWith(_server.RootUrl, url);
-            var tracks = (JArray)JObject.Parse(new WebClient().DownloadString(url))["tracks"];
-            Assert.NotEmpty(tracks);
-            Assert.All(tracks, t => Assert.Equal("Techno", (string)t["genre"]));
-            Assert.All(tracks, t => Assert.InRange(DateTime.Parse((string)t["date"]["published"]), DateTime.Today.AddDays(-5), DateTime.Today));
-
-            local.ConfigVersions[_server.StoreName] = config.ConfigurationVersion;
-            Assert.Empty(TrackDatasourceConfigManager.GetNewTrackDatasourceConfigurations(local, 10));
+            Assert.Equal(StoreFeed.ConfigurationVersion, data.LoadTrackDatasourceConfig(_server.StoreName).ConfigurationVersion);
+            store.Initialise();
+            var chunk = store.GetTrackDataChunk(DateTime.Today.AddDays(-5), DateTime.Today);
+            Assert.NotEmpty(chunk.Tracks);
+            Assert.All(chunk.Tracks, t => Assert.InRange(t.ReleaseDate, DateTime.Today.AddDays(-5), DateTime.Today));
+            Assert.All(chunk.Tracks, t => Assert.StartsWith(_server.RootUrl, t.PreviewURL));
+            var current = new LocalTrackDatasourceConfigInfo { ConfigVersions = new SerializableDictionary<string, long> { { _server.StoreName, StoreFeed.ConfigurationVersion } } };
+            Assert.Empty(TrackDatasourceConfigManager.GetNewTrackDatasourceConfigurations(current, 10));
         }
 
         [Fact]
