@@ -83,10 +83,12 @@ namespace Sollavan
 				}
 			}
 
-			// Genres on offer are those of the chosen sources; all chosen genres start ticked.
+			// Genres on offer are those of the chosen sources (of every source while none is
+			// chosen); the chosen genres start ticked.
 			var selected = _applicationController.GetSelectedDatasourcesAndGenres();
 			var chosenGenres = new HashSet<string>(selected.Values.SelectMany(g => g).Select(GenreManager.GetNormalisedGenreKey));
-			foreach (var genre in _applicationController.GetAvailableGenresForSpecifiedDatasources(_applicationController.GetAvailableDatasourceNames().Keys.ToList()))
+			var sources = selected.Count > 0 ? selected.Keys.ToList() : _applicationController.GetAvailableDatasourceNames().Keys.ToList();
+			foreach (var genre in _applicationController.GetAvailableGenresForSpecifiedDatasources(sources))
 			{
 				PopularGenresList.Items.Add(genre, chosenGenres.Contains(genre));
 				DJChartGenresList.Items.Add(genre, chosenGenres.Contains(genre));
