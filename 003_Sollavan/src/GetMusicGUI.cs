@@ -71,7 +71,10 @@ namespace Sollavan
 			LatestPeriodCombo.SelectedIndex = 0;
 			LatestFollowedRadio.Enabled = _applicationController.IsFollowingSomething();
 
-			foreach (var datasource in _applicationController.GetAllDatasources().Where(d => d.Configuration != null))
+			var selected = _applicationController.GetSelectedDatasourcesAndGenres();
+			var chosenGenres = new HashSet<string>(selected.Values.SelectMany(g => g).Select(GenreManager.GetNormalisedGenreKey));
+			// Charts are offered for the chosen sources only, as only those are fetched.
+			foreach (var datasource in _applicationController.GetAllDatasources().Where(d => d.Configuration != null && selected.ContainsKey(d.GetName())))
 			{
 				if (datasource.Configuration.CanGetSalesCharts)
 				{
@@ -85,8 +88,6 @@ namespace Sollavan
 
 			// Genres on offer are those of the chosen sources (of every source while none is
 			// chosen); the chosen genres start ticked.
-			var selected = _applicationController.GetSelectedDatasourcesAndGenres();
-			var chosenGenres = new HashSet<string>(selected.Values.SelectMany(g => g).Select(GenreManager.GetNormalisedGenreKey));
 			var sources = selected.Count > 0 ? selected.Keys.ToList() : _applicationController.GetAvailableDatasourceNames().Keys.ToList();
 			foreach (var genre in _applicationController.GetAvailableGenresForSpecifiedDatasources(sources))
 			{
