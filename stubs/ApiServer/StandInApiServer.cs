@@ -52,6 +52,7 @@ namespace ApiServer
         private readonly Dictionary<long, JObject> _masterLists = new Dictionary<long, JObject>();
         private readonly Dictionary<string, List<ChatEntry>> _chats = new Dictionary<string, List<ChatEntry>>();
         private readonly List<InAppMessage> _inAppMessages = new List<InAppMessage>();
+        private readonly Dictionary<string, string> _messagePages = new Dictionary<string, string>();
         private long _nextSyncActionId = 1;
         private int _nextReportNumber = 1;
 
@@ -174,8 +175,6 @@ namespace ApiServer
             }
             return message;
         }
-
-        private readonly Dictionary<string, string> _messagePages = new Dictionary<string, string>();
 
         /// <summary>
         /// Adds a message from support to a chat user's conversation (unread until fetched).
