@@ -73,7 +73,7 @@ namespace Sollavan.Tests
             string first = Guid.NewGuid().ToString(), second = Guid.NewGuid().ToString();
             long profileId = LogIn("two@example.org", first);
             Assert.Equal(profileId, LogIn("two@example.org", second));
-            ApiUtils.SetClientIdentification(first, "1.0.0.0");
+            ApiUtils.SetClientIdentification(first, new Version(1, 0, 0, 0));
 
             var answers = new List<List<ProfileDevicesDataModel>>();
             var answered = new AutoResetEvent(false);
