@@ -196,6 +196,14 @@ namespace Core
         }
 
         /// <summary>
+        /// The currency codes the user can choose from in the settings.
+        /// </summary>
+        public static List<string> GetCurrencyCodes()
+        {
+            return CurrencySymbols.Keys.ToList();
+        }
+
+        /// <summary>
         /// The symbol shown before a price in the currency; the code itself if it has none.
         /// </summary>
         public static string GetCurrencySymbol(string currencyCode)
