@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using ApiServer;
 using APICommon.Common;
 using Core;
 using Core.Audio;
@@ -15,19 +16,28 @@ using Xunit;
 namespace Sollavan.Tests
 {
 	/// <summary>
-	/// The settings, network, store login and tagging dialogs' jobs (issue 10), through the
-	/// ApplicationLogic methods the dialogs call.
+	/// The settings, network, store login, tagging, app report and apply fix dialogs' jobs
+	/// (issue 10), through the ApplicationLogic methods the dialogs call.
 	/// </summary>
 	[Collection(TestApp.Collection)]
 	public class SettingsDialogTests : IDisposable
 	{
-		private readonly TestApp _app = new TestApp();
+		private TestApp _app;
+		private StandInApiServer _server;
 
 		public void Dispose()
 		{
 			ContentFetcher.SetProxy(null);
 			ApiUtils.SetProxy(null);
-			_app.Dispose();
+			_app?.Dispose();
+			_server?.Stop();
+		}
+
+		private void StartAppWithServer()
+		{
+			_server = new StandInApiServer();
+			_server.Start(TestApp.FreePort());
+			_app = new TestApp(_server.RestRootUrl);
 		}
 
 		private static DLL_Track Track(string artist, string title)
@@ -39,6 +49,7 @@ namespace Sollavan.Tests
 		[Fact]
 		public void SavedFastListenSettingsSurviveAReloadAndChangeTheRemainingTime()
 		{
+			_app = new TestApp();
 			_app.Logic.AddOrUpdateTracksToPlaylist(new List<DLL_Track> { Track("A", "One"), Track("B", "Two"), Track("C", "Three") }, false);
 			// Defaults: 10 s played per jump, 20% jumps = 5 parts, 50 s a track.
 			Assert.Equal("~2 mins 30 secs", _app.Logic.GetRemainingTimeString(true));
@@ -58,6 +69,7 @@ namespace Sollavan.Tests
 		[Fact]
 		public void ProxySettingsSendRequestsThroughTheProxyUntilSwitchedOff()
 		{
+			_app = new TestApp();
 			var proxy = new TcpListener(IPAddress.Loopback, 0);
 			proxy.Start();
 			int port = ((IPEndPoint)proxy.LocalEndpoint).Port;
@@ -106,6 +118,7 @@ namespace Sollavan.Tests
 		[Fact]
 		public void StoreLoginIsStoredAndRemoved()
 		{
+			_app = new TestApp();
 			Assert.Equal("", _app.Logic.GetManagedCredentialsData("SoundeoWeb").Username);
 			_app.Logic.UpdateManagedCredentials("SoundeoWeb", "dj", "secret");
 			Assert.Equal("dj", _app.Logic.GetManagedCredentialsData("SoundeoWeb").Username);
@@ -136,6 +149,9 @@ namespace Sollavan.Tests
 		[Fact]
 		public void BoughtWavIsConvertedTaggedMovedAndLeavesTheShortlist()
 		{
+			// TestApp starts without an audio service, so this app is built as it builds one, in
+			// a folder of its own under the TestApp's.
+			_app = new TestApp(null, false);
 			var env = new TestEnvironmentSettings(Path.Combine(_app.Root, "tagging"));
 			Directory.CreateDirectory(env.ApplicationDataPath);
 			var logic = new ApplicationLogic((l, m) => { }, env, new FakeMediaPlayer(), new NAudioConverter(), false);
@@ -170,6 +186,44 @@ namespace Sollavan.Tests
 			}
 			Assert.Empty(logic.GetShortlistArray());
 			TestApp.WaitForJobs();
+		}
+
+
+		[Fact]
+		public void AppReportIsRefusedWithoutAValidEmailAndSentToTheServer()
+		{
+			StartAppWithServer();
+			Assert.False(_app.Logic.SufficientApplicationReportContextInfo("dj.example.org", "The player stops after every track"));
+			Assert.False(_app.Logic.SufficientApplicationReportContextInfo("dj@example.org", "Stops"));
+			Assert.True(_app.Logic.SufficientApplicationReportContextInfo("dj@example.org", "The player stops after every track"));
+
+			SendCrashReportResult result = null;
+			_app.Logic.SendAppReportFinishedEvent += r => result = r;
+			_app.Logic.SendApplicationReportAsync("dj@example.org", "The player stops after every track");
+			TestApp.WaitUntil(() => result != null, 60);
+			TestApp.WaitForJobs();
+
+			Assert.True(result.Successful, result.Message);
+			Assert.Contains("reference R-", result.Message);
+		}
+
+		[Fact]
+		public void FixCodeFromTheServerReplacesTheDatabase()
+		{
+			StartAppWithServer();
+			var fixData = Encoding.ASCII.GetBytes("replacement database");
+			_server.AddFixCode("FIX-1", 1, fixData);
+			var lines = new List<string>();
+			_app.Logic.FixActionEvent += (code, message) => { lock (lines) lines.Add(message.Trim()); };
+
+			Assert.True(_app.Logic.ApplyFix("UNKNOWN"));
+			TestApp.WaitForJobs();
+			Assert.Contains("Fix not available.", lines);
+
+			Assert.True(_app.Logic.ApplyFix("FIX-1"));
+			TestApp.WaitForJobs();
+			Assert.Contains("Database replaced, please restart Sollavan.", lines);
+			Assert.Equal(fixData, File.ReadAllBytes(Path.Combine(_app.Env.ApplicationDataPath, "sollavan.s3db")));
 		}
 	}
 }
