@@ -27,6 +27,14 @@ namespace Core.ShoppingCartLogic
         }
 
         /// <summary>
+        /// A copy of the tracks on the shortlist now, the ones the cart is filled from.
+        /// </summary>
+        public static List<DLL_Track> GetShortlistTracks()
+        {
+            return new List<DLL_Track>(_appLogic.GetShortlistArray());
+        }
+
+        /// <summary>
         /// Names of the stores that sell at least one of the tracks and can take purchases,
         /// with the tracks each one sells.
         /// </summary>
