@@ -31,8 +31,15 @@ namespace Sollavan
 			InitializeComponent();
 		}
 
-		private void ChatGUILoad(object sender, EventArgs e)
+		/// <summary>
+		/// MainGUI keeps one instance and shows it again, so it is brought up to date on every showing.
+		/// </summary>
+		private void ChatGUIVisibleChanged(object sender, EventArgs e)
 		{
+			if (!Visible)
+			{
+				return;
+			}
 			AppClient.ViewScreen(Core.Analytics.Screen.Chat);
 			LoadMessages();
 		}
@@ -50,7 +57,7 @@ namespace Sollavan
 
 		private void ShowMessages(List<ChatMessage> messages)
 		{
-			if (IsDisposed)
+			if (IsDisposed || !IsHandleCreated)
 			{
 				return;
 			}
@@ -93,7 +100,7 @@ namespace Sollavan
 
 		private void MessageSent(bool sent)
 		{
-			if (IsDisposed)
+			if (IsDisposed || !IsHandleCreated)
 			{
 				return;
 			}
@@ -157,7 +164,7 @@ namespace Sollavan
 			MinimizeBox = false;
 			StartPosition = FormStartPosition.CenterParent;
 			Text = "Chat with support";
-			Load += ChatGUILoad;
+			VisibleChanged += ChatGUIVisibleChanged;
 			ResumeLayout(false);
 			PerformLayout();
 		}

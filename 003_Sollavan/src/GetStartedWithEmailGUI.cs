@@ -30,8 +30,15 @@ namespace Sollavan
 			_applicationController.LoginWithEmailFinishedEvent += LoginWithEmailFinished;
 		}
 
-		private void GetStartedWithEmailGUILoad(object sender, EventArgs e)
+		/// <summary>
+		/// MainGUI keeps one instance and shows it again, so it is brought up to date on every showing.
+		/// </summary>
+		private void GetStartedWithEmailGUIVisibleChanged(object sender, EventArgs e)
 		{
+			if (!Visible)
+			{
+				return;
+			}
 			CodeTextbox.Text = "";
 			StatusLabel.Text = "Enter your email address and we'll send you a login code.";
 			SetCodeStepEnabled(false);
@@ -60,6 +67,11 @@ namespace Sollavan
 
 		private void GenerateLoginCodeFinished(GenerateLoginCodeFromEmailResponse result)
 		{
+			// The answer may come after the window was closed.
+			if (IsDisposed || !IsHandleCreated)
+			{
+				return;
+			}
 			if (InvokeRequired)
 			{
 				BeginInvoke(new Action(() => GenerateLoginCodeFinished(result)));
@@ -94,6 +106,11 @@ namespace Sollavan
 
 		private void LoginWithEmailFinished(bool result)
 		{
+			// The answer may come after the window was closed.
+			if (IsDisposed || !IsHandleCreated)
+			{
+				return;
+			}
 			if (InvokeRequired)
 			{
 				BeginInvoke(new Action(() => LoginWithEmailFinished(result)));
@@ -143,7 +160,7 @@ namespace Sollavan
 			MinimizeBox = false;
 			StartPosition = FormStartPosition.CenterParent;
 			Text = "Get started with email";
-			Load += GetStartedWithEmailGUILoad;
+			VisibleChanged += GetStartedWithEmailGUIVisibleChanged;
 			ResumeLayout(false);
 			PerformLayout();
 		}

@@ -31,8 +31,15 @@ namespace Sollavan
 			_applicationController.GetAccountDevicesEndedEvent += GetAccountDevicesEnded;
 		}
 
-		private void ManageDevicesGUILoad(object sender, EventArgs e)
+		/// <summary>
+		/// MainGUI keeps one instance and shows it again, so it is brought up to date on every showing.
+		/// </summary>
+		private void ManageDevicesGUIVisibleChanged(object sender, EventArgs e)
 		{
+			if (!Visible)
+			{
+				return;
+			}
 			AppClient.ViewScreen(Core.Analytics.Screen.ManageDevices);
 			RequestDevices();
 		}
@@ -52,6 +59,11 @@ namespace Sollavan
 
 		private void GetAccountDevicesEnded(int responseCode, List<ProfileDevicesDataModel> devices)
 		{
+			// The answer may come after the window was closed.
+			if (IsDisposed || !IsHandleCreated)
+			{
+				return;
+			}
 			if (InvokeRequired)
 			{
 				BeginInvoke(new Action(() => GetAccountDevicesEnded(responseCode, devices)));
@@ -181,7 +193,7 @@ namespace Sollavan
 			MinimizeBox = false;
 			StartPosition = FormStartPosition.CenterParent;
 			Text = "Manage devices";
-			Load += ManageDevicesGUILoad;
+			VisibleChanged += ManageDevicesGUIVisibleChanged;
 			ResumeLayout(false);
 			PerformLayout();
 		}

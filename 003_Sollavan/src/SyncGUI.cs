@@ -48,8 +48,15 @@ namespace Sollavan
 			_direction = direction;
 		}
 
-		private void SyncGUILoad(object sender, EventArgs e)
+		/// <summary>
+		/// MainGUI keeps one instance and shows it again, so it is brought up to date on every showing.
+		/// </summary>
+		private void SyncGUIVisibleChanged(object sender, EventArgs e)
 		{
+			if (!Visible)
+			{
+				return;
+			}
 			var sending = _direction == SyncDirection.Send;
 			Text = sending ? "Send lists to another device" : "Receive lists from another device";
 			StartButton.Text = sending ? "Send" : "Receive";
@@ -249,7 +256,7 @@ namespace Sollavan
 			MaximizeBox = false;
 			MinimizeBox = false;
 			StartPosition = FormStartPosition.CenterParent;
-			Load += SyncGUILoad;
+			VisibleChanged += SyncGUIVisibleChanged;
 			FormClosing += SyncGUIFormClosing;
 			ResumeLayout(false);
 			PerformLayout();
