@@ -1,0 +1,238 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Core;
+using Core.Audio;
+using Core.SyncLogic;
+using Xunit;
+
+namespace Sollavan.Tests
+{
+    /// <summary>
+    /// ApplicationLogic keeps much of its state in statics (configuration path, job manager, API
+    /// root, auto sync), so every test class that starts one joins this collection and they run
+    /// one after another.
+    /// </summary>
+    [CollectionDefinition(TestApp.Collection, DisableParallelization = true)]
+    public class TestAppCollection
+    {
+    }
+
+    /// <summary>
+    /// Environment for tests: every path is under a fresh temp folder; the API root is the loopback
+    /// URL the test gives, or an unused local port (nothing listens, so calls fail fast).
+    /// </summary>
+    public class TestEnvironmentSettings : IEnvironmentSettings
+    {
+        public TestEnvironmentSettings(string root, string restServiceRootUrl = null)
+        {
+            Root = root;
+            RestServiceRootUrl = restServiceRootUrl ?? "http://127.0.0.1:" + TestApp.FreePort() + "/";
+        }
+
+        public string Root { get; private set; }
+        public string PlatformIdentifier { get { return "WIN"; } }
+        public string RestServiceRootUrl { get; private set; }
+        public string LatestVersionUrl { get { return RestServiceRootUrl + "latest-version"; } }
+        public string LatestPackageUrl { get { return RestServiceRootUrl + "latest-package"; } }
+        public string TempAppUpdateFilePath { get { return Path.Combine(Root, "temp", "Setup.exe"); } }
+        public string TempFolderPath { get { return Path.Combine(Root, "temp"); } }
+        public string CoverArtDirectory { get { return Path.Combine(Root, "coverart"); } }
+        public string PreloadDirectory { get { return Path.Combine(Root, "preload"); } }
+        public List<LockedAppSetting> LockedAppSettings { get; } = new List<LockedAppSetting>();
+        public string ApplicationDataPath { get { return Path.Combine(Root, "data"); } }
+        /// <summary>
+        /// No core.logging.xml is here, so log4net stays unconfigured.
+        /// </summary>
+        public string ApplicationInstallPath { get { return Path.Combine(Root, "install"); } }
+        public string ApplicationReportPath { get { return Path.Combine(Root, "reports"); } }
+        public string SynchPackageTempLocation { get { return Path.Combine(Root, "temp"); } }
+        public List<SyncTransferMethod> SyncTransferMethods { get; } = new List<SyncTransferMethod> { SyncTransferMethod.SerializedZip, SyncTransferMethod.DatabaseFile };
+        public int MaxTracklistItems { get { return 30000; } }
+        public int MaxSearchResults { get { return 10000; } }
+        /// <summary>
+        /// Zero so a preload test does not depend on the free space of the machine.
+        /// </summary>
+        public int MinDiskSpaceAllowedInMB { get; set; }
+        public int ExchangeRateStaleThesholdDays { get { return 60; } }
+        public int MaxGetLatestDays { get { return 90; } }
+        public int MinGetLatestDays { get { return 1; } }
+        public int AutoSyncSendHistoryBatchAmount { get { return 500; } }
+        public int AutoSyncMaxTracksInBatchAmount { get { return 250; } }
+        public int AutoSyncActionExpiryDays { get { return 60; } }
+        public int AutoSyncPollIntervalSeconds { get { return 60; } }
+        public int AutoSyncPollMaxActionsPerBatch { get { return 50; } }
+        public bool ConcurrentDatabaseCalls { get { return true; } }
+        public List<string> LegacyCleanupPaths { get; } = new List<string>();
+        public bool OverrideOfflineContentRightsRestriction { get { return true; } }
+    }
+
+    /// <summary>
+    /// Player for tests only: Play starts the set URL and raises Playing as the real player does;
+    /// EndPreview raises Ended, which is what ApplicationLogic's continuous play listens for.
+    /// </summary>
+    public class FakeMediaPlayer : Core.MediaPlayer.MediaPlayer
+    {
+        private readonly List<string> _played = new List<string>();
+        private MediaPlayerPlayState _state = MediaPlayerPlayState.Ready;
+        private string _url;
+
+        /// <summary>
+        /// Every URL that was played, in order.
+        /// </summary>
+        public List<string> Played { get { lock (_played) return new List<string>(_played); } }
+
+        public void EndPreview()
+        {
+            _state = MediaPlayerPlayState.Ended;
+            RaisePlayStateChangedEvent(_state);
+        }
+
+        public override object GetPlayerObject() { return this; }
+        public override MediaPlayerPlayState GetPlayState() { return _state; }
+        public override double GetDurationOfCurrentMedia() { return 120; }
+        public override double GetCurrentMediaPosition() { return 0; }
+        public override void SetCurrentMediaPosition(double position) { }
+        public override int GetMediaVolume() { return 100; }
+        public override void SetMediaVolume(int volume) { }
+        public override void SkipForwardBySeconds(double secondsToSkip) { }
+        public override void SetMediaUrl(string url) { _url = url; }
+
+        public override void Play()
+        {
+            lock (_played) _played.Add(_url);
+            _state = MediaPlayerPlayState.Playing;
+            RaisePlayStateChangedEvent(_state);
+        }
+
+        public override void Stop()
+        {
+            _state = MediaPlayerPlayState.Ready;
+            RaisePlayStateChangedEvent(_state);
+        }
+
+        public override void UnloadMedia() { _url = null; }
+        public override void NativeMediaPlayerErrorEvent(object sender, EventArgs e) { }
+        public override void RemovePositionChangeHandler() { ClearPositionChangedEvent(); }
+        public override void RemovePlayStateChangeHandler() { ClearPlayStateChangedEvent(); }
+    }
+
+    /// <summary>
+    /// An ApplicationLogic started the way the program starts it (MainGUI's constructor, then
+    /// DoPostStartupTasks on first show) over a temp data folder and the fake player. Dispose
+    /// waits for background jobs and deletes the folder.
+    /// </summary>
+    public class TestApp : IDisposable
+    {
+        public const string Collection = "ApplicationLogic";
+
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "sollavan-test-" + Guid.NewGuid().ToString("N"));
+        public readonly TestEnvironmentSettings Env;
+        public readonly FakeMediaPlayer Player = new FakeMediaPlayer();
+        public readonly ApplicationLogic Logic;
+        /// <summary>
+        /// Messages ApplicationLogic asked the GUI to show (title: text).
+        /// </summary>
+        public readonly List<string> Messages = new List<string>();
+
+        /// <param name="restServiceRootUrl">Loopback URL of a server the test runs, or null.</param>
+        /// <param name="postStartup">Run DoPostStartupTasks (which also loads the lists) and wait for it.</param>
+        public TestApp(string restServiceRootUrl = null, bool postStartup = true)
+        {
+            Env = new TestEnvironmentSettings(Root, restServiceRootUrl);
+            foreach (var dir in new[] { Env.TempFolderPath, Env.ApplicationDataPath, Env.ApplicationInstallPath, Env.ApplicationReportPath })
+            {
+                Directory.CreateDirectory(dir);
+            }
+            WaitForJobs();
+
+            Logic = new ApplicationLogic((l, message) => { }, Env, Player, null, false);
+            Logic.ShowMessageEvent += (title, text, type, buttons) => { lock (Messages) Messages.Add(title + ": " + text); return MessageResult.Ok; };
+            // MainGUI plays the next track when ApplicationLogic's play-next timer fires.
+            Logic.PlayNextTrackEvent += () =>
+            {
+                Logic.EnablePlayNextTrackTimer(false);
+                if (Logic.GetActiveTrackListType().Equals(TrackListType.Playlist))
+                {
+                    Logic.PlayNextPlaylistTrack();
+                }
+                else
+                {
+                    Logic.PlayNextShortlistTrack();
+                }
+            };
+            Player.ErrorEvent += Logic.MediaPlayerErrorHandler;
+            Logic.SetContinuousPlay(Player, true);
+
+            if (postStartup)
+            {
+                Logic.DoPostStartupTasks();
+                WaitForJobs();
+            }
+        }
+
+        /// <summary>
+        /// Waits until no background job runs or is queued (a queued job starts as the last one
+        /// cleans up, so idle must hold for a moment).
+        /// </summary>
+        public static void WaitForJobs(int timeoutSeconds = 60)
+        {
+            var deadline = DateTime.Now.AddSeconds(timeoutSeconds);
+            var idleSince = DateTime.MaxValue;
+            while (DateTime.Now < deadline)
+            {
+                if (BackgroundJobManager.IsProcessing(false))
+                {
+                    idleSince = DateTime.MaxValue;
+                }
+                else if (idleSince == DateTime.MaxValue)
+                {
+                    idleSince = DateTime.Now;
+                }
+                else if ((DateTime.Now - idleSince).TotalMilliseconds > 300)
+                {
+                    return;
+                }
+                Thread.Sleep(50);
+            }
+            throw new TimeoutException("Background job still running: " + BackgroundJobManager.JobName);
+        }
+
+        /// <summary>
+        /// Polls until the condition holds (for timers and events on other threads).
+        /// </summary>
+        public static void WaitUntil(Func<bool> condition, int timeoutSeconds = 10)
+        {
+            var deadline = DateTime.Now.AddSeconds(timeoutSeconds);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline)
+                {
+                    throw new TimeoutException("Condition not met in " + timeoutSeconds + "s");
+                }
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>
+        /// A local port nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            try { WaitForJobs(); } catch (TimeoutException) { }
+            try { Directory.Delete(Root, true); } catch (Exception) { }
+        }
+    }
+}
