@@ -72,13 +72,16 @@ namespace Sollavan.Tests
 
     /// <summary>
     /// Player for tests only: Play starts the set URL and raises Playing as the real player does;
-    /// EndPreview raises Ended, which is what ApplicationLogic's continuous play listens for.
+    /// a skip past the end of the 30 s preview, or EndPreview, raises Ended, which is what
+    /// ApplicationLogic's continuous play listens for.
     /// </summary>
     public class FakeMediaPlayer : Core.MediaPlayer.MediaPlayer
     {
+        public const double Duration = 30;
         private readonly List<string> _played = new List<string>();
         private MediaPlayerPlayState _state = MediaPlayerPlayState.Ready;
         private string _url;
+        private double _position;
 
         /// <summary>
         /// Every URL that was played, in order.
@@ -93,17 +96,27 @@ namespace Sollavan.Tests
 
         public override object GetPlayerObject() { return this; }
         public override MediaPlayerPlayState GetPlayState() { return _state; }
-        public override double GetDurationOfCurrentMedia() { return 120; }
-        public override double GetCurrentMediaPosition() { return 0; }
-        public override void SetCurrentMediaPosition(double position) { }
+        public override double GetDurationOfCurrentMedia() { return Duration; }
+        public override double GetCurrentMediaPosition() { return _position; }
+        public override void SetCurrentMediaPosition(double position) { _position = position; }
         public override int GetMediaVolume() { return 100; }
         public override void SetMediaVolume(int volume) { }
-        public override void SkipForwardBySeconds(double secondsToSkip) { }
         public override void SetMediaUrl(string url) { _url = url; }
+
+        public override void SkipForwardBySeconds(double secondsToSkip)
+        {
+            _position += secondsToSkip;
+            RaisePositionChangedEvent();
+            if (_position >= Duration && _state == MediaPlayerPlayState.Playing)
+            {
+                EndPreview();
+            }
+        }
 
         public override void Play()
         {
             lock (_played) _played.Add(_url);
+            _position = 0;
             _state = MediaPlayerPlayState.Playing;
             RaisePlayStateChangedEvent(_state);
         }
@@ -137,6 +150,10 @@ namespace Sollavan.Tests
         /// Messages ApplicationLogic asked the GUI to show (title: text).
         /// </summary>
         public readonly List<string> Messages = new List<string>();
+        /// <summary>
+        /// The answer to a Yes/No question (a confirmation); other messages are answered Ok.
+        /// </summary>
+        public MessageResult Answer = MessageResult.Yes;
 
         /// <param name="restServiceRootUrl">Loopback URL of a server the test runs, or null.</param>
         /// <param name="postStartup">Run DoPostStartupTasks (which also loads the lists) and wait for it.</param>
@@ -147,10 +164,17 @@ namespace Sollavan.Tests
             {
                 Directory.CreateDirectory(dir);
             }
+            // Setup reads its log4net configuration from the install folder: errors go to Log.
+            File.WriteAllText(Path.Combine(Env.ApplicationInstallPath, "core.logging.xml"),
+                "<log4net><appender name=\"File\" type=\"log4net.Appender.FileAppender\">" +
+                "<file type=\"log4net.Util.PatternString\" value=\"%property{LoggingPath}/sollavan.log\" />" +
+                "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%-5level %logger - %message%newline\" /></layout>" +
+                "</appender><root><level value=\"WARN\" /><appender-ref ref=\"File\" /></root></log4net>");
             WaitForJobs();
 
             Logic = new ApplicationLogic((l, message) => { }, Env, Player, null, false);
-            Logic.ShowMessageEvent += (title, text, type, buttons) => { lock (Messages) Messages.Add(title + ": " + text); return MessageResult.Ok; };
+            Logic.ShowMessageEvent += (title, text, type, buttons) => { lock (Messages) Messages.Add(title + ": " + text);
+                return buttons == MessageButtons.YesNo || buttons == MessageButtons.YesNoCancel ? Answer : MessageResult.Ok; };
             // MainGUI plays the next track when ApplicationLogic's play-next timer fires.
             Logic.PlayNextTrackEvent += () =>
             {
@@ -214,6 +238,26 @@ namespace Sollavan.Tests
                     throw new TimeoutException("Condition not met in " + timeoutSeconds + "s");
                 }
                 Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>
+        /// What was logged at WARN and above so far.
+        /// </summary>
+        public string Log
+        {
+            get
+            {
+                var path = Path.Combine(Env.ApplicationDataPath, "logs", "sollavan.log");
+                if (!File.Exists(path))
+                {
+                    return "";
+                }
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var reader = new StreamReader(stream))
+                {
+                    return reader.ReadToEnd();
+                }
             }
         }
 

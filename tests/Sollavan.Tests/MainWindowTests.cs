@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using APICommon.Common;
+using Core;
+using Xunit;
+
+namespace Sollavan.Tests
+{
+    /// <summary>
+    /// The main window's jobs (issue 8) through ApplicationLogic, as MainGUI calls them.
+    /// </summary>
+    [Collection(TestApp.Collection)]
+    public class MainWindowTests : IDisposable
+    {
+        private readonly TestApp _app = new TestApp();
+
+        public void Dispose()
+        {
+            _app.Dispose();
+        }
+
+        private static DLL_Track Track(string artist, string title, string label = "Label", string previewUrl = null)
+        {
+            return new DLL_Track(title, artist, "", label, new[] { "House" }, DateTime.Today,
+                previewUrl ?? "http://previews.test/" + artist + "/" + title + ".mp3", "");
+        }
+
+        private List<DLL_Track> Push(params DLL_Track[] tracks)
+        {
+            Assert.Equal(tracks.Length, _app.Logic.AddOrUpdateTracksToPlaylist(tracks.ToList(), true).TracksAdded.Count);
+            return tracks.ToList();
+        }
+
+        /// <summary>
+        /// Loads both lists from storage again, as the Tracks menu's reload does.
+        /// </summary>
+        private void Reload()
+        {
+            _app.Logic.LoadTrackListData();
+            TestApp.WaitForJobs();
+        }
+
+        private List<string> PlaylistTitles()
+        {
+            return _app.Logic.GetPlaylistArray().Select(t => t.Title).ToList();
+        }
+
+        [Fact]
+        public void EndedPreviewAutoAdvancesToNextUnlistenedTrackAndMarksTheFirstListened()
+        {
+            var tracks = Push(Track("A", "One"), Track("B", "Two"), Track("C", "Three"));
+            _app.Logic.MarkPlaylistTrackAsListened(tracks[1], false, DateTime.Now);
+
+            _app.Logic.PlayFromPlaylistTrack(tracks[0]);
+            _app.Player.EndPreview();
+            TestApp.WaitUntil(() => _app.Player.Played.Count == 2);
+
+            Assert.Equal("Three", _app.Logic.GetPlayingPlaylistTrack().Title);
+            Assert.Equal(tracks[2].PreviewURL, _app.Player.Played[1]);
+            Reload();
+            Assert.Equal(new[] { true, true, false }, _app.Logic.GetPlaylistArray().Select(t => t.Listened));
+        }
+
+        [Fact]
+        public void SkipEndsThePreviewAndNextArtistMovesPastTheArtist()
+        {
+            var tracks = Push(Track("A", "One"), Track("A", "Two"), Track("A", "Three"), Track("B", "Four"));
+
+            _app.Logic.PlayFromPlaylistTrack(tracks[0]);
+            _app.Logic.SkipCurrentTrack(100);
+            TestApp.WaitUntil(() => _app.Player.Played.Count == 2);
+            Assert.Equal("Two", _app.Logic.GetPlayingPlaylistTrack().Title);
+
+            _app.Logic.PlayNextArtistPlaylistTrack();
+            Assert.Equal("Four", _app.Logic.GetPlayingPlaylistTrack().Title);
+            Assert.Equal(3, _app.Logic.GetPlaylistCursor());
+        }
+
+        [Fact]
+        public void FastListenAdvancesOnItsTimerSkippingTheSameArtist()
+        {
+            var tracks = Push(Track("A", "One"), Track("A", "Two"), Track("B", "Three"));
+            _app.Logic.SetFastListenSkipAmount(50);
+            _app.Logic.SetFastListenSkipTracksBySameArtist(true);
+            _app.Logic.UpdateFastListenInterval(200);
+            _app.Logic.EnableFastListen(true);
+
+            _app.Logic.PlayFromPlaylistTrack(tracks[0]);
+            TestApp.WaitUntil(() => _app.Player.Played.Count == 2);
+
+            Assert.Equal("Three", _app.Logic.GetPlayingPlaylistTrack().Title);
+            _app.Logic.EnableFastListen(false);
+        }
+
+        [Fact]
+        public void AddToShortlistThenRemove()
+        {
+            var tracks = Push(Track("A", "One"), Track("B", "Two"));
+
+            Assert.True(_app.Logic.LikePlaylistTracks(new List<DLL_Track> { tracks[1] }, true));
+            Reload();
+            Assert.Equal(new[] { "Two" }, _app.Logic.GetShortlistArray().Select(t => t.Title));
+
+            _app.Logic.RemoveTrackFromShortlist(_app.Logic.GetShortlistArray()[0], false, true);
+            Assert.Empty(_app.Logic.GetShortlistArray());
+            Reload();
+            Assert.Empty(_app.Logic.GetShortlistArray());
+            Assert.Equal(2, _app.Logic.GetPlaylistTrackCount());
+        }
+
+        [Fact]
+        public void BulkRemoveByLabelRemovesOnlyThatLabel()
+        {
+            Push(Track("A", "One", "Red"), Track("B", "Two", "Blue"), Track("C", "Three", "Red"));
+            Assert.Contains(new KeyValuePair<string, int>("Red", 2), _app.Logic.GetPlaylistLabelCounts());
+
+            _app.Logic.RemoveTracksFromPlaylistByLabel("Red");
+            TestApp.WaitForJobs();
+
+            Assert.Equal(new[] { "Two" }, PlaylistTitles());
+            Reload();
+            Assert.Equal(new[] { "Two" }, PlaylistTitles());
+        }
+
+        [Fact]
+        public void MarkAllListenedThenClearListened()
+        {
+            Push(Track("A", "One"), Track("B", "Two"));
+
+            Assert.True(_app.Logic.MarkAllPlaylistListened(true));
+            Assert.Equal(0, _app.Logic.GetPlaylistUnlistenedTrackCount());
+            Assert.True(_app.Logic.ClearListenedPlaylistTracks());
+
+            Assert.Empty(_app.Logic.GetPlaylistArray());
+            Reload();
+            Assert.Empty(_app.Logic.GetPlaylistArray());
+        }
+
+        [Fact]
+        public void SortByArtistDescending()
+        {
+            Push(Track("B", "One"), Track("A", "Two"), Track("C", "Three"));
+
+            _app.Logic.SortTracklistsBy("Artist");
+            TestApp.WaitForJobs();
+            _app.Logic.SortTracklistsByOrder("desc");
+            TestApp.WaitForJobs();
+
+            Assert.Equal(new[] { "C", "B", "A" }, _app.Logic.GetPlaylistArray().Select(t => t.Artist));
+        }
+    }
+}
