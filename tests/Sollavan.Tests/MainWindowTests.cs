@@ -150,5 +150,51 @@ namespace Sollavan.Tests
 
             Assert.Equal(new[] { "C", "B", "A" }, _app.Logic.GetPlaylistArray().Select(t => t.Artist));
         }
+
+        [Fact]
+        public void PreloadThenClearPreloads()
+        {
+            var audio = new byte[] { 0xFF, 0xFB, 0x90, 0x00, 1, 2, 3, 4 };
+            using (var server = new TestHttpServer(request => audio))
+            {
+                var tracks = Push(Track("A", "One", previewUrl: server.BaseUrl + "a.mp3"), Track("B", "Two", previewUrl: server.BaseUrl + "b.mp3"));
+
+                _app.Logic.PreloadTracks(TrackListType.Playlist);
+                TestApp.WaitForJobs();
+
+                Assert.Equal(2, server.Hits);
+                Assert.All(tracks, t => Assert.Equal(audio, File.ReadAllBytes(t.PreloadedPreviewURL)));
+                Assert.All(tracks, t => Assert.StartsWith(_app.Env.PreloadDirectory, t.PreloadedPreviewURL));
+                Reload();
+                Assert.All(_app.Logic.GetPlaylistArray(), t => Assert.True(t.IsPreloaded()));
+
+                var files = _app.Logic.GetPlaylistArray().Select(t => t.PreloadedPreviewURL).ToList();
+                _app.Logic.ClearPlaylistPreloads();
+
+                Assert.Equal(2, _app.Logic.GetPlaylistNonPreloadedTracksCount());
+                Reload();
+                Assert.All(_app.Logic.GetPlaylistArray(), t => Assert.False(t.IsPreloaded()));
+                // The files themselves go at the next housekeeping (its timer), unreferenced now.
+                _app.Logic.Housekeeping();
+                Assert.All(files, f => Assert.False(File.Exists(f)));
+            }
+        }
+
+        [Fact]
+        public void ExitPurgesListenedTracks()
+        {
+            var tracks = Push(Track("A", "One"), Track("B", "Two"), Track("C", "Three"));
+            _app.Logic.MarkPlaylistTrackAsListened(tracks[0], false, DateTime.Now);
+            _app.Logic.MarkPlaylistTrackAsListened(tracks[2], false, DateTime.Now);
+            // First run: decline the feedback prompt, confirm the exit.
+            _app.Answer = title => title == "Feedback" ? MessageResult.No : MessageResult.Yes;
+
+            Assert.True(_app.Logic.CloseApplication());
+
+            Assert.Contains("Confirm: Are you sure you want to exit?", _app.Messages);
+            Assert.Equal(1, _app.Logic.GetDataAccessManager().GetTrackListCount("Playlist"));
+            Reload();
+            Assert.Equal(new[] { "Two" }, PlaylistTitles());
+        }
     }
 }

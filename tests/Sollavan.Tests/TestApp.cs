@@ -151,9 +151,10 @@ namespace Sollavan.Tests
         /// </summary>
         public readonly List<string> Messages = new List<string>();
         /// <summary>
-        /// The answer to a Yes/No question (a confirmation); other messages are answered Ok.
+        /// The answer to a Yes/No question by its title (Yes to all by default); other messages
+        /// are answered Ok.
         /// </summary>
-        public MessageResult Answer = MessageResult.Yes;
+        public Func<string, MessageResult> Answer = title => MessageResult.Yes;
 
         /// <param name="restServiceRootUrl">Loopback URL of a server the test runs, or null.</param>
         /// <param name="postStartup">Run DoPostStartupTasks (which also loads the lists) and wait for it.</param>
@@ -174,7 +175,7 @@ namespace Sollavan.Tests
 
             Logic = new ApplicationLogic((l, message) => { }, Env, Player, null, false);
             Logic.ShowMessageEvent += (title, text, type, buttons) => { lock (Messages) Messages.Add(title + ": " + text);
-                return buttons == MessageButtons.YesNo || buttons == MessageButtons.YesNoCancel ? Answer : MessageResult.Ok; };
+                return buttons == MessageButtons.YesNo || buttons == MessageButtons.YesNoCancel ? Answer(title) : MessageResult.Ok; };
             // MainGUI plays the next track when ApplicationLogic's play-next timer fires.
             Logic.PlayNextTrackEvent += () =>
             {
@@ -277,6 +278,67 @@ namespace Sollavan.Tests
         {
             try { WaitForJobs(); } catch (TimeoutException) { }
             try { Directory.Delete(Root, true); } catch (Exception) { }
+        }
+    }
+
+    /// <summary>
+    /// A loopback HTTP server for a test: every request is answered by the handler given
+    /// (request path and query → body bytes, or null for 404). Requests are counted in Hits.
+    /// </summary>
+    public class TestHttpServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly Func<HttpListenerRequest, byte[]> _handler;
+        public readonly string BaseUrl = "http://127.0.0.1:" + TestApp.FreePort() + "/";
+        public int Hits;
+
+        public TestHttpServer(Func<HttpListenerRequest, byte[]> handler)
+        {
+            _handler = handler;
+            _listener.Prefixes.Add(BaseUrl);
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        private void Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = _listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                Interlocked.Increment(ref Hits);
+                byte[] body = null;
+                try
+                {
+                    body = _handler(context.Request);
+                }
+                catch (Exception)
+                {
+                    context.Response.StatusCode = 500;
+                }
+                if (body == null && context.Response.StatusCode == 200)
+                {
+                    context.Response.StatusCode = 404;
+                }
+                if (body != null)
+                {
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                }
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            try { _listener.Stop(); _listener.Close(); } catch (Exception) { }
         }
     }
 }
