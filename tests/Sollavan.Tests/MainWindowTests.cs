@@ -55,10 +55,10 @@ namespace Sollavan.Tests
 
             _app.Logic.PlayFromPlaylistTrack(tracks[0]);
             _app.Player.EndPreview();
-            TestApp.WaitUntil(() => _app.Player.Played.Count == 2);
+            TestApp.WaitUntil(() => _app.Player.Played.Count >= 2);
 
+            Assert.Equal(new[] { tracks[0].PreviewURL, tracks[2].PreviewURL }, _app.Player.Played);
             Assert.Equal("Three", _app.Logic.GetPlayingPlaylistTrack().Title);
-            Assert.Equal(tracks[2].PreviewURL, _app.Player.Played[1]);
             Reload();
             Assert.Equal(new[] { true, true, false }, _app.Logic.GetPlaylistArray().Select(t => t.Listened));
         }
@@ -70,8 +70,9 @@ namespace Sollavan.Tests
 
             _app.Logic.PlayFromPlaylistTrack(tracks[0]);
             _app.Logic.SkipCurrentTrack(100);
-            TestApp.WaitUntil(() => _app.Player.Played.Count == 2);
+            TestApp.WaitUntil(() => _app.Player.Played.Count >= 2);
             Assert.Equal("Two", _app.Logic.GetPlayingPlaylistTrack().Title);
+            Assert.Equal(2, _app.Player.Played.Count);
 
             _app.Logic.PlayNextArtistPlaylistTrack();
             Assert.Equal("Four", _app.Logic.GetPlayingPlaylistTrack().Title);
@@ -88,10 +89,10 @@ namespace Sollavan.Tests
             _app.Logic.EnableFastListen(true);
 
             _app.Logic.PlayFromPlaylistTrack(tracks[0]);
-            TestApp.WaitUntil(() => _app.Player.Played.Count == 2);
-
-            Assert.Equal("Three", _app.Logic.GetPlayingPlaylistTrack().Title);
+            TestApp.WaitUntil(() => _app.Player.Played.Count >= 2);
             _app.Logic.EnableFastListen(false);
+
+            Assert.Equal(new[] { tracks[0].PreviewURL, tracks[2].PreviewURL }, _app.Player.Played);
         }
 
         [Fact]
