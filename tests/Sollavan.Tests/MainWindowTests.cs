@@ -193,9 +193,12 @@ namespace Sollavan.Tests
             Assert.True(_app.Logic.CloseApplication());
 
             Assert.Contains("Confirm: Are you sure you want to exit?", _app.Messages);
-            Assert.Equal(1, _app.Logic.GetDataAccessManager().GetTrackListCount("Playlist"));
-            Reload();
-            Assert.Equal(new[] { "Two" }, PlaylistTitles());
+            // The next start finds only the unlistened track.
+            using (var restarted = new TestApp(root: _app.Root))
+            {
+                Assert.Equal(new[] { "Two" }, restarted.Logic.GetPlaylistArray().Select(t => t.Title));
+                Assert.True(restarted.Logic.HasApplicationRunBefore());
+            }
         }
     }
 }

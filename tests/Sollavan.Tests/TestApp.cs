@@ -142,7 +142,7 @@ namespace Sollavan.Tests
     {
         public const string Collection = "ApplicationLogic";
 
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "sollavan-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root;
         public readonly TestEnvironmentSettings Env;
         public readonly FakeMediaPlayer Player = new FakeMediaPlayer();
         public readonly ApplicationLogic Logic;
@@ -158,8 +158,11 @@ namespace Sollavan.Tests
 
         /// <param name="restServiceRootUrl">Loopback URL of a server the test runs, or null.</param>
         /// <param name="postStartup">Run DoPostStartupTasks (which also loads the lists) and wait for it.</param>
-        public TestApp(string restServiceRootUrl = null, bool postStartup = true)
+        /// <param name="root">The data folder of an earlier TestApp, to start the program again over
+        /// its data (the first Dispose of either deletes the folder).</param>
+        public TestApp(string restServiceRootUrl = null, bool postStartup = true, string root = null)
         {
+            Root = root ?? Path.Combine(Path.GetTempPath(), "sollavan-test-" + Guid.NewGuid().ToString("N"));
             Env = new TestEnvironmentSettings(Root, restServiceRootUrl);
             foreach (var dir in new[] { Env.TempFolderPath, Env.ApplicationDataPath, Env.ApplicationInstallPath, Env.ApplicationReportPath })
             {
