@@ -60,7 +60,7 @@ namespace Sollavan.Tests
             Assert.Equal(new[] { tracks[0].PreviewURL, tracks[2].PreviewURL }, _app.Player.Played);
             Assert.Equal("Three", _app.Logic.GetPlayingPlaylistTrack().Title);
             Reload();
-            Assert.Equal(new[] { true, true, false }, _app.Logic.GetPlaylistArray().Select(t => t.Listened));
+            Assert.Equal(new[] { "Three" }, _app.Logic.GetPlaylistArray().Where(t => !t.Listened).Select(t => t.Title));
         }
 
         [Fact]
