@@ -1,36 +1,13 @@
-using System;
-using System.Collections.Generic;
-
 namespace Core
 {
     /// <summary>
-    /// The iTunes store, used only to find a track there: it has no configuration and no genres,
-    /// and fetches no track lists, so it takes no part in get latest, search, charts, price
-    /// rechecks or the cart. Its search URL serves the "find it on" links.
+    /// The iTunes store, used only to find a track there.
     /// </summary>
-    public class TrackDatasourceiTunes : TrackDatasource
+    public class TrackDatasourceiTunes : TrackDatasourceFindOnly
     {
         internal TrackDatasourceiTunes()
+            : base("iTunes", "https://music.apple.com/search?term=__LOOSETERM__", "https://music.apple.com/")
         {
-            SetNameLabelAndDescription("iTunes", "iTunes", "Find tracks on iTunes");
-            Genres = new Dictionary<string, string>();
-            BaseSearchURL = "https://music.apple.com/search?term=__LOOSETERM__";
-            BaseDatasourceDomain = "https://music.apple.com/";
-            CanSearch = false;
-            CanRecheckPrices = false;
-            CanGetLatest = false;
-            CanUseShoppingCart = false;
-            FindFriendly = true;
-        }
-
-        /// <summary>
-        /// Pages of this store are not read, so no tracks come from them.
-        /// </summary>
-        public override TrackFetchResult ExtractTrackDataFromResponse(String sourceUrl, String oResponseData,
-            bool ignoreGenre, bool isSearch)
-        {
-            LogWriter.Debug("[" + Name + "] is only used to find tracks, nothing extracted from [" + sourceUrl + "]");
-            return new TrackFetchResult(new List<APICommon.Common.DLL_Track>(), null, 0, false, DateTime.MinValue);
         }
     }
 }

@@ -10,56 +10,28 @@ namespace Core.SyncLogic
     /// Carries the archive as a small SQLite database file the user picks: one row per data
     /// type, holding that part of the archive serialised.
     /// </summary>
-    internal class DatabaseFileTransferMethod : ITransferMethod
+    internal class DatabaseFileTransferMethod : TransferMethodBase
     {
-        private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-
-        private readonly string _packageTempLocation;
-        private string _source;
-        private string _destination;
-
         public DatabaseFileTransferMethod(string packageTempLocation)
+            : base(packageTempLocation)
         {
-            _packageTempLocation = packageTempLocation;
         }
 
-        public event SyncManager.SynchManagerProgressEventHandler SynchProgressUpdate;
-
-        public List<SyncDataType> DataTypeCapabilities
-        {
-            get { return new List<SyncDataType> { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.Filters, SyncDataType.Settings }; }
-        }
-
-        public string Label
+        public override string Label
         {
             get { return "Sync database file (.s3db)"; }
         }
 
-        public SyncTransferMethod Type
+        public override SyncTransferMethod Type
         {
             get { return SyncTransferMethod.DatabaseFile; }
-        }
-
-        public string PackageTempLocation
-        {
-            get { return _packageTempLocation; }
-        }
-
-        public void SetSource(string source)
-        {
-            _source = source;
-        }
-
-        public void SetDestination(string destination)
-        {
-            _destination = destination;
         }
 
         /// <summary>
         /// The database is built in the temp location and copied over the destination when
         /// complete, so a failed send leaves no half-written file behind.
         /// </summary>
-        public bool SendSynchArchive(SynchArchive synchArchive)
+        public override bool SendSynchArchive(SynchArchive synchArchive)
         {
             var tempFile = Path.Combine(_packageTempLocation, Guid.NewGuid().ToString("N") + ".s3db");
             try
@@ -104,7 +76,7 @@ namespace Core.SyncLogic
             }
         }
 
-        public SynchArchive ReceiveSynchArchive()
+        public override SynchArchive ReceiveSynchArchive()
         {
             try
             {
@@ -199,14 +171,6 @@ namespace Core.SyncLogic
                     command.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
                 }
                 command.ExecuteNonQuery();
-            }
-        }
-
-        private void RaiseProgress(int percentComplete, string message)
-        {
-            if (SynchProgressUpdate != null)
-            {
-                SynchProgressUpdate(percentComplete, message);
             }
         }
     }

@@ -9,54 +9,26 @@ namespace Core.SyncLogic
     /// <summary>
     /// Carries the archive as a binary-serialised file packed into a zip file the user picks.
     /// </summary>
-    internal class SerializedZipTransferMethod : ITransferMethod
+    internal class SerializedZipTransferMethod : TransferMethodBase
     {
-        private static readonly log4net.ILog LogWriter = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-
         internal const string ArchiveEntryName = "SynchArchive.bin";
 
-        private readonly string _packageTempLocation;
-        private string _source;
-        private string _destination;
-
         public SerializedZipTransferMethod(string packageTempLocation)
+            : base(packageTempLocation)
         {
-            _packageTempLocation = packageTempLocation;
         }
 
-        public event SyncManager.SynchManagerProgressEventHandler SynchProgressUpdate;
-
-        public List<SyncDataType> DataTypeCapabilities
-        {
-            get { return new List<SyncDataType> { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.Filters, SyncDataType.Settings }; }
-        }
-
-        public string Label
+        public override string Label
         {
             get { return "Sync package file (.zip)"; }
         }
 
-        public SyncTransferMethod Type
+        public override SyncTransferMethod Type
         {
             get { return SyncTransferMethod.SerializedZip; }
         }
 
-        public string PackageTempLocation
-        {
-            get { return _packageTempLocation; }
-        }
-
-        public void SetSource(string source)
-        {
-            _source = source;
-        }
-
-        public void SetDestination(string destination)
-        {
-            _destination = destination;
-        }
-
-        public bool SendSynchArchive(SynchArchive synchArchive)
+        public override bool SendSynchArchive(SynchArchive synchArchive)
         {
             var tempFile = Path.Combine(_packageTempLocation, Guid.NewGuid().ToString("N") + ".bin");
             try
@@ -93,7 +65,7 @@ namespace Core.SyncLogic
             }
         }
 
-        public SynchArchive ReceiveSynchArchive()
+        public override SynchArchive ReceiveSynchArchive()
         {
             var tempFile = Path.Combine(_packageTempLocation, Guid.NewGuid().ToString("N") + ".bin");
             try
@@ -130,14 +102,6 @@ namespace Core.SyncLogic
                 {
                     File.Delete(tempFile);
                 }
-            }
-        }
-
-        private void RaiseProgress(int percentComplete, string message)
-        {
-            if (SynchProgressUpdate != null)
-            {
-                SynchProgressUpdate(percentComplete, message);
             }
         }
     }
