@@ -121,14 +121,18 @@ namespace ApiServer
                     {
                         continue;
                     }
+                    var matched = false;
                     foreach (var genre in Genres)
                     {
-                        if (genre.Key.Equals(value, StringComparison.OrdinalIgnoreCase) || genre.Value.Equals(value, StringComparison.OrdinalIgnoreCase))
+                        // The program asks by its common genre name ("Drum and Bass" for the store's "Drum & Bass").
+                        if (genre.Key.Equals(value, StringComparison.OrdinalIgnoreCase) || genre.Value.Equals(value, StringComparison.OrdinalIgnoreCase)
+                            || genre.Key.Replace("&", "and").Equals(value, StringComparison.OrdinalIgnoreCase))
                         {
                             result.Add(genre.Key);
+                            matched = true;
                         }
                     }
-                    if (!Genres.ContainsKey(value) && !Genres.ContainsValue(value))
+                    if (!matched)
                     {
                         // An unknown genre matches nothing rather than everything.
                         result.Add(value);
