@@ -309,8 +309,8 @@ namespace Sollavan
 			AddPage(Tabs, "DJ charts", djPanel, NewButton("Get tracks from charts", GetDJChartsButtonClick));
 
 			// More by
-			MoreByArtistRadio = new RadioButton { Text = "Artists", Checked = true, Location = new Point(10, 8), AutoSize = true };
-			MoreByLabelRadio = new RadioButton { Text = "Labels", Location = new Point(90, 8), AutoSize = true };
+			MoreByArtistRadio = new RadioButton { Text = "Artists", Checked = true, Location = new Point(10, 8), Size = new Size(75, 20) };
+			MoreByLabelRadio = new RadioButton { Text = "Labels", Location = new Point(90, 8), Size = new Size(75, 20) };
 			MoreByOrderCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(170, 6), Width = 130 };
 			var loadButton = NewButton("Show", LoadMoreByButtonClick);
 			loadButton.Location = new Point(310, 4);
