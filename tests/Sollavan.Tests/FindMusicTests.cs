@@ -102,7 +102,8 @@ namespace Sollavan.Tests
             var popular = logic.GetPlaylistArray().Count - chart;
             Assert.True(popular > 0);
 
-            var djChart = Assert.Single(logic.GetDJChartOptions(new List<string> { "Drum & Bass" }));
+            // Asked by the genre name the Get Music window offers ("Drum and Bass"), not the store's.
+            var djChart = Assert.Single(logic.GetDJChartOptions(new List<string> { GenreManager.GetNormalisedGenreKey("Drum & Bass") }));
             Assert.Equal("DJ Lyra Quinn Rollers", djChart);
             logic.GetTracksFromCharts(new List<string> { (string)djChart });
             TestApp.WaitForJobs();
