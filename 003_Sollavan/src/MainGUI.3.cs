@@ -193,7 +193,7 @@ namespace Sollavan
                     shortenedMessage = message.Substring(0, 62);
                 }
                 // ReSharper disable once AssignNullToNotNullAttribute
-                notifyIcon.Icon = new Icon(Path.GetFullPath(@"Resources\Sollavan.ico"));
+                notifyIcon.Icon = new Icon(Path.GetFullPath(Path.Combine("Resources", "Sollavan.ico")));
                 notifyIcon.Text = shortenedMessage;
                 notifyIcon.Visible = true;
                 notifyIcon.BalloonTipTitle = "Sollavan";
@@ -211,8 +211,18 @@ namespace Sollavan
         }
 
 
+        private delegate void UpdateGUIForApplicationExitCallback();
         public void UpdateGUIForApplicationExit()
         {
+            // Raised from the update download job's thread. Application.Exit runs the closing
+            // handlers on the thread that calls it, and their messages wait for the UI thread, so
+            // the exit is run there.
+            if (InvokeRequired)
+            {
+                UpdateGUIForApplicationExitCallback d = UpdateGUIForApplicationExit;
+                Invoke(d, new object[] { });
+                return;
+            }
             ExitApplication();
         }
 
