@@ -16,7 +16,7 @@ namespace Sollavan
 		private readonly string _previousVersion;
 
 		private Label HeadingLabel;
-		private TextBox WhatsNewText;
+		private RichTextBox WhatsNewText;
 		private Button OkButton;
 
 		public WhatsNewGUI(string text, string previousVersion)
@@ -33,7 +33,11 @@ namespace Sollavan
 			HeadingLabel.Text = string.IsNullOrEmpty(_previousVersion)
 				? "What's new in version " + ApplicationLogic.GetCodeVersion()
 				: "What's new since version " + _previousVersion;
-			WhatsNewText.Text = (_text ?? "").Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+			// The text comes from WhatsNew.rtf beside the program, so it is shown as rich text.
+			if ((_text ?? "").TrimStart().StartsWith(@"{\rtf"))
+				WhatsNewText.Rtf = _text;
+			else
+				WhatsNewText.Text = (_text ?? "").Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
 			WhatsNewText.Select(0, 0);
 		}
 
@@ -45,7 +49,7 @@ namespace Sollavan
 		private void InitializeComponent()
 		{
 			HeadingLabel = new Label { Location = new Point(12, 12), AutoSize = true, Font = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Bold) };
-			WhatsNewText = new TextBox { Location = new Point(12, 38), Size = new Size(460, 300), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+			WhatsNewText = new RichTextBox { Location = new Point(12, 38), Size = new Size(460, 300), ReadOnly = true, ScrollBars = RichTextBoxScrollBars.Vertical };
 			OkButton = new Button { Text = "Ok", Location = new Point(397, 348), Size = new Size(75, 23) };
 			OkButton.Click += OkButtonClick;
 
