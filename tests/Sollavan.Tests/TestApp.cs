@@ -140,8 +140,10 @@ namespace Sollavan.Tests
 
         /// <param name="restServiceRootUrl">Loopback URL of a server the test runs, or null.</param>
         /// <param name="postStartup">Run DoPostStartupTasks (which also loads the lists) and wait for it.</param>
-        public TestApp(string restServiceRootUrl = null, bool postStartup = true)
+        /// <param name="player">The player to start with instead of Player (e.g. the program's own).</param>
+        public TestApp(string restServiceRootUrl = null, bool postStartup = true, Core.MediaPlayer.MediaPlayer player = null)
         {
+            var mediaPlayer = player ?? Player;
             Env = new TestEnvironmentSettings(Root, restServiceRootUrl);
             foreach (var dir in new[] { Env.TempFolderPath, Env.ApplicationDataPath, Env.ApplicationInstallPath, Env.ApplicationReportPath })
             {
@@ -149,7 +151,7 @@ namespace Sollavan.Tests
             }
             WaitForJobs();
 
-            Logic = new ApplicationLogic((l, message) => { }, Env, Player, null, false);
+            Logic = new ApplicationLogic((l, message) => { }, Env, mediaPlayer, null, false);
             Logic.ShowMessageEvent += (title, text, type, buttons) => { lock (Messages) Messages.Add(title + ": " + text); return MessageResult.Ok; };
             // MainGUI plays the next track when ApplicationLogic's play-next timer fires.
             Logic.PlayNextTrackEvent += () =>
@@ -164,8 +166,8 @@ namespace Sollavan.Tests
                     Logic.PlayNextShortlistTrack();
                 }
             };
-            Player.ErrorEvent += Logic.MediaPlayerErrorHandler;
-            Logic.SetContinuousPlay(Player, true);
+            mediaPlayer.ErrorEvent += Logic.MediaPlayerErrorHandler;
+            Logic.SetContinuousPlay(mediaPlayer, true);
 
             if (postStartup)
             {
