@@ -13,7 +13,7 @@ namespace Sollavan.Tests
 {
     /// <summary>
     /// The program's start (issue 7): its player stand-in, ApplicationLogic built over the program's
-    /// own EnvironmentSettings against the API stand-in, the update check, exit and debug logging.
+    /// own EnvironmentSettings against the API stand-in, the update check and debug logging.
     /// </summary>
     [Collection(TestApp.Collection)]
     public class StartTests : IDisposable
@@ -22,7 +22,6 @@ namespace Sollavan.Tests
         private readonly string _home = Path.Combine(Path.GetTempPath(), "sollavan-start-" + Guid.NewGuid().ToString("N"));
         private readonly string _oldHome = Environment.GetEnvironmentVariable("HOME");
         private readonly string _oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        private readonly List<string> _messages = new List<string>();
 
         public StartTests()
         {
@@ -39,6 +38,8 @@ namespace Sollavan.Tests
             Environment.SetEnvironmentVariable("HOME", _oldHome);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldDataHome);
             ApiUtils.RestServiceRootUrl = ApiUtils.DefaultRestServiceRootUrl;
+            // Debug mode set every logger's level; the next TestApp configures logging afresh.
+            LogManager.ResetConfiguration();
             try { Directory.Delete(_home, true); } catch (Exception) { }
         }
 
@@ -63,11 +64,7 @@ namespace Sollavan.Tests
             set("_applicationInstallPath", Path.GetDirectoryName(new Uri(typeof(EnvironmentSettings).Assembly.CodeBase).LocalPath));
             TestApp.WaitForJobs();
             var logic = new ApplicationLogic((l, message) => { }, env, new FakeMediaPlayer(), null, debugMode);
-            logic.ShowMessageEvent += (title, text, type, buttons) =>
-            {
-                lock (_messages) _messages.Add(title);
-                return title == "Feedback" ? MessageResult.No : MessageResult.Yes;
-            };
+            logic.ShowMessageEvent += (title, text, type, buttons) => MessageResult.Yes;
             return logic;
         }
 
@@ -77,7 +74,7 @@ namespace Sollavan.Tests
             var played = new List<string>();
             var player = new SimulatedMediaPlayer();
             player.DebugEvent += message => { lock (played) played.Add(message); };
-            var app = new TestApp(_server.RestRootUrl, true, player);
+            var app = new TestApp(_server.RestRootUrl, true, null, player);
             try
             {
                 app.Logic.SetPreferredDatasourceGenres(new List<string> { _server.StoreName }, new List<string> { "House" });
@@ -99,7 +96,7 @@ namespace Sollavan.Tests
         }
 
         [Fact]
-        public void StartStoresTheServedStoreConfigAndExitKeepsOnlyUnlistenedTracksForTheNextStart()
+        public void StartStoresTheServedStoreConfigAndTheNextStartLoadsTheLists()
         {
             var logic = Start(false);
             Assert.True(File.Exists(Path.Combine(DataPath, "sollavan.s3db")));
@@ -110,17 +107,13 @@ namespace Sollavan.Tests
             logic.SetPreferredDatasourceGenres(new List<string> { _server.StoreName }, new List<string> { "House" });
             logic.GetLatestTracks(7);
             TestApp.WaitForJobs();
-            var tracks = logic.GetPlaylistArray().ToList();
-            logic.MarkPlaylistTrackAsListened(tracks[0], false, DateTime.Now);
-
-            Assert.True(logic.CloseApplication());
-            Assert.Equal(new[] { "Feedback", "Confirm" }, _messages);
+            var tracks = logic.GetPlaylistArray().Select(t => t.PreviewURL).ToList();
+            Assert.NotEmpty(tracks);
 
             logic = Start(false);
             logic.DoPostStartupTasks();
             TestApp.WaitForJobs();
-            Assert.True(logic.HasApplicationRunBefore());
-            Assert.Equal(tracks.Skip(1).Select(t => t.PreviewURL), logic.GetPlaylistArray().Select(t => t.PreviewURL));
+            Assert.Equal(tracks, logic.GetPlaylistArray().Select(t => t.PreviewURL));
         }
 
         [Fact]

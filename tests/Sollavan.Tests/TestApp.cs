@@ -72,13 +72,16 @@ namespace Sollavan.Tests
 
     /// <summary>
     /// Player for tests only: Play starts the set URL and raises Playing as the real player does;
-    /// EndPreview raises Ended, which is what ApplicationLogic's continuous play listens for.
+    /// a skip past the end of the 30 s preview, or EndPreview, raises Ended, which is what
+    /// ApplicationLogic's continuous play listens for.
     /// </summary>
     public class FakeMediaPlayer : Core.MediaPlayer.MediaPlayer
     {
+        public const double Duration = 30;
         private readonly List<string> _played = new List<string>();
         private MediaPlayerPlayState _state = MediaPlayerPlayState.Ready;
         private string _url;
+        private double _position;
 
         /// <summary>
         /// Every URL that was played, in order.
@@ -93,17 +96,27 @@ namespace Sollavan.Tests
 
         public override object GetPlayerObject() { return this; }
         public override MediaPlayerPlayState GetPlayState() { return _state; }
-        public override double GetDurationOfCurrentMedia() { return 120; }
-        public override double GetCurrentMediaPosition() { return 0; }
-        public override void SetCurrentMediaPosition(double position) { }
+        public override double GetDurationOfCurrentMedia() { return Duration; }
+        public override double GetCurrentMediaPosition() { return _position; }
+        public override void SetCurrentMediaPosition(double position) { _position = position; }
         public override int GetMediaVolume() { return 100; }
         public override void SetMediaVolume(int volume) { }
-        public override void SkipForwardBySeconds(double secondsToSkip) { }
         public override void SetMediaUrl(string url) { _url = url; }
+
+        public override void SkipForwardBySeconds(double secondsToSkip)
+        {
+            _position += secondsToSkip;
+            RaisePositionChangedEvent();
+            if (_position >= Duration && _state == MediaPlayerPlayState.Playing)
+            {
+                EndPreview();
+            }
+        }
 
         public override void Play()
         {
             lock (_played) _played.Add(_url);
+            _position = 0;
             _state = MediaPlayerPlayState.Playing;
             RaisePlayStateChangedEvent(_state);
         }
@@ -129,7 +142,7 @@ namespace Sollavan.Tests
     {
         public const string Collection = "ApplicationLogic";
 
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "sollavan-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root;
         public readonly TestEnvironmentSettings Env;
         public readonly FakeMediaPlayer Player = new FakeMediaPlayer();
         public readonly ApplicationLogic Logic;
@@ -137,22 +150,37 @@ namespace Sollavan.Tests
         /// Messages ApplicationLogic asked the GUI to show (title: text).
         /// </summary>
         public readonly List<string> Messages = new List<string>();
+        /// <summary>
+        /// The answer to a Yes/No question by its title (Yes to all by default); other messages
+        /// are answered Ok.
+        /// </summary>
+        public Func<string, MessageResult> Answer = title => MessageResult.Yes;
 
         /// <param name="restServiceRootUrl">Loopback URL of a server the test runs, or null.</param>
         /// <param name="postStartup">Run DoPostStartupTasks (which also loads the lists) and wait for it.</param>
+        /// <param name="root">The data folder of an earlier TestApp, to start the program again over
+        /// its data (the first Dispose of either deletes the folder).</param>
         /// <param name="player">The player to start with instead of Player (e.g. the program's own).</param>
-        public TestApp(string restServiceRootUrl = null, bool postStartup = true, Core.MediaPlayer.MediaPlayer player = null)
+        public TestApp(string restServiceRootUrl = null, bool postStartup = true, string root = null, Core.MediaPlayer.MediaPlayer player = null)
         {
             var mediaPlayer = player ?? Player;
+            Root = root ?? Path.Combine(Path.GetTempPath(), "sollavan-test-" + Guid.NewGuid().ToString("N"));
             Env = new TestEnvironmentSettings(Root, restServiceRootUrl);
             foreach (var dir in new[] { Env.TempFolderPath, Env.ApplicationDataPath, Env.ApplicationInstallPath, Env.ApplicationReportPath })
             {
                 Directory.CreateDirectory(dir);
             }
+            // Setup reads its log4net configuration from the install folder: errors go to Log.
+            File.WriteAllText(Path.Combine(Env.ApplicationInstallPath, "core.logging.xml"),
+                "<log4net><appender name=\"File\" type=\"log4net.Appender.FileAppender\">" +
+                "<file type=\"log4net.Util.PatternString\" value=\"%property{LoggingPath}/sollavan.log\" />" +
+                "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%-5level %logger - %message%newline\" /></layout>" +
+                "</appender><root><level value=\"WARN\" /><appender-ref ref=\"File\" /></root></log4net>");
             WaitForJobs();
 
             Logic = new ApplicationLogic((l, message) => { }, Env, mediaPlayer, null, false);
-            Logic.ShowMessageEvent += (title, text, type, buttons) => { lock (Messages) Messages.Add(title + ": " + text); return MessageResult.Ok; };
+            Logic.ShowMessageEvent += (title, text, type, buttons) => { lock (Messages) Messages.Add(title + ": " + text);
+                return buttons == MessageButtons.YesNo || buttons == MessageButtons.YesNoCancel ? Answer(title) : MessageResult.Ok; };
             // MainGUI plays the next track when ApplicationLogic's play-next timer fires.
             Logic.PlayNextTrackEvent += () =>
             {
@@ -220,6 +248,26 @@ namespace Sollavan.Tests
         }
 
         /// <summary>
+        /// What was logged at WARN and above so far.
+        /// </summary>
+        public string Log
+        {
+            get
+            {
+                var path = Path.Combine(Env.ApplicationDataPath, "logs", "sollavan.log");
+                if (!File.Exists(path))
+                {
+                    return "";
+                }
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var reader = new StreamReader(stream))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+        }
+
+        /// <summary>
         /// A local port nothing listens on.
         /// </summary>
         public static int FreePort()
@@ -235,6 +283,67 @@ namespace Sollavan.Tests
         {
             try { WaitForJobs(); } catch (TimeoutException) { }
             try { Directory.Delete(Root, true); } catch (Exception) { }
+        }
+    }
+
+    /// <summary>
+    /// A loopback HTTP server for a test: every request is answered by the handler given
+    /// (request path and query → body bytes, or null for 404). Requests are counted in Hits.
+    /// </summary>
+    public class TestHttpServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly Func<HttpListenerRequest, byte[]> _handler;
+        public readonly string BaseUrl = "http://127.0.0.1:" + TestApp.FreePort() + "/";
+        public int Hits;
+
+        public TestHttpServer(Func<HttpListenerRequest, byte[]> handler)
+        {
+            _handler = handler;
+            _listener.Prefixes.Add(BaseUrl);
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        private void Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = _listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                Interlocked.Increment(ref Hits);
+                byte[] body = null;
+                try
+                {
+                    body = _handler(context.Request);
+                }
+                catch (Exception)
+                {
+                    context.Response.StatusCode = 500;
+                }
+                if (body == null && context.Response.StatusCode == 200)
+                {
+                    context.Response.StatusCode = 404;
+                }
+                if (body != null)
+                {
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                }
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            try { _listener.Stop(); _listener.Close(); } catch (Exception) { }
         }
     }
 }
