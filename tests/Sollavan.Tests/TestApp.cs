@@ -160,8 +160,10 @@ namespace Sollavan.Tests
         /// <param name="postStartup">Run DoPostStartupTasks (which also loads the lists) and wait for it.</param>
         /// <param name="root">The data folder of an earlier TestApp, to start the program again over
         /// its data (the first Dispose of either deletes the folder).</param>
-        public TestApp(string restServiceRootUrl = null, bool postStartup = true, string root = null)
+        /// <param name="player">The player to start with instead of Player (e.g. the program's own).</param>
+        public TestApp(string restServiceRootUrl = null, bool postStartup = true, string root = null, Core.MediaPlayer.MediaPlayer player = null)
         {
+            var mediaPlayer = player ?? Player;
             Root = root ?? Path.Combine(Path.GetTempPath(), "sollavan-test-" + Guid.NewGuid().ToString("N"));
             Env = new TestEnvironmentSettings(Root, restServiceRootUrl);
             foreach (var dir in new[] { Env.TempFolderPath, Env.ApplicationDataPath, Env.ApplicationInstallPath, Env.ApplicationReportPath })
@@ -176,7 +178,7 @@ namespace Sollavan.Tests
                 "</appender><root><level value=\"WARN\" /><appender-ref ref=\"File\" /></root></log4net>");
             WaitForJobs();
 
-            Logic = new ApplicationLogic((l, message) => { }, Env, Player, null, false);
+            Logic = new ApplicationLogic((l, message) => { }, Env, mediaPlayer, null, false);
             Logic.ShowMessageEvent += (title, text, type, buttons) => { lock (Messages) Messages.Add(title + ": " + text);
                 return buttons == MessageButtons.YesNo || buttons == MessageButtons.YesNoCancel ? Answer(title) : MessageResult.Ok; };
             // MainGUI plays the next track when ApplicationLogic's play-next timer fires.
@@ -192,8 +194,8 @@ namespace Sollavan.Tests
                     Logic.PlayNextShortlistTrack();
                 }
             };
-            Player.ErrorEvent += Logic.MediaPlayerErrorHandler;
-            Logic.SetContinuousPlay(Player, true);
+            mediaPlayer.ErrorEvent += Logic.MediaPlayerErrorHandler;
+            Logic.SetContinuousPlay(mediaPlayer, true);
 
             if (postStartup)
             {
