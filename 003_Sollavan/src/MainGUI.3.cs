@@ -193,7 +193,7 @@ namespace Sollavan
                     shortenedMessage = message.Substring(0, 62);
                 }
                 // ReSharper disable once AssignNullToNotNullAttribute
-                notifyIcon.Icon = new Icon(Path.GetFullPath(Path.Combine("Resources", "Sollavan.ico")));
+                notifyIcon.Icon = new Icon(Path.GetFullPath(@"Resources\Sollavan.ico"));
                 notifyIcon.Text = shortenedMessage;
                 notifyIcon.Visible = true;
                 notifyIcon.BalloonTipTitle = "Sollavan";
