@@ -727,8 +727,8 @@ namespace Core
     }
 
     /// <summary>
-    /// Sets the repository threshold and every current logger's level. Loggers created later pick
-    /// up only the repository threshold.
+    /// Sets the repository threshold, the root level and every current logger's level, so loggers
+    /// created later inherit the level from the root.
     /// </summary>
     public void SetDebugging(bool debuggingMode)
     {
@@ -743,6 +743,7 @@ namespace Core
       {
         repo.Threshold = repo.LevelMap[loggingLevel];
         var hier = (Hierarchy)repo;
+        hier.Root.Level = hier.LevelMap[loggingLevel];
         foreach (var log in hier.GetCurrentLoggers())
         {
           ((Logger)log).Level = hier.LevelMap[loggingLevel];
