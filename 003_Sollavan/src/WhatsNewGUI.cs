@@ -7,8 +7,8 @@ using Core.Analytics;
 namespace Sollavan
 {
 	/// <summary>
-	/// Shows the release notes text; the heading names the version the user came from when
-	/// there was one.
+	/// Shows the release notes (the WhatsNew.rtf file, so RTF; plain text is shown as it is); the
+	/// heading names the version the user came from when there was one.
 	/// </summary>
 	public class WhatsNewGUI : Form
 	{
@@ -16,7 +16,7 @@ namespace Sollavan
 		private readonly string _previousVersion;
 
 		private Label HeadingLabel;
-		private TextBox WhatsNewText;
+		private RichTextBox WhatsNewText;
 		private Button OkButton;
 
 		public WhatsNewGUI(string text, string previousVersion)
@@ -33,7 +33,15 @@ namespace Sollavan
 			HeadingLabel.Text = string.IsNullOrEmpty(_previousVersion)
 				? "What's new in version " + ApplicationLogic.GetCodeVersion()
 				: "What's new since version " + _previousVersion;
-			WhatsNewText.Text = (_text ?? "").Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+			var text = _text ?? "";
+			if (text.TrimStart().StartsWith(@"{\rtf", StringComparison.Ordinal))
+			{
+				WhatsNewText.Rtf = text;
+			}
+			else
+			{
+				WhatsNewText.Text = text.Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+			}
 			WhatsNewText.Select(0, 0);
 		}
 
@@ -45,7 +53,7 @@ namespace Sollavan
 		private void InitializeComponent()
 		{
 			HeadingLabel = new Label { Location = new Point(12, 12), AutoSize = true, Font = new Font("Microsoft Sans Serif", 9.75f, FontStyle.Bold) };
-			WhatsNewText = new TextBox { Location = new Point(12, 38), Size = new Size(460, 300), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+			WhatsNewText = new RichTextBox { Location = new Point(12, 38), Size = new Size(460, 300), ReadOnly = true, ScrollBars = RichTextBoxScrollBars.Vertical };
 			OkButton = new Button { Text = "Ok", Location = new Point(397, 348), Size = new Size(75, 23) };
 			OkButton.Click += OkButtonClick;
 
