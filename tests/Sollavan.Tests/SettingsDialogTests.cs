@@ -10,6 +10,9 @@ using ApiServer;
 using APICommon.Common;
 using Core;
 using Core.Audio;
+using log4net;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using NAudio.Wave;
 using Xunit;
 
@@ -224,6 +227,28 @@ namespace Sollavan.Tests
 			TestApp.WaitForJobs();
 			Assert.Contains("Database replaced, please restart Sollavan.", lines);
 			Assert.Equal(fixData, File.ReadAllBytes(Path.Combine(_app.Env.ApplicationDataPath, "sollavan.s3db")));
+		}
+
+		[Fact]
+		public void DebugModeReachesLoggersCreatedAfterTheSwitch()
+		{
+			_app = new TestApp(null, false);
+			log4net.Config.BasicConfigurator.Configure(new log4net.Appender.MemoryAppender());
+			try
+			{
+				// As core.logging.xml sets it.
+				((Hierarchy)LogManager.GetRepository()).Root.Level = Level.Info;
+
+				_app.Logic.SetDebugging(true);
+				Assert.True(LogManager.GetLogger("Sollavan.Tests.CreatedAfterDebugOn").IsDebugEnabled);
+
+				_app.Logic.SetDebugging(false);
+				Assert.False(LogManager.GetLogger("Sollavan.Tests.CreatedAfterDebugOff").IsDebugEnabled);
+			}
+			finally
+			{
+				LogManager.ResetConfiguration();
+			}
 		}
 	}
 }
