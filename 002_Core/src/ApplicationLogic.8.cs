@@ -409,8 +409,8 @@ namespace Core
         else
         {
           ClearSollavanLoginIfNoLongerConnectedToThirdParty();
-          // ErrorCode is compared with Equals on the instance, so it must not be null here.
-          var errorMessage = loginResult.ErrorCode.Equals("MissingEmail") ? "Email address is required for a Sollavan account.\n\nPlease try again and grant the appropriate permissions." : "Please try again.";
+          // Only the missing-email failure sets an ErrorCode; the others leave it null.
+          var errorMessage = "MissingEmail".Equals(loginResult.ErrorCode) ? "Email address is required for a Sollavan account.\n\nPlease try again and grant the appropriate permissions." : "Please try again.";
           RaiseShowMessageEvent("Login failed", string.Format("Facebook login failed.\n{0}", errorMessage), MessageType.Exclamation, MessageButtons.Ok);
           return false;
         }

@@ -140,6 +140,21 @@ namespace Sollavan.Tests
         }
 
         [Fact]
+        public void FacebookRedirectFromTheWebDialogIsProcessed()
+        {
+            using (var app = new TestApp(_server.RestRootUrl))
+            {
+                // WebDialogGUI hands LoginToFacebook the whole URL it reached, token in the fragment.
+                var loginUrl = app.Logic.GetWebDialogSpec(Core.WebDialog.WebDialogActions.FacebookLogin).URL;
+                var state = System.Text.RegularExpressions.Regex.Match(loginUrl, "state=([^&]+)").Groups[1].Value;
+                Assert.False(app.Logic.LoginToFacebook(FacebookManager.RedirectUrl + "#access_token=t0k&expires_in=3600&state=" + state));
+
+                // The stand-in has no Facebook profile to fetch, so the login is refused with the message.
+                Assert.Contains("Login failed: Facebook login failed.\nPlease try again.", app.Messages);
+            }
+        }
+
+        [Fact]
         public void AutoSyncPassesAShortlistAddToTheProfilesOtherInstance()
         {
             using (var receiver = new TestApp(_server.RestRootUrl))

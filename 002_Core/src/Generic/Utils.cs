@@ -176,8 +176,9 @@ namespace Core.Generic
         }
 
         /// <summary>
-        /// Splits "a=1&amp;b=2" (a leading "?" or "#" is ignored) into names and values. Values
-        /// are left as they are unless urlDecode is set.
+        /// Splits "a=1&amp;b=2" (a leading "?" or "#" is ignored, and of a whole URL only the query
+        /// and fragment are read) into names and values. Values are left as they are unless
+        /// urlDecode is set.
         /// </summary>
         public static NameValueCollection ParseQueryString(string queryString, bool urlDecode = false)
         {
@@ -185,6 +186,13 @@ namespace Core.Generic
             if (string.IsNullOrEmpty(queryString))
             {
                 return result;
+            }
+            // A whole URL (the web dialog hands over the page it reached) is read from its query
+            // and fragment.
+            if (System.Text.RegularExpressions.Regex.IsMatch(queryString, "^[A-Za-z][A-Za-z0-9+.-]*://"))
+            {
+                var start = queryString.IndexOfAny(new[] { '?', '#' });
+                queryString = start < 0 ? "" : queryString.Substring(start + 1).Replace('#', '&');
             }
 
             foreach (var pair in queryString.TrimStart('?', '#').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
