@@ -136,10 +136,20 @@ namespace Core
             {
                 OpenDatabase();
             }
-            catch (Mono.Data.Sqlite.SqliteException ex)
+            catch (Mono.Data.Sqlite.SqliteException ex) when (ex.ErrorCode == Mono.Data.Sqlite.SQLiteErrorCode.Corrupt)
             {
-                // A broken file surfaces again on the first load, where the caller decides to reset
+                // A corrupt file surfaces again on the first load, where the caller decides to reset
                 LogWriter.Error("[" + _name + "] Failed opening database [" + _dbPath + "]", ex);
+            }
+            catch (Exception ex)
+            {
+                // Any other failure leaves the program without its stored data: IsInitialised stays
+                // false, so the window reports it and offers Apply fix, while calls go to an empty
+                // database in memory.
+                LogWriter.Error("[" + _name + "] Failed opening database [" + _dbPath + "], using an empty one in memory", ex);
+                _database = new SqliteDatabaseManager(":memory:");
+                CreateSchema();
+                IsInitialised = false;
             }
         }
 
