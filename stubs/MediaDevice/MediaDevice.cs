@@ -50,6 +50,10 @@ namespace MediaDevice
         private DeviceState _state = DeviceState.Ready;
 
         public event DeviceStateChangedHandler StateChanged;
+        /// <summary>
+        /// Raised when the position is set (a seek or skip), as the host's PositionChange is; the
+        /// clock advancing during play raises none (the program restarts its fast listen countdown on it).
+        /// </summary>
         public event Action PositionChanged;
         public event Action BufferingStarted;
         public event Action BufferingFinished;
@@ -314,7 +318,6 @@ namespace MediaDevice
                     ended = true;
                 }
             }
-            RaisePositionChanged();
             if (ended)
             {
                 SetState(DeviceState.Ended);
