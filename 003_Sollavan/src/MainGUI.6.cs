@@ -104,6 +104,9 @@ namespace Sollavan
 
             CatchUpTimer = new Timer(components) { Interval = CatchUpIntervalMilliseconds };
             CatchUpTimer.Tick += CatchUpTimerTick;
+
+            // The two "ignore when skipping" boxes show the stored settings.
+            UpdateSkipArtistLabelCheckboxState();
         }
 
         #region Event handlers
