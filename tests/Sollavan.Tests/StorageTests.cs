@@ -50,6 +50,18 @@ namespace Sollavan.Tests
         }
 
         [Fact]
+        public void ADatabaseThatCannotBeOpenedLeavesStorageUninitialisedButWorking()
+        {
+            Directory.CreateDirectory(_dbPath);
+
+            var storage = Open();
+
+            Assert.False(DataAccessManager.IsInitialised);
+            Assert.NotNull(storage.LoadApplicationSettings());
+            Assert.True(storage.AddTracksToList(new List<DLL_Track> { Track("A", "One") }, TrackListType.Playlist));
+        }
+
+        [Fact]
         public void TrackListIsPersistedAndReloadedWithItsListenedState()
         {
             var first = Open();
