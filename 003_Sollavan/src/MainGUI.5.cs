@@ -7,7 +7,6 @@ using Core;
 using Core.Notifications;
 using Core.WebDialog;
 using Sollavan.Properties;
-using VIBlend.WinForms.Controls;
 using NAudio.Wave;
 using System.Drawing.Text;
 using Microsoft.AppCenter;
