@@ -11,48 +11,8 @@ namespace Sollavan.Tests
 {
     public class TrackListTests : IDisposable
     {
-        /// <summary>
-        /// Player that only remembers what it was told to play and lets the test end a preview.
-        /// </summary>
-        private class FakePlayer : IMediaPlayer
-        {
-            public readonly List<string> Played = new List<string>();
-            private string _url;
-            private MediaPlayerPlayState _state = MediaPlayerPlayState.Ready;
-
-            public event PositionChangedEventHandler PositionChangedEvent;
-            public event BufferingStartedEventHandler BufferingStartedEvent;
-            public event BufferingFinishedEventHandler BufferingFinishedEvent;
-            public event PlayStateChangedEventHandler PlayStateChangedEvent;
-            public event PositionChangedEventHandler PlaybackInfoChangedEvent;
-            public event Core.MediaPlayer.ErrorEventHandler ErrorEvent;
-            public event DebugEventHandler DebugEvent;
-
-            public void EndPreview()
-            {
-                _state = MediaPlayerPlayState.Ended;
-                PlayStateChangedEvent?.Invoke(_state);
-            }
-
-            public object GetPlayerObject() { return this; }
-            public MediaPlayerPlayState GetPlayState() { return _state; }
-            public double GetDurationOfCurrentMedia() { return 120; }
-            public double GetCurrentMediaPosition() { return 0; }
-            public void SetCurrentMediaPosition(double position) { }
-            public int GetMediaVolume() { return 100; }
-            public void SetMediaVolume(int volume) { }
-            public void SkipForwardBySeconds(double secondsToSkip) { }
-            public void SetMediaUrl(string url) { _url = url; }
-            public void Play() { Played.Add(_url); _state = MediaPlayerPlayState.Playing; }
-            public void Stop() { _state = MediaPlayerPlayState.Ready; }
-            public void UnloadMedia() { }
-            public void NativeMediaPlayerErrorEvent(object sender, EventArgs e) { }
-            public void RemovePositionChangeHandler() { }
-            public void RemovePlayStateChangeHandler() { }
-        }
-
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "tracklist-" + Guid.NewGuid().ToString("N"));
-        private readonly FakePlayer _player = new FakePlayer();
+        private readonly FakeMediaPlayer _player = new FakeMediaPlayer();
         private readonly DataAccessManager _data;
         private readonly TrackListManager _playlist;
 
