@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
 using Core;
@@ -16,11 +13,11 @@ namespace Sollavan.Tests
 {
     /// <summary>
     /// Datasources built from a configuration, fetching pages the test serves on a loopback
-    /// HttpListener.
+    /// TestHttpServer.
     /// </summary>
     public class DatasourceTests : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly TestHttpServer _server;
         private readonly Dictionary<string, string> _pages = new Dictionary<string, string>();
         private readonly List<string> _requested = new List<string>();
         private readonly string _root;
@@ -28,37 +25,21 @@ namespace Sollavan.Tests
 
         public DatasourceTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _root = "http://127.0.0.1:" + port + "/";
-            _listener.Prefixes.Add(_root);
-            _listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-            ConfigurationHelper.sConfigurationPath = Path.Combine(Path.GetTempPath(), "sollavan-tests-" + port);
+            _server = new TestHttpServer(request =>
+            {
+                var key = request.Url.PathAndQuery;
+                string page;
+                lock (_pages) { _requested.Add(key); _pages.TryGetValue(key, out page); }
+                return page == null ? null : Encoding.UTF8.GetBytes(page);
+            });
+            _root = _server.BaseUrl;
+            ConfigurationHelper.sConfigurationPath = Path.Combine(Path.GetTempPath(), "sollavan-tests-" + new Uri(_root).Port);
         }
 
         public void Dispose()
         {
-            _listener.Close();
+            _server.Dispose();
             ConfigurationHelper.sConfigurationPath = _configurationPath;
-        }
-
-        private void Serve()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = _listener.GetContext(); } catch (Exception) { return; }
-                var key = context.Request.Url.PathAndQuery;
-                string page;
-                lock (_pages) { _requested.Add(key); _pages.TryGetValue(key, out page); }
-                var body = Encoding.UTF8.GetBytes(page ?? "");
-                context.Response.StatusCode = page == null ? 404 : 200;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            }
         }
 
         private static T Create<T>(TrackDatasourceConfig config) where T : TrackDatasource
