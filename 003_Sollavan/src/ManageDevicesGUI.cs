@@ -127,8 +127,8 @@ namespace Sollavan
 				return;
 			}
 			var device = (ProfileDevicesDataModel)DevicesListView.SelectedItems[0].Tag;
-			if (MessageBox.Show(this, "Remove this device from your profile?\n\n" + device.PlatformIdentifier + " (last used " + device.LastUsed.ToShortDateString() + ")",
-				"Manage devices", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+			if (GUIHelper.ShowMessageAndGetResponse("Manage devices", "Remove this device from your profile?\n\n" + device.PlatformIdentifier + " (last used " + device.LastUsed.ToShortDateString() + ")",
+				MessageType.Question, MessageButtons.YesNo) != MessageResult.Yes)
 			{
 				return;
 			}
