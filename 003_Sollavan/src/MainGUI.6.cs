@@ -496,17 +496,14 @@ namespace Sollavan
         /// </summary>
         private void UpdateGUIPlaylistItem(string trackId, UpdateTracklistItemType updateType)
         {
-            foreach (ListViewItem item in PlaylistTrackList.Items)
+            var item = FindListItemByTrackId(PlaylistTrackList, trackId);
+            if (item != null)
             {
-                var track = item.Tag as DLL_Track;
-                if (track != null && StringHelper.GetTrackID(track) == trackId)
-                {
-                    bool playing = updateType == UpdateTracklistItemType.Highlight
-                                   || (updateType == UpdateTracklistItemType.UPDATE_LISTENED_PLAYLIST
-                                       && track == _applicationController.GetCurrentPlaylistTrack());
-                    DrawTrackListItem(item, track, playing);
-                    return;
-                }
+                var track = (DLL_Track)item.Tag;
+                bool playing = updateType == UpdateTracklistItemType.Highlight
+                               || (updateType == UpdateTracklistItemType.UPDATE_LISTENED_PLAYLIST
+                                   && track == _applicationController.GetCurrentPlaylistTrack());
+                DrawTrackListItem(item, track, playing);
             }
         }
 
@@ -553,7 +550,6 @@ namespace Sollavan
             {
                 return null;
             }
-            string trackId = null;
             foreach (ListViewItem item in list.Items)
             {
                 if (item.Tag == track)
@@ -561,7 +557,14 @@ namespace Sollavan
                     return item;
                 }
             }
-            trackId = StringHelper.GetTrackID(track);
+            return FindListItemByTrackId(list, StringHelper.GetTrackID(track));
+        }
+
+        /// <summary>
+        /// The first row whose track has the given track ID, or null.
+        /// </summary>
+        private static ListViewItem FindListItemByTrackId(ListView list, string trackId)
+        {
             foreach (ListViewItem item in list.Items)
             {
                 var itemTrack = item.Tag as DLL_Track;
