@@ -9,7 +9,6 @@ using System.Threading;
 using ApiServer;
 using APICommon.Common;
 using Core;
-using Core.Audio;
 using log4net;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
@@ -131,24 +130,6 @@ namespace Sollavan.Tests
 			Assert.Equal("", _app.Logic.GetManagedCredentialsData("SoundeoWeb").Username);
 		}
 
-		/// <summary>
-		/// The program's audio service converts with NAudio; this one does the same for the test.
-		/// </summary>
-		private class NAudioConverter : IAudioService
-		{
-			public void ConvertWavToAiff(string sourcePath, string targetPath)
-			{
-				using (var reader = new WaveFileReader(sourcePath))
-				{
-					AiffFileWriter.CreateAiffFile(targetPath, reader);
-				}
-			}
-
-			public bool ExtractAudioSnippetFromMiddle(string pathToTargetAudioFile, int durationInSeconds) { return false; }
-			public bool SetLocalFile(string filepath) { return false; }
-			public TimeSpan GetDuration() { return TimeSpan.Zero; }
-		}
-
 		[Fact]
 		public void BoughtWavIsConvertedTaggedMovedAndLeavesTheShortlist()
 		{
@@ -157,7 +138,7 @@ namespace Sollavan.Tests
 			_app = new TestApp(null, false);
 			var env = new TestEnvironmentSettings(Path.Combine(_app.Root, "tagging"));
 			Directory.CreateDirectory(env.ApplicationDataPath);
-			var logic = new ApplicationLogic((l, m) => { }, env, new FakeMediaPlayer(), new NAudioConverter(), false);
+			var logic = new ApplicationLogic((l, m) => { }, env, new FakeMediaPlayer(), new NAudioAudioService(), false);
 			logic.DoPostStartupTasks();
 			TestApp.WaitForJobs();
 
