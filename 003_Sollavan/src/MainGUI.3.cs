@@ -211,7 +211,6 @@ namespace Sollavan
         }
 
 
-        private delegate void UpdateGUIForApplicationExitCallback();
         public void UpdateGUIForApplicationExit()
         {
             // Raised from the update download job's thread. Application.Exit runs the closing

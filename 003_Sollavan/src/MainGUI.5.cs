@@ -137,6 +137,8 @@ namespace Sollavan
 
         private delegate void UpdateAutoSyncLocalChangesImageBoxCallback(bool areLocalChanges);
 
+        private delegate void UpdateGUIForApplicationExitCallback();
+
         private delegate void UpdateGUIForPlaylistTrackRemovedCallback(DLL_Track trackRemoved);
 
         private delegate void UpdateGUIForPlaylistTracksRemovedCallback(List<DLL_Track> tracksRemoved);
