@@ -21,7 +21,7 @@ namespace Core
 
         public static string StringArrayToString(string[] values, string separator)
         {
-            return values == null ? "" : string.Join(separator, values);
+            return StringHelper.StringListToString(values, separator);
         }
 
         /// <summary>
