@@ -32,7 +32,7 @@ namespace Core
 
         private static string LoginUrl(string path)
         {
-            return ApiUtils.RestServiceRootUrl.TrimEnd('/') + "/Login" + path;
+            return ApiUtils.ApiUrl("/Login" + path);
         }
 
         /// <summary>

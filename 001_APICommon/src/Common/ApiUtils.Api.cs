@@ -27,7 +27,10 @@ namespace APICommon.Common
         /// </summary>
         public static event GetAccountDevicesEndedEventHandler GetAccountDevicesEndedEvent;
 
-        private static string ApiUrl(string path)
+        /// <summary>
+        /// The full URL of an API path ("/Chat/Send") under RestServiceRootUrl.
+        /// </summary>
+        public static string ApiUrl(string path)
         {
             return RestServiceRootUrl.TrimEnd('/') + path;
         }

@@ -880,7 +880,7 @@ namespace Core.AutoSync
 
         private static TResponse SendRequest<TRequest, TResponse>(string path, TRequest body, int timeoutSeconds)
         {
-            return ApiUtils.SendRestRequest<TRequest, TResponse>(ApiUtils.RestServiceRootUrl.TrimEnd('/') + path, "POST", body, true, false, timeoutSeconds);
+            return ApiUtils.SendRestRequest<TRequest, TResponse>(ApiUtils.ApiUrl(path), "POST", body, true, false, timeoutSeconds);
         }
 
         private static bool TryStart()

@@ -101,7 +101,7 @@ namespace Core.Generic
                 Content = File.ReadAllText(filePath, Encoding.UTF8)
             };
             var response = ApiUtils.SendRestRequest<ApplicationReportRequest, OperationResponse>(
-                ApiUtils.RestServiceRootUrl.TrimEnd('/') + "/ApplicationReport", "POST", request, true, false, 120);
+                ApiUtils.ApiUrl("/ApplicationReport"), "POST", request, true, false, 120);
 
             if (response == null)
             {
@@ -119,7 +119,7 @@ namespace Core.Generic
             try
             {
                 var response = ApiUtils.SendRestRequest<ApplicationFixRequest, ApplicationFixResult>(
-                    ApiUtils.RestServiceRootUrl.TrimEnd('/') + "/ApplicationFix", "POST", new ApplicationFixRequest { Code = code }, true, false, 60);
+                    ApiUtils.ApiUrl("/ApplicationFix"), "POST", new ApplicationFixRequest { Code = code }, true, false, 60);
                 return response ?? new ApplicationFixResult { Successful = false, Message = "Empty response from server" };
             }
             catch (Exception ex)

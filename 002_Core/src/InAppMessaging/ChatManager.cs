@@ -28,7 +28,7 @@ namespace Core.InAppMessaging
 
         private static string ChatUrl(string path)
         {
-            return ApiUtils.RestServiceRootUrl.TrimEnd('/') + "/Chat" + path;
+            return ApiUtils.ApiUrl("/Chat" + path);
         }
 
         /// <summary>
