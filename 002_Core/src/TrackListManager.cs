@@ -206,14 +206,14 @@ namespace Core
                 var loaded = new Dictionary<string, DLL_Track>();
                 foreach (var track in _trackList)
                 {
-                    loaded[MakeKey(track)] = track;
+                    loaded[DataAccessManager.MakeTrackKey(track)] = track;
                 }
                 var tracks = new List<DLL_Track>();
                 foreach (var track in stored)
                 {
                     if (track != null)
                     {
-                        tracks.Add(loaded.TryGetValue(MakeKey(track), out var held) ? held : track);
+                        tracks.Add(loaded.TryGetValue(DataAccessManager.MakeTrackKey(track), out var held) ? held : track);
                     }
                 }
                 _trackList = tracks;
@@ -1196,11 +1196,6 @@ namespace Core
                 }
             }
             return -1;
-        }
-
-        private static string MakeKey(DLL_Track track)
-        {
-            return ((track.Artist ?? "").Trim() + "|" + (track.Title ?? "").Trim() + "|" + (track.Remixer ?? "").Trim()).ToLowerInvariant();
         }
 
         /// <summary>
