@@ -1029,6 +1029,16 @@ namespace Core
         }
 
         /// <summary>
+        /// How many actions of the given codes have the status.
+        /// </summary>
+        public int CountActions(List<ActionCode> codes, ActionStatus status)
+        {
+            var parameters = new Dictionary<string, object> { { "@status", (int)status } };
+            return Convert.ToInt32(_database.ExecuteScalar("SELECT COUNT(*) FROM actions WHERE status = @status AND code IN (" +
+                                                           CodeParameters(codes, parameters) + ")", parameters));
+        }
+
+        /// <summary>
         /// The most recent custom event action of that name, whatever its status; null if none.
         /// </summary>
         public Action GetLastCustomEventActionWithName(CustomEvent customEvent)

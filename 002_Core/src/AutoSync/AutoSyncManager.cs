@@ -909,7 +909,7 @@ namespace Core.AutoSync
             int count;
             try
             {
-                count = _syncActionCodes.Count == 0 ? 0 : ActionManager.GetOldestActionsToConsumeRemotely(_syncActionCodes, int.MaxValue).Count;
+                count = _syncActionCodes.Count == 0 ? 0 : _appLogic.GetDataAccessManager().CountActions(_syncActionCodes, ActionStatus.NotConsumed);
             }
             catch (Exception ex)
             {
