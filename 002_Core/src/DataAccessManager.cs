@@ -663,7 +663,9 @@ namespace Core
         public bool UpdateTrackInList(DLL_Track track, TrackListType listType, string reason)
         {
             LogWriter.Debug("[" + _name + "] Updating track in [" + listType + "] Reason[" + reason + "] Artist[" + track.Artist + "] Title[" + track.Title + "]");
-            return WriteTracks(new List<DLL_Track> { track }, listType, false);
+            bool ok;
+            WriteTracks(new List<DLL_Track> { track }, listType, "updating tracks", null, out ok);
+            return ok;
         }
 
         /// <summary>
@@ -672,33 +674,42 @@ namespace Core
         public bool UpdateTracksInList(List<DLL_Track> tracks, TrackListType listType, string reason = "Update")
         {
             LogWriter.Debug("[" + _name + "] Updating [" + tracks.Count + "] tracks in [" + listType + "] Reason[" + reason + "]");
-            return WriteTracks(tracks, listType, true);
+            bool ok;
+            WriteTracks(tracks, listType, "updating tracks", "Updated", out ok);
+            return ok;
         }
 
-        private bool WriteTracks(List<DLL_Track> tracks, TrackListType listType, bool raiseProgress)
+        /// <summary>
+        /// Writes the tracks' data and listened state over their stored rows, a chunk per
+        /// transaction; with progressVerb, BulkOperationProgressEvent follows every chunk. Stops at
+        /// the first chunk that fails (ok false). Returns the number of rows changed.
+        /// </summary>
+        private int WriteTracks(List<DLL_Track> tracks, TrackListType listType, string work, string progressVerb, out bool ok)
         {
             var listName = ListName(listType);
+            var changed = 0;
+            ok = true;
             for (var start = 0; start < tracks.Count; start += BulkOperationChunkSize)
             {
                 var chunk = tracks.Skip(start).Take(BulkOperationChunkSize).ToList();
-                var ok = RunInTransaction("updating tracks in " + listType, () =>
+                ok = RunInTransaction(work + " in " + listType, () =>
                 {
                     foreach (var track in chunk)
                     {
-                        _database.ExecuteNonQuery("UPDATE tracklist SET listened = @listened, data = @data WHERE list = @list AND trackkey = @trackkey",
+                        changed += _database.ExecuteNonQuery("UPDATE tracklist SET listened = @listened, data = @data WHERE list = @list AND trackkey = @trackkey",
                             TrackParameters(track, listName));
                     }
                 });
                 if (!ok)
                 {
-                    return false;
+                    break;
                 }
-                if (raiseProgress && BulkOperationProgressEvent != null)
+                if (progressVerb != null && BulkOperationProgressEvent != null)
                 {
-                    BulkOperationProgressEvent(chunk.Count, "Updated " + (start + chunk.Count) + " of " + tracks.Count);
+                    BulkOperationProgressEvent(chunk.Count, progressVerb + " " + (start + chunk.Count) + " of " + tracks.Count);
                 }
             }
-            return true;
+            return changed;
         }
 
         public bool RemoveTrackFromList(DLL_Track track, TrackListType listType)
@@ -731,30 +742,12 @@ namespace Core
         /// </summary>
         public int MarkTracksListened(List<DLL_Track> tracks, TrackListType listType, bool listened)
         {
-            var listName = ListName(listType);
-            var changed = 0;
-            for (var start = 0; start < tracks.Count; start += BulkOperationChunkSize)
+            foreach (var track in tracks)
             {
-                var chunk = tracks.Skip(start).Take(BulkOperationChunkSize).ToList();
-                var ok = RunInTransaction("marking tracks listened in " + listType, () =>
-                {
-                    foreach (var track in chunk)
-                    {
-                        track.Listened = listened;
-                        changed += _database.ExecuteNonQuery("UPDATE tracklist SET listened = @listened, data = @data WHERE list = @list AND trackkey = @trackkey",
-                            TrackParameters(track, listName));
-                    }
-                });
-                if (!ok)
-                {
-                    break;
-                }
-                if (BulkOperationProgressEvent != null)
-                {
-                    BulkOperationProgressEvent(chunk.Count, "Marked " + (start + chunk.Count) + " of " + tracks.Count);
-                }
+                track.Listened = listened;
             }
-            return changed;
+            bool ok;
+            return WriteTracks(tracks, listType, "marking tracks listened", "Marked", out ok);
         }
 
         /// <summary>
