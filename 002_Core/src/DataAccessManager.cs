@@ -437,7 +437,7 @@ namespace Core
         /// </summary>
         public static string ListName(TrackListType listType)
         {
-            return listType.ToString().ToLowerInvariant().Contains("short") ? ShortlistName : PlaylistName;
+            return listType == TrackListType.Shortlist ? ShortlistName : PlaylistName;
         }
 
         private static TrackListType ListType(string listName)
