@@ -66,6 +66,7 @@ namespace Core.InAppMessaging
 
             lock (QueueLock)
             {
+                var queuedBefore = _store.Queue.Count;
                 foreach (var message in messages)
                 {
                     if (message == null || string.IsNullOrEmpty(message.MessageID))
@@ -79,7 +80,10 @@ namespace Core.InAppMessaging
                     LogWriter.Debug("Queueing in-app message [" + message.MessageID + "]");
                     _store.Queue.Add(message);
                 }
-                Save();
+                if (_store.Queue.Count != queuedBefore)
+                {
+                    Save();
+                }
             }
         }
 
