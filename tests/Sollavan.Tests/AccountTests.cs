@@ -132,6 +132,14 @@ namespace Sollavan.Tests
                 app.Logic.BuyShortlist();
                 Assert.Empty(app.Messages);
 
+                // The cart window's Add to cart: the stand-in's store takes one track a URL.
+                var tracks = new[] { "CAT-1", "CAT-2" }.Select(id => new DLL_Track { Title = id, Prices = { new DLL_TrackPrice(_server.StoreName, "GBP", 1.29, "320 MP3", id) } }).ToList();
+                var urls = Core.ShoppingCartLogic.ShoppingCartHelper.GetAddToCartUrls(_server.StoreName, tracks);
+                Assert.Equal(2, urls.Count);
+                Assert.Contains("id=CAT-1&format=", urls[0]);
+                Assert.Contains("id=CAT-2&format=", urls[1]);
+                Assert.DoesNotContain(urls, u => u.Contains("__"));
+
                 // Without the server the upload fails and the user is told, so the first call did reach it.
                 _server.Stop();
                 app.Logic.BuyShortlist();

@@ -85,6 +85,8 @@ namespace Sollavan.Tests
             // Both of the artist's tracks, whatever their genre or age.
             Assert.Equal(new[] { "Otis Crane", "Otis Crane" }, PlaylistArtists());
             Assert.Equal("Otis Crane", logic.LastSearch.Artist);
+            // The context menu's Find it on lists only stores that build a search URL for the track.
+            Assert.All(logic.GetFindFriendlyDatasources(), d => Assert.False(string.IsNullOrEmpty(d.BuildFindItOnURL(logic.GetPlaylistArray()[0])), d.GetName()));
         }
 
         [Fact]

@@ -91,7 +91,8 @@ namespace Core.ShoppingCartLogic
                 return urls;
             }
 
-            var batchUrl = datasource.GetAddTracksToCartURL(tracks, Lossless);
+            // Only a multi-item cart takes all the tracks in one URL; other stores return the template.
+            var batchUrl = datasource.CartIsMultiItemCapable ? datasource.GetAddTracksToCartURL(tracks, Lossless) : null;
             if (!string.IsNullOrEmpty(batchUrl))
             {
                 urls.Add(batchUrl);

@@ -863,6 +863,7 @@ public static class TrackDatasourceConfigFactory
             "http://www.beatport.com/genre/__GenreString__/stems?sort=release-desc&per-page=150"
         };
         result.BaseSearchURL = "";
+        result.FindFriendly = false;
         result.CanSearch = false;
         result.CanGetSalesCharts = false;
         result.CanGetCuratedCharts = false;
@@ -1426,6 +1427,7 @@ public static class TrackDatasourceConfigFactory
             "https://www.junodownload.com/__GenreString__/stems/tracks/?torder=date_down&items_per_page=500&track_sale_format=mp3_192"
         };
         result.BaseSearchURL = "";
+        result.FindFriendly = false;
         result.CanSearch = false;
         result.CanGetSalesCharts = false;
         result.CanRecheckPrices = false;
