@@ -282,7 +282,7 @@ namespace Core
             }
         }
 
-        private void RemoveTracksFromPlaylistInBackground(List<DLL_Track> tracksToRemove, bool recordForAutoSync, bool showProgress, bool isTracklistClear)
+        internal void RemoveTracksFromPlaylistInBackground(List<DLL_Track> tracksToRemove, bool recordForAutoSync, bool showProgress, bool isTracklistClear)
         {
             var jobName = $"Removing {tracksToRemove.Count} tracks from playlist";
 

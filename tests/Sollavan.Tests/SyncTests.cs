@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using APICommon.Common;
 using Core;
 using Core.SyncLogic;
@@ -8,35 +9,50 @@ using Xunit;
 
 namespace Sollavan.Tests
 {
+    [Collection(TestApp.Collection)]
     public class SyncTests
     {
+        private static DLL_Track Track(string title)
+        {
+            return new DLL_Track(title, "Artist One", "Remixer", "Store", new[] { "House" }, new DateTime(2020, 1, 2), "http://x/" + title + ".mp3", "http://x/c.jpg");
+        }
+
+        /// <summary>
+        /// SyncGUI's Send, then its Receive with Overwrite run as a background job, as the window runs it.
+        /// </summary>
         [Theory]
         [InlineData(SyncTransferMethod.SerializedZip)]
         [InlineData(SyncTransferMethod.DatabaseFile)]
         public void SentSyncPackageIsReceivedWithItsListsAndFilters(SyncTransferMethod method)
         {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            var manager = new SyncManager(folder, new[] { method });
-            var track = new DLL_Track("Title One", "Artist One", "Remixer", "Store", new[] { "House" }, new DateTime(2020, 1, 2), "http://x/p.mp3", "http://x/c.jpg");
-            var archive = new SynchArchive
+            using (var app = new TestApp())
             {
-                DataTypes = new List<SyncDataType> { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.Filters, SyncDataType.History },
-                Playlist = new List<DLL_Track> { track },
-                Shortlist = new List<DLL_Track> { track, track },
-                Filters = new List<TrackFilter> { new TrackFilter(FilterKey.TrackArtist, "include", "Artist One", FilterType.OneWhereEquals) }
-            };
-            var package = Path.Combine(folder, "package");
+                var one = Track("Title One");
+                app.Logic.AddOrUpdateTracksToPlaylist(new List<DLL_Track> { one, Track("Title Two") }, false);
+                app.Logic.LikePlaylistTracks(new List<DLL_Track> { one }, false);
+                app.Logic.AddFilters(new List<TrackFilter> { new TrackFilter(FilterKey.TrackArtist, "include", "Artist One", FilterType.OneWhereEquals) });
+                var package = Path.Combine(app.Root, "package");
+                Assert.True(SyncHelper.SendSyncPackage(package, method,
+                    new List<SyncDataType> { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.Filters, SyncDataType.History }));
 
-            Assert.True(manager.Send(archive, method, package));
-            var received = manager.Receive(method, package);
+                var three = Track("Title Three");
+                app.Logic.AddOrUpdateTracksToPlaylist(new List<DLL_Track> { three }, false);
+                app.Logic.LikePlaylistTracks(new List<DLL_Track> { three }, false);
+                List<SyncDataType> received = null;
+                BackgroundJobManager.StartJob(() =>
+                {
+                    received = SyncHelper.ReceiveSyncPackage(package, method, SynchWriteAction.Overwrite);
+                    BackgroundJobManager.FinishJob();
+                }, "Receiving sync package..");
+                TestApp.WaitForJobs();
 
-            Assert.Equal(new List<SyncDataType> { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.Filters }, received.DataTypes);
-            Assert.Equal("Title One", received.Playlist[0].Title);
-            Assert.Equal(2, received.Shortlist.Count);
-            Assert.Equal("Artist One", received.Filters[0].Value);
-            Assert.Null(manager.Receive(method, Path.Combine(folder, "missing")));
-            Directory.Delete(folder, true);
+                Assert.Equal(new List<SyncDataType> { SyncDataType.Playlist, SyncDataType.Shortlist, SyncDataType.Filters }, received);
+                Assert.Equal(new[] { "Title One", "Title Two" }, app.Logic.GetPlaylistArray().Select(t => t.Title));
+                Assert.Equal(new[] { "Title One" }, app.Logic.GetShortlistArray().Select(t => t.Title));
+                Assert.Equal("Artist One", app.Logic.GetFilters().Single().Value);
+                Assert.Empty(app.Messages);
+                Assert.Null(SyncHelper.ReceiveSyncPackage(Path.Combine(app.Root, "missing"), method, SynchWriteAction.Merge));
+            }
         }
     }
 }

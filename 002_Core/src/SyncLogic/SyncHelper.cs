@@ -96,7 +96,9 @@ namespace Core.SyncLogic
                 RaiseSyncProgressUpdate(0, "Updating playlist..");
                 if (writeAction == SynchWriteAction.Overwrite)
                 {
-                    _appLogic.ClearPlaylist(false, false);
+                    // Removed in this job's thread: ClearPlaylist refuses while a job (this receive) runs.
+                    _appLogic.StopPlaylistPlaying();
+                    _appLogic.RemoveTracksFromPlaylistInBackground(_appLogic.GetPlaylistArray(), false, false, true);
                 }
                 _appLogic.AddOrUpdateTracksToPlaylist(archive.Playlist, false);
             }
