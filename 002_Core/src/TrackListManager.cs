@@ -824,6 +824,12 @@ namespace Core
             {
                 return false;
             }
+            // The playlist's track left for another is heard, as when playing moves on to the next.
+            var leaving = _playingTrack;
+            if (_listType == TrackListType.Playlist && leaving != null && leaving != item && !leaving.Listened)
+            {
+                MarkTrackListened(leaving, true, true, DateTime.Now);
+            }
             return PlayTrack(item, dontStreamPlayback);
         }
 

@@ -438,11 +438,12 @@ namespace Sollavan
             var currentTrack = _applicationController.GetActiveTrackListType().Equals(TrackListType.Shortlist)
                 ? _applicationController.GetCurrentShortlistTrack()
                 : null;
+            // A row added this session holds the playlist's copy of the track, so it is found by track ID.
+            var playingItem = FindListItemByTrack(ShortlistTrackList, currentTrack);
             ShortlistTrackList.BeginUpdate();
             foreach (ListViewItem item in ShortlistTrackList.Items)
             {
-                var track = item.Tag as DLL_Track;
-                bool playing = track != null && track == currentTrack;
+                bool playing = item == playingItem;
                 item.BackColor = playing ? PlayingTrackBackColour : ShortlistTrackList.BackColor;
                 if (playing)
                 {
@@ -751,6 +752,11 @@ namespace Sollavan
                 return;
             }
 
+            // A job that shows the button can be cancelled, whatever an earlier cancel left it as.
+            if (show && !CancelJobButton.Visible)
+            {
+                CancelJobButton.Enabled = true;
+            }
             CancelJobButton.Visible = show;
         }
 

@@ -29,7 +29,9 @@ namespace Sollavan
 			_applicationController = applicationController;
 			MediaPlayer = new SimulatedMediaPlayer();
 			InitializeComponent();
-			MediaPlayer.PlayStateChangedEvent += MediaPlayerPlayStateChanged;
+			// Playback info changes with every play state; ApplicationLogic.SetContinuousPlay clears
+			// the player's play-state handlers, but not these.
+			MediaPlayer.PlaybackInfoChangedEvent += MediaPlayerPlayStateChanged;
 		}
 
 		/// <summary>
@@ -51,7 +53,7 @@ namespace Sollavan
 			PlayStopButton.Text = MediaPlayer.GetPlayState().Equals(MediaPlayerPlayState.Playing) ? "Stop" : "Play";
 		}
 
-		private void MediaPlayerPlayStateChanged(MediaPlayerPlayState playState)
+		private void MediaPlayerPlayStateChanged()
 		{
 			if (IsHandleCreated)
 			{
@@ -117,7 +119,7 @@ namespace Sollavan
 		{
 			if (disposing)
 			{
-				MediaPlayer.PlayStateChangedEvent -= MediaPlayerPlayStateChanged;
+				MediaPlayer.PlaybackInfoChangedEvent -= MediaPlayerPlayStateChanged;
 			}
 			base.Dispose(disposing);
 		}

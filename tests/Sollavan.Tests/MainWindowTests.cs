@@ -59,8 +59,10 @@ namespace Sollavan.Tests
 
             Assert.Equal(new[] { tracks[0].PreviewURL, tracks[2].PreviewURL }, _app.Player.Played);
             Assert.Equal("Three", _app.Logic.GetPlayingPlaylistTrack().Title);
+            // A double-click on another row leaves "Three" listened too.
+            _app.Logic.PlayFromPlaylistTrack(tracks[1]);
             Reload();
-            Assert.Equal(new[] { "Three" }, _app.Logic.GetPlaylistArray().Where(t => !t.Listened).Select(t => t.Title));
+            Assert.Empty(_app.Logic.GetPlaylistArray().Where(t => !t.Listened));
         }
 
         [Fact]
