@@ -250,6 +250,10 @@ namespace Core
             {
                 ApiUtils.RestServiceRootUrl = environmentSettings.RestServiceRootUrl;
             }
+            if (!string.IsNullOrEmpty(environmentSettings.ExchangeRateFeedUrl))
+            {
+                ExchangeRateFetcher.BaseFeedURL = environmentSettings.ExchangeRateFeedUrl;
+            }
 
             _platformIdentifier = BuildPlatformIdentifier();
 

@@ -15,7 +15,10 @@ namespace Core
     public class ExchangeRateFetcher
     {
         protected static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private const string BaseFeedURL = "http://%COUNTRYCODE%.fxexchangerate.com/rss.xml";
+        /// <summary>
+        /// The feed's URL, %COUNTRYCODE% standing for the base currency; set from the program's settings at startup.
+        /// </summary>
+        public static string BaseFeedURL = "http://%COUNTRYCODE%.fxexchangerate.com/rss.xml";
         private readonly Dictionary<string, double> _rates = new Dictionary<string, double>();
 
         public ExchangeRateFetcher(string sourceCountryCode)

@@ -19,6 +19,10 @@ namespace Core
         string RestServiceRootUrl { get; }
         string LatestVersionUrl { get; }
         string LatestPackageUrl { get; }
+        /// <summary>
+        /// The exchange-rate feed's URL template; ExchangeRateFetcher.BaseFeedURL is set from it at startup.
+        /// </summary>
+        string ExchangeRateFeedUrl { get; }
         string TempAppUpdateFilePath { get; }
         string TempFolderPath { get; }
         string CoverArtDirectory { get; }

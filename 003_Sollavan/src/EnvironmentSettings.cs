@@ -12,10 +12,11 @@ namespace Sollavan
 	{
 		// fixed variables
         private const string _platformIdentifier = "WIN";
-		// The API root and the update check's URLs are settings (App.config), so a run can point them elsewhere.
+		// The API root, the update check's and the exchange-rate feed's URLs are settings (App.config), so a run can point them elsewhere.
 		private readonly string _restServiceRootUrl = Properties.Settings.Default.RestServiceRootUrl;
 		private readonly string _latestVersionUrl = Properties.Settings.Default.LatestVersionUrl;
 		private readonly string _latestPackageUrl = Properties.Settings.Default.LatestPackageUrl;
+		private readonly string _exchangeRateFeedUrl = Properties.Settings.Default.ExchangeRateFeedUrl;
 		/// <summary>
 		/// Same text as the folder name in ApplicationDataPath; changing one does not change the
 		/// other.
@@ -84,6 +85,7 @@ namespace Sollavan
 		public string RestServiceRootUrl { get { return _restServiceRootUrl; } }
 		public string LatestVersionUrl { get { return _latestVersionUrl; } }
 		public string LatestPackageUrl { get { return _latestPackageUrl; } }
+		public string ExchangeRateFeedUrl { get { return _exchangeRateFeedUrl; } }
 		public string TempAppUpdateFilePath { get { return _tempAppUpdateFilePath; } }
 		public string TempFolderPath { get { return _tempFolderPath; } }
 		public string ApplicationDataPath { get { return _applicationDataPath; } }

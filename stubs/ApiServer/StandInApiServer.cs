@@ -1,10 +1,12 @@
 // Stand-in for the product's web API: an HttpListener on 127.0.0.1 that does the work behind every
 // endpoint the program's API client calls (login, devices, profile update with in-app messages,
-// tracks and charts, auto-sync, chat, reports and fixes, datasource configs, the update files),
+// tracks and charts, auto-sync, chat, reports and fixes, datasource configs, the update files,
+// the exchange-rate feed),
 // from its own in-memory state. Not the real service. Hosted by Program (console) or by tests.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -35,6 +37,7 @@ namespace ApiServer
         private readonly StoreFeed _store;
         private readonly byte[] _previewWav = Catalogue.CreateSilentWav();
         private readonly byte[] _coverPng = Catalogue.CreateCoverPng();
+        private readonly Dictionary<string, double> _unitsPerUSD = LoadRates();
         private readonly Random _random = new Random();
 
         private HttpListener _listener;
@@ -399,6 +402,13 @@ namespace ApiServer
                     break;
                 case "store":
                     return HandleStore(parts, query, root);
+                case "fx":
+                    string feed = parts.Length == 3 && parts[2].Equals("rss.xml", StringComparison.OrdinalIgnoreCase) ? ExchangeRateFeed(parts[1].ToUpperInvariant()) : null;
+                    if (feed != null)
+                    {
+                        return Reply.Bytes(Encoding.UTF8.GetBytes(feed), "application/rss+xml; charset=utf-8");
+                    }
+                    break;
                 case "fixdata":
                     lock (_lock)
                     {
@@ -421,6 +431,32 @@ namespace ApiServer
                     break;
             }
             return Reply.Status(404);
+        }
+
+        private static Dictionary<string, double> LoadRates()
+        {
+            using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("ApiServer.rates.json"))
+            using (var reader = new StreamReader(stream))
+            {
+                return JObject.Parse(reader.ReadToEnd())["UnitsPerUSD"].ToObject<Dictionary<string, double>>();
+            }
+        }
+
+        /// <summary>
+        /// GET fx/{code}/rss.xml: an item for every other currency, "1 BASE = rate CODE", the rate
+        /// crossed from the two currencies' rates against the dollar; null for an unknown base.
+        /// </summary>
+        private string ExchangeRateFeed(string baseCode)
+        {
+            double baseUnits;
+            if (!_unitsPerUSD.TryGetValue(baseCode, out baseUnits))
+            {
+                return null;
+            }
+            var items = _unitsPerUSD.Where(r => r.Key != baseCode).Select(r => "<item><title>" + baseCode + "/" + r.Key + " (" + r.Key + ")</title><description>1 " +
+                baseCode + " = " + (r.Value / baseUnits).ToString("0.######", CultureInfo.InvariantCulture) + " " + r.Key + "</description></item>");
+            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><rss version=\"2.0\"><channel><title>Rates for " + baseCode + "</title>" +
+                string.Concat(items) + "</channel></rss>";
         }
 
         private Reply HandleStore(string[] parts, NameValueCollection query, string root)

@@ -151,19 +151,19 @@ namespace ApiServer
         }
 
         /// <summary>
-        /// GET store/search: tracks matching every word of q (in title, mix, artists, remixers,
+        /// GET store/search: tracks holding every word of q (in title, mix, artists, remixers,
         /// label or release) and the artist, title and label given; unfilled placeholders are ignored.
         /// </summary>
         public JObject Search(NameValueCollection query, string serverRoot)
         {
-            var words = Term(query["q"]).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var words = Words(Term(query["q"]));
             string artist = Term(query["artist"]);
             string title = Term(query["title"]);
             string label = Term(query["label"]);
             var tracks = _catalogue.Tracks.Where(t =>
             {
-                string all = string.Join(" ", new[] { t.Title, t.Mix, t.Label, t.Release }.Concat(t.Artists).Concat(t.Remixers));
-                return words.All(w => Contains(all, w)) &&
+                var all = Words(string.Join(" ", new[] { t.Title, t.Mix, t.Label, t.Release }.Concat(t.Artists).Concat(t.Remixers)));
+                return words.All(w => all.Contains(w, StringComparer.OrdinalIgnoreCase)) &&
                     (artist.Length == 0 || t.Artists.Concat(t.Remixers).Any(a => Contains(a, artist) || Contains(artist, a))) &&
                     (title.Length == 0 || Contains(t.FullTitle, title) || Contains(title, t.Title)) &&
                     (label.Length == 0 || Contains(t.Label, label));
@@ -218,6 +218,14 @@ namespace ApiServer
         {
             value = (value ?? "").Trim();
             return value.StartsWith("__") && value.EndsWith("__") ? "" : value;
+        }
+
+        /// <summary>
+        /// The words of a text, split on every character that is not a letter or digit, as a store's search reads them.
+        /// </summary>
+        private static string[] Words(string text)
+        {
+            return System.Text.RegularExpressions.Regex.Split(text ?? "", @"[^\p{L}\p{N}]+").Where(w => w.Length > 0).ToArray();
         }
 
         private static bool Contains(string text, string part)

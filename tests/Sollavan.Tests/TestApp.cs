@@ -38,6 +38,7 @@ namespace Sollavan.Tests
         public string RestServiceRootUrl { get; private set; }
         public string LatestVersionUrl { get { return RestServiceRootUrl + "latest-version"; } }
         public string LatestPackageUrl { get { return RestServiceRootUrl + "latest-package"; } }
+        public string ExchangeRateFeedUrl { get { return new Uri(RestServiceRootUrl).GetLeftPart(UriPartial.Authority) + "/fx/%COUNTRYCODE%/rss.xml"; } }
         public string TempAppUpdateFilePath { get { return Path.Combine(Root, "temp", "Setup.exe"); } }
         public string TempFolderPath { get { return Path.Combine(Root, "temp"); } }
         public string CoverArtDirectory { get { return Path.Combine(Root, "coverart"); } }

@@ -47,5 +47,16 @@ namespace Sollavan.Properties
                 return ((string)(this["LatestPackageUrl"]));
             }
         }
+        
+        /// <summary>
+        /// The exchange-rate feed, %COUNTRYCODE% standing for the base currency.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://%COUNTRYCODE%.fxexchangerate.com/rss.xml")]
+        public string ExchangeRateFeedUrl {
+            get {
+                return ((string)(this["ExchangeRateFeedUrl"]));
+            }
+        }
     }
 }
