@@ -101,6 +101,7 @@ namespace Core.SyncLogic
                     _appLogic.RemoveTracksFromPlaylistInBackground(_appLogic.GetPlaylistArray(), false, false, true);
                 }
                 _appLogic.AddOrUpdateTracksToPlaylist(archive.Playlist, false);
+                _appLogic.RaiseRedrawPlaylistUIEvent();
             }
 
             if (archive.DataTypes.Contains(SyncDataType.Shortlist) && archive.Shortlist != null)
