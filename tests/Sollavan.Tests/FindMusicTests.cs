@@ -12,9 +12,9 @@ using Xunit;
 namespace Sollavan.Tests
 {
     /// <summary>
-    /// The jobs of the Get Music, Search, Who I Follow and Filters windows, through the
-    /// ApplicationLogic calls those windows make, against the API stand-in and its store feed
-    /// (catalogue: stubs/ApiServer/catalogue.json).
+    /// The jobs of the Get Music, Search, Who I Follow and Filters windows and the shortlist's
+    /// Recheck Prices, through the ApplicationLogic calls those windows make, against the API
+    /// stand-in, its store feed (catalogue: stubs/ApiServer/catalogue.json) and its exchange-rate feed.
     /// </summary>
     [Collection(TestApp.Collection)]
     public class FindMusicTests : IDisposable
@@ -142,6 +142,32 @@ namespace Sollavan.Tests
             Assert.Equal(0, FilterManager.TestFilter(ignore, logic.GetPlaylistArray()));
             logic.RemoveFilters(new List<TrackFilter> { ignore });
             Assert.Empty(logic.GetFilters());
+        }
+
+        [Fact]
+        public void RecheckPricesUpdatesAShortlistTracksPriceShownInTheUsersCurrency()
+        {
+            // The settings dialog's "use when rechecking prices" box for the store, and euros.
+            _app.Logic.SetDatasourceUserSettings(
+                new SerializableDictionary<string, SerializableDictionary<string, bool>> { { _server.StoreName, new SerializableDictionary<string, bool> { { "UseWhenRecheckingPrices", true } } } },
+                _app.Logic.GetSupressedGenresState());
+            _app.Logic.GetApplicationSettings().CurrencyCode = "EUR";
+            var track = new DLL_Track("Electric Machines (Marla Remix)", "The Lantern Club", "Marla Venn", "Sunday Circuit", new[] { "House" }, DateTime.Today,
+                _server.RootUrl + "store/preview/SV1004.wav", "");
+            track.AddPrice(new DLL_TrackPrice(_server.StoreName, "GBP", 2.49, "320 MP3", "SV1004"));
+            _app.Logic.AddOrUpdateTracksToPlaylist(new List<DLL_Track> { track }, false);
+            Assert.True(_app.Logic.LikePlaylistTracks(new List<DLL_Track> { track }, false));
+
+            _app.Logic.RecheckPrices();
+            TestApp.WaitForJobs();
+
+            var shortlisted = _app.Logic.GetShortlistArray().Single();
+            Assert.Equal(1.99, shortlisted.Prices.Single(p => p.Format == "320 MP3").Price);
+            // £1.99 at the feed's rate (stubs/ApiServer/rates.json: 0.79 GBP and 0.92 EUR to the dollar).
+            Assert.Contains("€2.32", _app.Logic.GetCheapestPriceForTrackAsString(shortlisted));
+            _app.Logic.LoadTrackListData();
+            TestApp.WaitForJobs();
+            Assert.Equal(1.99, _app.Logic.GetShortlistArray().Single().Prices.Single(p => p.Format == "320 MP3").Price);
         }
     }
 }
