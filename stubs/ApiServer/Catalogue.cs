@@ -79,26 +79,25 @@ namespace ApiServer
         /// </summary>
         public static Catalogue Load(string path)
         {
-            string json;
-            if (path != null)
-            {
-                json = File.ReadAllText(path);
-            }
-            else
-            {
-                using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ApiServer.catalogue.json"))
-                using (var reader = new StreamReader(stream))
-                {
-                    json = reader.ReadToEnd();
-                }
-            }
-
+            string json = path != null ? File.ReadAllText(path) : ReadEmbeddedFile("catalogue.json");
             var catalogue = JsonConvert.DeserializeObject<Catalogue>(json);
             foreach (var track in catalogue.Tracks)
             {
                 track.ReleaseDate = DateTime.Today.AddDays(-track.DaysAgo);
             }
             return catalogue;
+        }
+
+        /// <summary>
+        /// A data file built into the assembly (ApiServer.csproj's EmbeddedResource items).
+        /// </summary>
+        public static string ReadEmbeddedFile(string name)
+        {
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ApiServer." + name))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         public CatalogueTrack FindTrack(string id)

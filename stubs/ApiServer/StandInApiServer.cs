@@ -37,7 +37,8 @@ namespace ApiServer
         private readonly StoreFeed _store;
         private readonly byte[] _previewWav = Catalogue.CreateSilentWav();
         private readonly byte[] _coverPng = Catalogue.CreateCoverPng();
-        private readonly Dictionary<string, double> _unitsPerUSD = LoadRates();
+        private readonly Dictionary<string, double> _unitsPerUSD =
+            JObject.Parse(Catalogue.ReadEmbeddedFile("rates.json"))["UnitsPerUSD"].ToObject<Dictionary<string, double>>();
         private readonly Random _random = new Random();
 
         private HttpListener _listener;
@@ -431,15 +432,6 @@ namespace ApiServer
                     break;
             }
             return Reply.Status(404);
-        }
-
-        private static Dictionary<string, double> LoadRates()
-        {
-            using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("ApiServer.rates.json"))
-            using (var reader = new StreamReader(stream))
-            {
-                return JObject.Parse(reader.ReadToEnd())["UnitsPerUSD"].ToObject<Dictionary<string, double>>();
-            }
         }
 
         /// <summary>
