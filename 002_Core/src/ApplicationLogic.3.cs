@@ -146,13 +146,13 @@ namespace Core
                         userResponse = RaiseShowMessageEvent("AutoSync", "As you've just switched AutoSync on, would you like to pull the data that already " +
                                                                          "exists on your other devices onto this device?", MessageType.Question, MessageButtons.YesNoCancel);
                     }
-                    // Cancel keeps AutoSync off; both Yes and No switch it on, and only Ok also
-                    // asks another device for its data.
+                    // Cancel keeps AutoSync off; both Yes and No switch it on, and only Yes (or a
+                    // passed-in Ok) also asks another device for its data.
                     if (userResponse != MessageResult.Cancel)
                     {
                         _appSettings.AutoSyncActive = true;
                     }
-                    if (userResponse == MessageResult.Ok)
+                    if (userResponse == MessageResult.Yes || userResponse == MessageResult.Ok)
                     {
                         AutoSyncManager.SendGetDataFromAnotherDeviceRequest();
                         RaiseShowNotificationMessageEvent(NotificationMessageType.General,
@@ -169,10 +169,9 @@ namespace Core
                 AutoSyncManager.ClearLocalQueue();
             }
 
-            // When switching off, userResponse is still the Cancel default unless a caller passed
-            // another value, so the timer is only stopped here for callers that pass a non-Cancel
-            // response.
-            if (userResponse != MessageResult.Cancel)
+            // When switching off the timer is always stopped; when switching on, a Cancel
+            // response leaves it untouched.
+            if (userResponse != MessageResult.Cancel || !wasActive)
             {
                 SetAutoSyncTimer(wasActive);
             }
