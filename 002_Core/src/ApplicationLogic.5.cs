@@ -122,7 +122,10 @@ namespace Core
         {
             _fastListenTimer.Stop();
             SkipCurrentTrack(_appSettings.iFastPreviewSkipPercent);
-            _fastListenTimer.Start();
+            if (_fastListenModeEnabled)
+            {
+                _fastListenTimer.Start();
+            }
         }
 
         private void PlayNextTrackTimerTick(object sender, ElapsedEventArgs e)
