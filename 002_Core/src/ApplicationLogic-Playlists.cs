@@ -216,7 +216,9 @@ namespace Core
             var tracks = _playlistManager.GetTrackList().ToList();
             foreach (var track in tracks)
             {
-                // A null label would make SortedDictionary throw ArgumentNullException.
+                // A track without a label is left out, as SortedDictionary takes no null key.
+                if (track.PublishingLabel == null)
+                    continue;
                 if (labels.ContainsKey(track.PublishingLabel) == false)
                 {
                     labels.Add(track.PublishingLabel, 0);

@@ -343,10 +343,10 @@ namespace Core
         public void RemoveTracksFromPlaylistByLabel(string labelKey, bool getUserConfirmation = true)
         {
             var playlistTracksToRemove = new List<DLL_Track>();
-            // Label matching is exact and case-sensitive. A track with a null label throws here.
+            // Label matching is exact and case-sensitive. A track with a null label never matches.
             foreach (var track in _playlistManager.GetTrackList())
             {
-                if (track.PublishingLabel.Equals(labelKey))
+                if (track.PublishingLabel != null && track.PublishingLabel.Equals(labelKey))
                     playlistTracksToRemove.Add(track);
             }
 

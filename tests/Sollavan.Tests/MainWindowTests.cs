@@ -116,15 +116,16 @@ namespace Sollavan.Tests
         [Fact]
         public void BulkRemoveByLabelRemovesOnlyThatLabel()
         {
-            Push(Track("A", "One", "Red"), Track("B", "Two", "Blue"), Track("C", "Three", "Red"));
-            Assert.Contains(new KeyValuePair<string, int>("Red", 2), _app.Logic.GetPlaylistLabelCounts());
+            // A track with no label is neither counted nor removed.
+            Push(Track("A", "One", "Red"), Track("B", "Two", "Blue"), Track("C", "Three", "Red"), Track("D", "Four", null));
+            Assert.Equal(new[] { "Red", "Blue" }, _app.Logic.GetPlaylistLabelCounts().Select(pair => pair.Key));
 
             _app.Logic.RemoveTracksFromPlaylistByLabel("Red");
             TestApp.WaitForJobs();
 
-            Assert.Equal(new[] { "Two" }, PlaylistTitles());
+            Assert.Equal(new[] { "Two", "Four" }, PlaylistTitles());
             Reload();
-            Assert.Equal(new[] { "Two" }, PlaylistTitles());
+            Assert.Equal(new[] { "Two", "Four" }, PlaylistTitles());
         }
 
         [Fact]
