@@ -81,7 +81,7 @@ namespace Core
                 JobQueue.Enqueue(job);
                 return null;
             }
-            return StartJob(oJob, sJobName);
+            return StartJob(oJob, sJobName, jobMessage, bShowCancelButton);
         }
 
         public static Thread StartJob(ThreadStart oJob, string sJobName, bool bShowCancelButton)
