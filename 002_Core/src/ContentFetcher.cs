@@ -187,7 +187,7 @@ namespace Core
 
             try
             {
-                request.GetResponse();
+                request.GetResponse().Close();
                 return true;
             }
             catch (Exception)
@@ -438,7 +438,7 @@ namespace Core
                     if (UseCache && _dataCache != null)
                     {
                         LogWriter.Debug("Attempting to get it from cache");
-                        content = _dataCache.GetCachedData(sContentURL);
+                        content = _dataCache.GetCachedData(sContentURL + "|" + data);
                     }
 
                     if (content == null)
@@ -459,7 +459,7 @@ namespace Core
 
                     if (UseCache && !bCached && _dataCache != null)
                     {
-                        _dataCache.PutCachedData(sContentURL, content);
+                        _dataCache.PutCachedData(sContentURL + "|" + data, content);
                     }
 
                     return content;
@@ -489,7 +489,7 @@ namespace Core
                     if (UseCache && _dataCache != null)
                     {
                         LogWriter.Debug("Attempting to get it from cache");
-                        content = _dataCache.GetCachedData(sContentURL);
+                        content = _dataCache.GetCachedData(PostCacheKey(sContentURL, oParameters));
                     }
 
                     if (content == null)
@@ -515,7 +515,7 @@ namespace Core
 
                     if (UseCache && !bCached && _dataCache != null)
                     {
-                        _dataCache.PutCachedData(sContentURL, content);
+                        _dataCache.PutCachedData(PostCacheKey(sContentURL, oParameters), content);
                     }
 
                     return content;
@@ -527,6 +527,15 @@ namespace Core
                     throw new ContentFetchException(ex.Message, sContentURL);
                 }
             }
+        }
+
+        private static string PostCacheKey(string url, NameValueCollection parameters)
+        {
+            var key = new StringBuilder(url);
+            if (parameters != null)
+                foreach (string name in parameters)
+                    key.Append('|').Append(name).Append('=').Append(parameters[name]);
+            return key.ToString();
         }
 
         public static bool DownloadFile(string sRemoteURL, string sLocalFilePath)

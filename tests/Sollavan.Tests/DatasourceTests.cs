@@ -208,5 +208,20 @@ namespace Sollavan.Tests
             Assert.Equal(DateTime.Today, CurrencyManager.ExchangeRatesLastRefreshed("USD").Date);
             Assert.Equal("EUR", CurrencyManager.GetCurrencyCodeFromSymbol("€"));
         }
+
+        [Fact]
+        public void PostsOfOtherPagesToTheSameUrlAreNotAnsweredFromTheCache()
+        {
+            using (var echo = new TestHttpServer(request => Encoding.UTF8.GetBytes(new StreamReader(request.InputStream).ReadToEnd())))
+            {
+                var fetcher = new ContentFetcher(ConfigurationHelper.sConfigurationPath);
+
+                // A store's fetch request with a raw body, then one posted as form parameters.
+                Assert.Equal("{\"page\":1}", fetcher.PostContent(echo.BaseUrl + "more", "{\"page\":1}"));
+                Assert.Equal("{\"page\":2}", fetcher.PostContent(echo.BaseUrl + "more", "{\"page\":2}"));
+                Assert.Equal("page=1", fetcher.PostContentAsParameters(echo.BaseUrl + "tracks?page=1"));
+                Assert.Equal("page=2", fetcher.PostContentAsParameters(echo.BaseUrl + "tracks?page=2"));
+            }
+        }
     }
 }
