@@ -796,6 +796,9 @@ namespace Core
                 // Try for the first one that matches ignoring datasources
                 foreach (var trackPrice in track.Prices)
                 {
+                    if (String.IsNullOrEmpty(trackPrice.Format))
+                        continue;
+
                     if (!lossless && trackPrice.Format.ToLower().Contains("mp3"))
                         return trackPrice;
 
