@@ -213,8 +213,8 @@ namespace Core
                                     // the drilldown scrape config.
                                     if (Configuration.DrillDownMatchSource != null &&
                                         Configuration.DrillDownScrapeConfig != null && Configuration.DrillDownMatchValue != null  &&
-                                        GetValueFromConfiguredPath(albumItemNode, Configuration.DrillDownMatchSource, "DrillDownTest")
-                                            .Equals(Configuration.DrillDownMatchValue))
+                                        object.Equals(GetValueFromConfiguredPath(albumItemNode, Configuration.DrillDownMatchSource, "DrillDownTest"),
+                                            Configuration.DrillDownMatchValue))
                                     {
                                         albumOrWebpage = "drilldown";
                                     }
@@ -270,9 +270,9 @@ namespace Core
                 }
                 else
                 {
-                    // Non-album sources use the base extraction and get an empty response body. In
+                    // Non-album sources use the base extraction on the page response. In
                     // that case the blob parsed above goes unused.
-                    return base.ExtractTrackDataFromResponse(sourceUrl, "", ignoreGenre, isSearch);
+                    return base.ExtractTrackDataFromResponse(sourceUrl, oResponseData, ignoreGenre, isSearch);
                 }
                 #endregion "get album items list"
 
@@ -357,7 +357,7 @@ namespace Core
                     }
                 }
             }
-            formedJson += "]}";
+            formedJson = formedJson.TrimEnd(',') + "]}";
             // The JSON body is appended to the cart URL as the raw query string, with no encoding
             // applied here.
             return AddToCartURL + "?" + formedJson;
