@@ -59,8 +59,8 @@ namespace Core
             ICryptoTransform desDecrypt = desCrypto.CreateDecryptor();
             CryptoStream cryptostream = new CryptoStream(fsInput, desDecrypt, CryptoStreamMode.Read);
 
-            StreamWriter sw = new StreamWriter(sOutputFilename);
-            sw.Write(new StreamReader(cryptostream).ReadToEnd());
+            FileStream sw = new FileStream(sOutputFilename, FileMode.Create, FileAccess.Write);
+            cryptostream.CopyTo(sw);
             sw.Flush();
             sw.Close();
             sw.Dispose();
