@@ -149,7 +149,7 @@ namespace Core
 
 					if(scrapeConfig.VariousArtistsIdentifier != null) 
                     {
-						string va_check = GetValueFromConfiguredPath (trackNode, scrapeConfig.VariousArtistsIdentifier,"VariousArtistsIdentifier");
+						string va_check = GetValueFromConfiguredPath (trackNode, scrapeConfig.VariousArtistsIdentifier,"VariousArtistsIdentifier") ?? "";
 						// Only the exact texts "various artists", "various" or "v/a", after trim
 						// and lower-casing, mark a compilation.
 						if(va_check.Trim().ToLower().Equals("various artists") || va_check.Trim().ToLower().Equals("various") || va_check.Trim().ToLower().Equals("v/a")) {
@@ -277,13 +277,13 @@ namespace Core
                     } else {
                         
                         // With a "MMMM yyyy" format the parsed day carries no meaning, so today's
-                        // day of month is used. This throws for a month shorter than today's day,
-                        // e.g. parsing "February 2021" on the 30th asks for February 30.
+                        // day of month is used. For a month shorter than today's day, the month's
+                        // last day is used instead, e.g. parsing "February 2021" on the 30th gives February 28.
                         if(!string.IsNullOrEmpty(dateFormat) && dateFormat.Equals("MMMM yyyy")) {
 
                             if(trackReleaseDate>DateTime.MinValue) 
                             {
-                                trackReleaseDate = new DateTime(trackReleaseDate.Year,trackReleaseDate.Month,DateTime.Now.Day);
+                                trackReleaseDate = new DateTime(trackReleaseDate.Year,trackReleaseDate.Month,Math.Min(DateTime.Now.Day,DateTime.DaysInMonth(trackReleaseDate.Year,trackReleaseDate.Month)));
                             }
 
                         }

@@ -221,7 +221,7 @@ namespace Core
                     IsCompilation = false;
                     if (HTMLScrapeConfig.VariousArtistsIdentifier != null)
                     {
-                        string vaString = GetValueFromConfiguredPath(item, HTMLScrapeConfig.VariousArtistsIdentifier, "VariousArtistsIdentifier");
+                        string vaString = GetValueFromConfiguredPath(item, HTMLScrapeConfig.VariousArtistsIdentifier, "VariousArtistsIdentifier") ?? "";
                         // The match ignores case and surrounding spaces, and accepts only these
                         // three spellings.
                         if (vaString.Trim().ToLower().Equals("various artists") || vaString.Trim().ToLower().Equals("various")
