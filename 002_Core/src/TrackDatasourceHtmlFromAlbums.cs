@@ -64,8 +64,7 @@ namespace Core
                     TrackDatasource.LogWriter.Debug("Loading JsonValue");
 
                     APICommon.TrackDatasourceConfig.TrackDataItemConfig navigateViaPath;
-                    // Starts as an empty array, so the next-page lookup has a root even on the
-                    // HTML path.
+                    // Starts as an empty array, so it is never null.
                     System.Json.JsonValue jsonRoot = new System.Json.JsonArray();
                     var htmlDocument = new HtmlDocument();
                     CurrentUrl = sourceUrl;
@@ -217,15 +216,14 @@ namespace Core
                             }
                         }
                         string source2;
-                        // Both branches read from jsonRoot. On the HTML path that is the initial
-                        // empty array.
+                        // JSON sources read from jsonRoot; HTML sources read from the parsed page.
                         if (searchAlbumPath.DataType.Equals("json"))
                         {
                             source2 = GetValueFromConfiguredPath(jsonRoot, navigateViaPath, "NextPage");
                         }
                         else
                         {
-                            source2 = GetValueFromConfiguredPath(jsonRoot, navigateViaPath, "NextPage");
+                            source2 = GetValueFromConfiguredPath(htmlDocument.DocumentNode, navigateViaPath, "NextPage");
 
                         }
                         // Searches use a configured page limit; plain listings use the default.
