@@ -469,11 +469,10 @@ namespace Core
 
                     string sReleaseDate = GetHtmlNodeValue(cell, "./div[@class='headline']/div[@class='headline_1']");
 
-                    if(sReleaseDate != null)
+                    if(sReleaseDate != null && sReleaseDate.Length >= 10)
                     {
                         // Only the first 10 characters are kept, which is enough for a date such
-                        // as "01-02-2024". A shorter value makes Substring throw, and that
-                        // exception is not caught here.
+                        // as "01-02-2024". A shorter or missing value skips this item.
                         sReleaseDate = sReleaseDate.Substring(0, 10);
                     }
                     else

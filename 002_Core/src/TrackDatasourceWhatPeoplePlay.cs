@@ -153,8 +153,12 @@ namespace Core
                     if (rDate != null)
                     {
                         // Only the first 10 characters are parsed, e.g. "15-08-2018 New" becomes
-                        // "15-08-2018"; a shorter string makes Substring throw here, outside the
-                        // try.
+                        // "15-08-2018"; a shorter string skips only this item.
+                        if (rDate.Length < 10)
+                        {
+                            TrackDatasource.LogWriter.Warn("[" + Name + "] Release date too short [" + rDate + "], Jumping to next");
+                            continue;
+                        }
                         rDate = rDate.Substring(0, 10);
                         // Falls back to "dd-MM-yyyy" when the helper cannot tell the order of the
                         // dash-separated parts.
