@@ -45,7 +45,10 @@ namespace Sollavan
                 if (!IsNullOrEmpty(avatar) && File.Exists(avatar))
                 {
                     var fileStream      = new FileStream(avatar, FileMode.Open, FileAccess.Read);
-                    AccountConnectionAvatar.Image = Image.FromStream(fileStream);
+                    using (var loadedImage = Image.FromStream(fileStream))
+                    {
+                        AccountConnectionAvatar.Image = new Bitmap(loadedImage);
+                    }
                     fileStream.Close();
 
                 }
