@@ -9,7 +9,7 @@ using Xunit;
 namespace Sollavan.Tests
 {
     /// <summary>
-    /// The main window's jobs (issue 8) through ApplicationLogic, as MainGUI calls them.
+    /// The main window's jobs through ApplicationLogic, as MainGUI calls them.
     /// </summary>
     [Collection(TestApp.Collection)]
     public class MainWindowTests : IDisposable

@@ -18,8 +18,8 @@ using Xunit;
 namespace Sollavan.Tests
 {
 	/// <summary>
-	/// The settings, network, store login, tagging, app report and apply fix dialogs' jobs
-	/// (issue 10), through the ApplicationLogic methods the dialogs call.
+	/// The settings, network, store login, tagging, app report and apply fix dialogs' jobs,
+	/// through the ApplicationLogic methods the dialogs call.
 	/// </summary>
 	[Collection(TestApp.Collection)]
 	public class SettingsDialogTests : IDisposable

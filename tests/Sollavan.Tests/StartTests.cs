@@ -12,7 +12,7 @@ using Xunit;
 namespace Sollavan.Tests
 {
     /// <summary>
-    /// The program's start (issue 7): its player stand-in, ApplicationLogic built over the program's
+    /// The program's start: its player stand-in, ApplicationLogic built over the program's
     /// own EnvironmentSettings against the API stand-in, the update check and debug logging.
     /// </summary>
     [Collection(TestApp.Collection)]
