@@ -476,7 +476,7 @@ namespace Core
 
             // The fast-listen timer is created disabled and is driven by the fast-preview seconds
             // setting.
-            _fastListenTimer = new Timer(MaxPlaylistTracksToPreviewInSpotify * _appSettings.iFastPreviewSeconds);
+            _fastListenTimer = new Timer(_appSettings.iFastPreviewSeconds * 1000);
             _fastListenTimer.Elapsed += FastListenTimerTick;
             _fastListenTimer.Enabled = false;
 
@@ -494,7 +494,7 @@ namespace Core
 
             // The auto-sync timer is created disabled. SetAutoSyncTimer after startup decides
             // whether it runs.
-            _autoSyncTimer = new Timer(MaxPlaylistTracksToPreviewInSpotify * environmentSettings.AutoSyncPollIntervalSeconds);
+            _autoSyncTimer = new Timer(environmentSettings.AutoSyncPollIntervalSeconds * 1000);
             _autoSyncTimer.Elapsed += AutoSyncTimerElapsed;
             _autoSyncTimer.Enabled = false;
 
