@@ -15,7 +15,7 @@ namespace Sollavan
     /// <summary>
     /// MainGUI's start (constructor and event wiring) and the methods that draw the playlist,
     /// shortlist and job frame. Each method called from Core's threads marshals to the UI thread
-    /// with the delegate MainGUI.5.cs declares for it.
+    /// with the delegate MainGUI.EnumsAndDelegates.cs declares for it.
     /// </summary>
     public partial class MainGUI : Form
     {
