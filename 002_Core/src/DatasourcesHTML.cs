@@ -90,9 +90,9 @@ namespace Core
                 JsonValue jsonBlobRoot = null;
                 if (!String.IsNullOrEmpty(jsonBlobSource))
                 {
-                    using (MemoryStream draStream = new MemoryStream(Encoding.UTF8.GetBytes(jsonBlobSource)))
+                    using (MemoryStream blobStream = new MemoryStream(Encoding.UTF8.GetBytes(jsonBlobSource)))
                     {
-                        jsonBlobRoot = JsonValue.Load(draStream);
+                        jsonBlobRoot = JsonValue.Load(blobStream);
                     }
                 }
                 else

@@ -215,15 +215,15 @@ namespace Core
                                 albumCollection.Dispose();
                             }
                         }
-                        string source2;
+                        string nextPageLink;
                         // JSON sources read from jsonRoot; HTML sources read from the parsed page.
                         if (searchAlbumPath.DataType.Equals("json"))
                         {
-                            source2 = GetValueFromConfiguredPath(jsonRoot, navigateViaPath, "NextPage");
+                            nextPageLink = GetValueFromConfiguredPath(jsonRoot, navigateViaPath, "NextPage");
                         }
                         else
                         {
-                            source2 = GetValueFromConfiguredPath(htmlDocument.DocumentNode, navigateViaPath, "NextPage");
+                            nextPageLink = GetValueFromConfiguredPath(htmlDocument.DocumentNode, navigateViaPath, "NextPage");
 
                         }
                         // Searches use a configured page limit; plain listings use the default.
@@ -232,7 +232,7 @@ namespace Core
                         {
                             maxPagesToAttemptFetching = Configuration.MaxSearchPagesToFetch;
                         }
-                        nextPageURL = BuildNextPageURL(sourceUrl, source2, olderRelease, rawTrackCount, maxPagesToAttemptFetching);
+                        nextPageURL = BuildNextPageURL(sourceUrl, nextPageLink, olderRelease, rawTrackCount, maxPagesToAttemptFetching);
 
                     }
                     else
