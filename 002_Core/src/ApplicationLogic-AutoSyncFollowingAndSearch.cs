@@ -310,9 +310,8 @@ namespace Core
             }
 
             LogWriter.Debug("Sending AppProfile update");
-            // The last argument is passed as 120, which reads as a timeout.
             OperationResponse updateResult = ApiUtils.SendApplicationProfileUpdate(_appSettings.ApplicationInstanceId, PlatformIdentifier, version,
-                _appSettings.GeoLocationCountryCode, actionsToConsume, context, 120);
+                _appSettings.GeoLocationCountryCode, actionsToConsume, context, ConfigurationHelper.TimeoutSeconds_AppProfileUpdate);
 
             LogWriter.Debug($"Result[{updateResult.Success}]");
             if (updateResult.Success)

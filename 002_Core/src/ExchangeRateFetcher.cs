@@ -31,7 +31,7 @@ namespace Core
            
             try
             {
-                string content = NetworkHelper.GetContentFromURL(feedURL, 2);
+                string content = NetworkHelper.GetContentFromURL(feedURL, ConfigurationHelper.TimeoutSeconds_ExchangeRates);
                 System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
                 // With no resolver set, external entities and DTDs named in the downloaded feed
                 // are not fetched.

@@ -100,7 +100,7 @@ namespace Core
             String requestUrl = "http://api.ipinfodb.com/v3/ip-country/?ip={0}&format=xml&key=" + IpInfoDbApiKey;
             requestUrl = String.Format(requestUrl, externalIpAddress);
 
-            var content = ContentFetcher.GetContent(requestUrl, 2);
+            var content = ContentFetcher.GetContent(requestUrl, ConfigurationHelper.TimeoutSeconds_GeoLocation);
             var doc = XDocument.Parse(content);
 
             return doc.Descendants("Response").Select(x => new GeoLocationInfo()

@@ -31,7 +31,7 @@ public static class TrackDatasourceConfigFactory
         }
             
         LogWriter.Info($"Checking for updated configurations for [{localConfigInfo.ConfigVersions.Count}] datasources");
-        var updatedConfigs = TrackDatasourceConfigManager.GetNewTrackDatasourceConfigurations(localConfigInfo, 4);
+        var updatedConfigs = TrackDatasourceConfigManager.GetNewTrackDatasourceConfigurations(localConfigInfo, ConfigurationHelper.TimeoutSeconds_DatasourceConfig);
             
         LogWriter.Debug($"Updating [{updatedConfigs.Count}] new configurations");
         foreach (var lConfig in updatedConfigs)
