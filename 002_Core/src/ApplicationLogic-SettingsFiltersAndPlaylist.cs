@@ -393,8 +393,7 @@ namespace Core
 
         public List<UserShortlistedTrackActionData> GetMoreByArtistOptions(string dataSource)
         {
-            var artistActionData = ApiUtils.GetUserTrackActionData("Artist", dataSource, ApplicationInstanceId);
-            return artistActionData;
+            return ApiUtils.GetUserTrackActionData("Artist", dataSource, ApplicationInstanceId);
         }
 
         /// <summary>
@@ -493,8 +492,7 @@ namespace Core
 
         public List<UserShortlistedTrackActionData> GetMoreByPublishingLabelOptions(string dataSource)
         {
-            var pubLabelActionData = ApiUtils.GetUserTrackActionData("PublishingLabel", dataSource, ApplicationInstanceId);
-            return pubLabelActionData;
+            return ApiUtils.GetUserTrackActionData("PublishingLabel", dataSource, ApplicationInstanceId);
         }
         #endregion
 
