@@ -489,7 +489,7 @@ namespace Core
                     if (UseCache && _dataCache != null)
                     {
                         LogWriter.Debug("Attempting to get it from cache");
-                        content = _dataCache.GetCachedData(PostCacheKey(sContentURL, oParameters));
+                        content = _dataCache.GetCachedData(sContentURL + "|" + StringHelper.DumpNameValueCollectionToString(oParameters));
                     }
 
                     if (content == null)
@@ -515,7 +515,7 @@ namespace Core
 
                     if (UseCache && !bCached && _dataCache != null)
                     {
-                        _dataCache.PutCachedData(PostCacheKey(sContentURL, oParameters), content);
+                        _dataCache.PutCachedData(sContentURL + "|" + StringHelper.DumpNameValueCollectionToString(oParameters), content);
                     }
 
                     return content;
@@ -527,15 +527,6 @@ namespace Core
                     throw new ContentFetchException(ex.Message, sContentURL);
                 }
             }
-        }
-
-        private static string PostCacheKey(string url, NameValueCollection parameters)
-        {
-            var key = new StringBuilder(url);
-            if (parameters != null)
-                foreach (string name in parameters)
-                    key.Append('|').Append(name).Append('=').Append(parameters[name]);
-            return key.ToString();
         }
 
         public static bool DownloadFile(string sRemoteURL, string sLocalFilePath)
