@@ -179,9 +179,9 @@ namespace Core
                 stringToTest.Contains("__SplitGenreValue");
         }
         
-        internal Dictionary<string, string> GetChartURLs(TrackDatasourceConfig.StoreChartType chartType)
+        internal List<KeyValuePair<string, string>> GetChartURLs(TrackDatasourceConfig.StoreChartType chartType)
         {
-            var urlsToGet = new Dictionary<string, string>();
+            var urlsToGet = new List<KeyValuePair<string, string>>();
 
             var sourceUrls = chartType == TrackDatasourceConfig.StoreChartType.Sales
                 ? Configuration.BaseSalesChartURLs
@@ -192,9 +192,9 @@ namespace Core
                 foreach (var genre in GetUnsupressedGenres())
                 {
                     var chartUrl = ParseGenreValuesIntoUrlString(genre.Key, genre.Value, genre.Value, url);
-                    // The genre key is the dictionary key. With more than one base URL, the second
-                    // URL adds a key that already exists, and the Add throws.
-                    urlsToGet.Add(genre.Key, chartUrl);
+                    // Each pair is a genre key and its chart URL, so with more than one base URL
+                    // a genre is listed once for each.
+                    urlsToGet.Add(new KeyValuePair<string, string>(genre.Key, chartUrl));
                 }
             }
 
@@ -1043,8 +1043,7 @@ namespace Core
             try
             {
                 // A path such as "data.tracks[2].name" or "data.2.name" walks objects and arrays.
-                // A missing key leaves the cursor on the parent instead of failing, so a bad path
-                // can return a parent node's JSON.
+                // A missing key ends the walk, so the value is empty.
                 foreach (var nodeToProcess in path.Split('.'))
                 {
                     var arrayIndex = -1;
@@ -1070,6 +1069,8 @@ namespace Core
                         {
                             if (jsonValue != null && jsonValue.ContainsKey(arrayName))
                                 jsonValue = jsonValue[arrayName][arrayIndex];
+                            else
+                                jsonValue = null;
                         }
                         else
                         {
@@ -1081,6 +1082,8 @@ namespace Core
                     {
                         if (jsonValue != null && jsonValue.ContainsKey(nodeToProcess))
                             jsonValue = jsonValue[nodeToProcess];
+                        else
+                            jsonValue = null;
                     }
                 }
 
@@ -1722,7 +1725,7 @@ namespace Core
 
             // __PAGENUMBER__ becomes a digit capture group. For example, "page-__PAGENUMBER__"
             // matches "page-4" and is rewritten to "page-5". If nothing matches, pageNumber stays
-            // at -1 and Replace leaves the URL unchanged.
+            // at -1 and no next page is built.
             var matchPattern = pattern.Replace("__PAGENUMBER__", "(\\d+)");
 
             int pageNumber = -1;
@@ -1740,7 +1743,7 @@ namespace Core
                 }
             }
 
-            if (maxPage == 0 || pageNumber <= maxPage)
+            if (pageNumber > -1 && (maxPage == 0 || pageNumber <= maxPage))
             {
                 pageNumber++;
 

@@ -120,6 +120,8 @@ namespace Sollavan.Tests
                     Title = Item("json", "RootNode", "title"),
                     Artist = Item("json", "RootNode", "artist"),
                     PublishingLabel = Item("json", "RootNode", "label"),
+                    // The feed has no release object, so the track is not on one.
+                    FromReleaseTitle = Item("json", "Path", "release.name"),
                     Genres = Item("json", "RootNode", "genre"),
                     ReleaseDate = Item("json", "RootNode", "date"),
                     CatalogueNumber = Item("json", "RootNode", "catno"),
@@ -136,6 +138,7 @@ namespace Sollavan.Tests
             Assert.Equal("Night Drive", track.Title);
             Assert.Equal("Ana Vox", track.Artist);
             Assert.Equal(new DateTime(2026, 12, 1), track.ReleaseDate.Date);
+            Assert.True(string.IsNullOrEmpty(track.FromReleaseTitle));
             // The pound sign decides the currency over the store's fixed one; lossless adds the weighting.
             Assert.Equal(new[] { "mp3 GBP 1.49 DL001", "wav GBP 1.99 DL001" },
                 track.Prices.Select(p => p.Format + " " + p.Currency + " " + p.Price.ToString("F2") + " " + p.CatNumber).OrderBy(s => s));
@@ -150,7 +153,11 @@ namespace Sollavan.Tests
             _pages["/search?q=x"] = HtmlPage(null, HtmlTrack("Night Drive", "Ana Vox", DateTime.Today, "1.29"),
                 HtmlTrack("Blue Hour", "Kim Sol", DateTime.Today, "0.99"));
 
-            var result = Create<TrackDatasourceHtml>(HtmlConfig()).GetTracksFromURL(_root + "search?q=x", true, true);
+            var config = HtmlConfig();
+            // A paging pattern that the search URL does not hold gives no next page.
+            config.HtmlScrapeConfig.NextPageUrl = new TrackDataItemConfig { Type = "FixedValue", AttributeName = "currentpage:pattern=/page/__PAGENUMBER__" };
+
+            var result = Create<TrackDatasourceHtml>(config).GetTracksFromURL(_root + "search?q=x", true, true);
 
             var tracks = result.GetTracksFound();
             Assert.Equal(new[] { "Ana Vox - Night Drive", "Kim Sol - Blue Hour" }, tracks.Select(t => t.Artist + " - " + t.Title));
@@ -159,6 +166,7 @@ namespace Sollavan.Tests
             Assert.Equal(new[] { "mp3 EUR 1.29", "wav EUR 1.29" },
                 tracks[0].Prices.Select(p => p.Format + " " + p.Currency + " " + p.Price.ToString("F2")).OrderBy(s => s));
             Assert.Equal(_root + "t/BlueHour", tracks[1].GetSourceForSourceName("TestHtml").URL);
+            Assert.Null(result.GetNextPageUrl());
         }
 
         [Fact]
