@@ -20,7 +20,7 @@ namespace Core
 {
     public partial class ApplicationLogic
     {
-        private void DownloadUpdate(string sourceUrl, string targetPath)
+        private bool DownloadUpdate(string sourceUrl, string targetPath)
         {
             try
             {
@@ -65,10 +65,12 @@ namespace Core
                             sourceStream.Close();
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 ApplicationLogic.LogWriter.Error(ErrorHandler.ExtractExceptionInfo(ex, "Failed downloading update"));
+                return false;
             }
         }
 

@@ -968,13 +968,17 @@ namespace Core
 
         #region "background methods"
         /// <summary>
-        /// The completion event fires after DownloadUpdate returns, whether or not the download
-        /// succeeded, unless it throws.
+        /// The completion event fires only when DownloadUpdate succeeded; a failed download ends
+        /// the job instead.
         /// </summary>
         private void BackgroundDownloadUpdate()
         {
-            DownloadUpdate(UpdateManager.PackageUrl, _updateManager.UpdateTargetFileSystemPath);
-            if (DownloadCompleteEvent != null)
+            if (!DownloadUpdate(UpdateManager.PackageUrl, _updateManager.UpdateTargetFileSystemPath))
+            {
+                BackgroundJobManager.UpdateGUIForJobState("Failed", 100, false);
+                FinishBackgroundJob();
+            }
+            else if (DownloadCompleteEvent != null)
             {
                 DownloadCompleteEvent();
             }

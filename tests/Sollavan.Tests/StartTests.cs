@@ -51,14 +51,14 @@ namespace Sollavan.Tests
         /// <summary>
         /// As MainGUI starts it, with the URLs App.config would give pointed at the stand-in.
         /// </summary>
-        private ApplicationLogic Start(bool debugMode)
+        private ApplicationLogic Start(bool debugMode, string packageUrl = null)
         {
             var env = new EnvironmentSettings();
             Action<string, string> set = (field, value) =>
                 typeof(EnvironmentSettings).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(env, value);
             set("_restServiceRootUrl", _server.RestRootUrl);
             set("_latestVersionUrl", _server.LatestVersionUrl);
-            set("_latestPackageUrl", _server.LatestPackageUrl);
+            set("_latestPackageUrl", packageUrl ?? _server.LatestPackageUrl);
             set("_tempAppUpdateFilePath", Path.Combine(_home, "Setup.exe"));
             // The runner runs a shadow copy; the program's folder (with core.logging.xml) is the original.
             set("_applicationInstallPath", Path.GetDirectoryName(new Uri(typeof(EnvironmentSettings).Assembly.CodeBase).LocalPath));
@@ -130,6 +130,21 @@ namespace Sollavan.Tests
 
             Assert.True(notified && downloaded);
             Assert.Equal("Stand-in update package for version 9.9.9.9\n", File.ReadAllText(Path.Combine(_home, "Setup.exe")));
+        }
+
+        [Fact]
+        public void UpdateDownloadThatFailsIsNotHandedOnToInstall()
+        {
+            _server.LatestVersion = "9.9.9.9";
+            var logic = Start(false, _server.RootUrl + "software/Missing.exe");
+            bool downloaded = false;
+            logic.DownloadCompleteEvent += () => downloaded = true;
+
+            Assert.True(logic.CheckForUpdates());
+            TestApp.WaitForJobs();
+
+            Assert.False(downloaded);
+            Assert.False(BackgroundJobManager.IsProcessing(false));
         }
 
         [Fact]
