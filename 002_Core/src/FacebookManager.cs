@@ -330,14 +330,13 @@ namespace Core
             if (errorToken != null)
             {
                 var error = errorToken.ToObject<FacebookRequestError>();
-                // Only code 190 with subcode 463, an expired token, is treated as an error here.
-                // Any other error object returns null, and FetchBasicData then carries on reading
-                // fields from the response.
+                // Any error object is returned, so FetchBasicData stops; only code 190 with subcode
+                // 463, an expired token, also raises the expired event.
                 if (error != null && error.code == 190 && error.error_subcode == 463)  // See https://developers.facebook.com/docs/authentication/server-side/#expiredtokens for expired tokens
                 {
                     RaiseAccessTokenExpiredEvent();
-                    return error;
                 }
+                return error;
             }
 
             return null;
