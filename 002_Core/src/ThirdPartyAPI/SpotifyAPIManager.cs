@@ -313,8 +313,9 @@ namespace Core.ThirdPartyAPI
 						break;
 				}
 
-				// This assumes a tracks object is present. An error body that reaches this point
-				// has no tracks, and the cast throws.
+				// An error body that reaches this point has no tracks, so null is returned.
+				if (o["tracks"] == null)
+					return null;
 				int total = (int)o["tracks"]["total"];
 				var items = o["tracks"]["items"];
 
@@ -394,9 +395,9 @@ namespace Core.ThirdPartyAPI
 		{
 			string endpointExtension = "/tracks";
 			string query = "ids=" + StringHelper.StringListToString(ids, ",");
-			string url = EndpointRoot + endpointExtension;
+			string url = EndpointRoot + endpointExtension + "?" + query;
 
-			AddHeaders(new List<KeyValuePair<string, string>>() { new KeyValuePair<string, string>("Authorization", "Basic " + _authenticationManager.AccessToken) });
+			AddHeaders(new List<KeyValuePair<string, string>>() { new KeyValuePair<string, string>("Authorization", "Bearer " + _authenticationManager.AccessToken) });
 
 			string response = _webClient.DownloadString(url);
 
