@@ -368,7 +368,7 @@ namespace Core.ThirdPartyAPI
 			if (!string.IsNullOrEmpty(response))
 			{
 				JObject o = JSONHelper.ParseJson(response);
-				if (o != null && o.HasValues)
+				if (o != null && o.HasValues && o["tracks"] != null)
 				{
 					int total = (int)o["tracks"]["total"];
 					var items = o["tracks"]["items"];
@@ -405,7 +405,7 @@ namespace Core.ThirdPartyAPI
 			if (!string.IsNullOrEmpty(response))
 			{
 				JObject o = JSONHelper.ParseJson(response);
-				if (o != null && o.HasValues)
+				if (o != null && o.HasValues && o["tracks"] != null)
 				{
 					int total = (int)o["tracks"]["total"];
 					var items = o["tracks"]["items"];
