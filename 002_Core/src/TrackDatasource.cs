@@ -995,15 +995,17 @@ namespace Core
             if (!string.IsNullOrEmpty(value))
             {
                 // JsonValue.ToString yields JSON text, so escaped slashes are undone and one
-                // surrounding quote pair is removed. For example, "\"a\\/b\"" becomes "a/b". Inner
-                // escapes are kept.
+                // surrounding quote pair is removed. For example, "\"a\\/b\"" becomes "a/b". In a
+                // string, escaped quotes and backslashes are undone too, so 12\" reads 12"; the
+                // JSON text of an array or object keeps its escapes.
                 value = value.Replace("\\/", "/");
                 value = value.Trim();
+                var isString = value.StartsWith("\"");
                 if (value.StartsWith("\""))
                     value = value.Substring(1);
                 if (value.EndsWith("\""))
                     value = value.Substring(0, value.Length - 1);
-                return value;
+                return isString ? value.Replace("\\\"", "\"").Replace("\\\\", "\\") : value;
             }
             else
             {
@@ -1546,6 +1548,7 @@ namespace Core
         {
             ChunkCursor = 0;
             GenreMoreURL = "";
+            GenreMoreRawBody = "";
         }
 
         public string[] DatasourceURLs()
@@ -1836,8 +1839,8 @@ namespace Core
 
                 if (!string.IsNullOrEmpty(DateFormat))
                 {
-                    requestToUse.URL = requestToUse.URL.Replace("__FromDate__", dtFromDate.ToString(DateFormat));
-                    requestToUse.URL = requestToUse.URL.Replace("__ToDate__", dtToDate.ToString(DateFormat));
+                    requestToUse.URL = requestToUse.URL.Replace("__FromDate__", dtFromDate.ToString(DateFormat, CultureInfo.InvariantCulture));
+                    requestToUse.URL = requestToUse.URL.Replace("__ToDate__", dtToDate.ToString(DateFormat, CultureInfo.InvariantCulture));
                 }
                        
                 TrackReleaseDateStartThreshold = dtFromDate;

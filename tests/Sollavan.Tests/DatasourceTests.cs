@@ -102,7 +102,7 @@ namespace Sollavan.Tests
         [Fact]
         public void JsonConfigTurnsAFeedIntoTracksWithPricesAndSources()
         {
-            _pages["/feed"] = "{\"tracks\":[{\"title\":\"Night Drive\",\"artist\":\"Ana Vox\",\"label\":\"Deep Lab\",\"genre\":\"House\"," +
+            _pages["/feed"] = "{\"tracks\":[{\"title\":\"Night Drive (12\\\" Mix)\",\"artist\":\"Ana Vox\",\"label\":\"Deep Lab\",\"genre\":\"House\"," +
                               "\"date\":\"2026-12-01\",\"catno\":\"DL001\",\"preview\":\"" + _root + "p/1.mp3\",\"url\":\"" + _root + "t/1\",\"price\":\"£1.49\"}],\"next\":\"\"}";
             var config = new TrackDatasourceConfig
             {
@@ -135,7 +135,7 @@ namespace Sollavan.Tests
             var result = Create<TrackDatasourceJson>(config).GetTracksFromURL(_root + "feed", true, true);
 
             var track = Assert.Single(result.GetTracksFound());
-            Assert.Equal("Night Drive", track.Title);
+            Assert.Equal("Night Drive (12\" Mix)", track.Title);
             Assert.Equal("Ana Vox", track.Artist);
             Assert.Equal(new DateTime(2026, 12, 1), track.ReleaseDate.Date);
             Assert.True(string.IsNullOrEmpty(track.FromReleaseTitle));
