@@ -580,6 +580,13 @@ namespace Core
 
             foreach (var track in tracks)
             {
+                // A track with no release title is on no compilation.
+                if (string.IsNullOrEmpty(track.FromReleaseTitle))
+                {
+                    retVal.Add(track);
+                    continue;
+                }
+
                 // The first track seen from a release decides for the whole release: its title is
                 // cached as compilation (true) or not (false), and later tracks with that title
                 // are kept or dropped by that cached flag without a second scan.
