@@ -630,11 +630,12 @@ namespace Core.ThirdPartyAPI
 						JObject o = JObject.Parse(response);
 						if (o != null && o.HasValues)
 						{
-							// Only the last chunk's snapshot_id decides the result. An earlier
-							// failed chunk is not reported.
+							// A chunk without a snapshot_id failed, and no later chunk is sent.
 							result = (string)o["snapshot_id"];
 						}
 					}
+					if (string.IsNullOrEmpty(result))
+						return false;
 				}
 				return !string.IsNullOrEmpty(result);
 			}
