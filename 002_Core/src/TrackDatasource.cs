@@ -1001,7 +1001,7 @@ namespace Core
                 value = value.Replace("\\/", "/");
                 value = value.Trim();
                 var isString = value.StartsWith("\"");
-                if (value.StartsWith("\""))
+                if (isString)
                     value = value.Substring(1);
                 if (value.EndsWith("\""))
                     value = value.Substring(0, value.Length - 1);
